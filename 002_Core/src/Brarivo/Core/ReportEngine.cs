@@ -73,7 +73,7 @@ public static class ReportEngine{
                 slide.Timeline=axis;
                 double rowH=layout.RowHeight,headerH=layout.HeaderHeight,contentTop=layout.ContentTop,margin=layout.Margin,pad=layout.LabelPadding;
                 double col(DateTime d)=>gx+axis.ToX(d)/axis.Width*gw;
-                if(policy.RepeatTimelineHeader||p==0)foreach(var upper in TimelineHeaderGenerator.UpperSpans(axis)){double sx=gx+upper.Left/axis.Width*gw,sw=upper.Width/axis.Width*gw;if(sw>=25)slide.Shapes.Add(new("text",sx+2,97,sw-4,headerH*.45,"","",upper.Label.Replace("年","/").Replace("月","").TrimEnd('/'),"#233444",Math.Min(8,headerH*.26),layout.Font));}
+                if(policy.RepeatTimelineHeader||p==0)foreach(var upper in TimelineHeaderGenerator.UpperSpans(axis)){double sx=gx+upper.X/axis.Width*gw,sw=upper.Width/axis.Width*gw;if(sw>=25)slide.Shapes.Add(new("text",sx+2,97,sw-4,headerH*.45,"","",upper.Label.Replace("年","/").Replace("月","").TrimEnd('/'),"#233444",Math.Min(8,headerH*.26),layout.Font));}
                 slide.Shapes.Add(new("rect",margin,95,tableWidth,headerH,"#E7EDE6","","","#233444"));slide.Shapes.Add(new("text",margin+pad,103,tableWidth-2*pad,22,"","","タスク / 担当 / 期間 / 進捗","#233444",10,template.Font));
                 double lastLabelX=-100;
                 foreach(var cell in axis.Cells){var sx=gx+cell.X/axis.Width*gw;slide.Shapes.Add(new("line",sx,95,0,headerH+chunk.Length*rowH,"","#E6E2D8","","#233444",12,"Yu Gothic UI",false,.5));if(policy.RepeatTimelineHeader||p==0)if(sx-lastLabelX>=45){var width=Math.Min(70,gx+gw-sx);if(width>=25)slide.Shapes.Add(new("text",sx+2,95+headerH*.5,width-2,headerH*.48,"","",TimelineHeaderGenerator.Lower(cell),"#233444",8,template.Font));lastLabelX=sx;}}

@@ -34,10 +34,10 @@ public sealed class TimelineAxis
                 Cells.Add(new AxisCell(cur,next,x,w,TimelineHeaderGenerator.Label(cur,s.ScaleType),s.ScaleType==TimelineScaleType.Year?TimeScale.Year:(TimeScale)s.ScaleType)); x+=w; cur=next;
             }
         }
-        // Fit and fixed-period modes stretch the summed raw width x to availableWidth; for
+        // Fit and weighted modes stretch the summed raw width x to availableWidth; for
         // example, 30 day cells of 20 give x = 600, so 900 available gives a factor of 1.5. Other
         // modes keep the factor at 1, and Width ends as x times that factor.
-        Width=profile.WidthMode is ScaleWidthMode.FitContainer or ScaleWidthMode.FixedPeriod ? availableWidth/x : 1; for(int i=0;i<Cells.Count;i++)Cells[i]=Cells[i]with{X=Cells[i].X*Width,Width=Cells[i].Width*Width};
+        Width=profile.WidthMode is ScaleWidthMode.AutoFit or ScaleWidthMode.Weighted ? availableWidth/x : 1; for(int i=0;i<Cells.Count;i++)Cells[i]=Cells[i]with{X=Cells[i].X*Width,Width=Cells[i].Width*Width};
         for(int i=0;i<Boundaries.Count;i++)Boundaries[i]*=Width; Width=x*Width; }
     /// <summary>保存済みのセル境界を継ぎ、必要な過去日・末日までは縦線間隔を固定して伸ばす。</summary>
     public static TimelineAxis Continue(TimelineAxis source,TimelineProfile profile,DateTime start,DateTime end){

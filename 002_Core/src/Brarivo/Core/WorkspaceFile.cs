@@ -80,7 +80,7 @@ public static class WorkspaceFile
             if(!Enum.IsDefined(i.Type)||!Enum.IsDefined(i.Status)||i.Progress is<0 or>100)throw new InvalidDataException("種別・状態・進捗が不正です。進捗は0〜100で入力してください。");
             // Single-day symbols must start and end on the same calendar day; time of day is
             // ignored.
-            if(i.Type is ItemType.Milestone or ItemType.Checkpoint or ItemType.ManufacturingStart&&i.StartDate.Date!=i.EndDate.Date)throw new InvalidDataException("単日記号の開始日と終了日は同じ日にしてください。");
+            if(i.Type is ItemType.Milestone or ItemType.Event or ItemType.ManufacturingStart&&i.StartDate.Date!=i.EndDate.Date)throw new InvalidDataException("単日記号の開始日と終了日は同じ日にしてください。");
             if(!projects.ContainsKey(i.ProjectId))throw new InvalidDataException("所属プロジェクトが見つかりません。");
             if(i.AssigneeIds==null||i.Tags==null||i.PredecessorIds==null||i.CustomFields==null||i.AssigneeIds.Any(m=>!members.Contains(m)))throw new InvalidDataException("担当者や属性が不正です。");
             // Custom field keys are 1–80 characters and unique case-insensitively, and values are
