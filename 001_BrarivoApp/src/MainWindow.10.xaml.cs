@@ -350,7 +350,7 @@ public partial class MainWindow : Window
         }
         void Export()
         {
-            if (!_license.Features.IsAvailable(Feature.PowerPointReport)) return;
+            if (!_license.Features.IsAvailable(Feature.PowerPointExport)) return;
             if (!CommitPending()) return;
             CommitPageDrafts();
             CommitOptions();
@@ -384,7 +384,7 @@ public partial class MainWindow : Window
         {
             // Returns without a message when the feature is unavailable or there are no saved
             // views.
-            if (!_license.Features.IsAvailable(Feature.BatchReport) || W.ViewTemplates.Count == 0) return;
+            if (!_license.Features.IsAvailable(Feature.BatchExport) || W.ViewTemplates.Count == 0) return;
             if (!CommitPending()) return;
             CommitOptions();
             var report = CurrentReport();

@@ -92,8 +92,8 @@ public partial class MainWindow : Window
             draft.Memo=EditMemo.Text;draft.ChangeReason=EditReason.Text;
             // Style and custom fields are written only when the license has the feature; otherwise
             // the snapshot values are kept unchanged.
-            if(_license.Features.IsAvailable(Feature.CustomStyles))draft.StylePresetId=(EditStyle.SelectedItem as Choice<Guid?>)?.Value;
-            if(_license.Features.IsAvailable(Feature.CustomFields))draft.CustomFields=ReadCustomFields();
+            if(_license.Features.IsAvailable(Feature.CustomStylePreset))draft.StylePresetId=(EditStyle.SelectedItem as Choice<Guid?>)?.Value;
+            if(_license.Features.IsAvailable(Feature.CustomField))draft.CustomFields=ReadCustomFields();
             draft.Department=EditDepartment.Text.Trim();draft.Team=EditTeam.Text.Trim();draft.Priority=EditPriority.Text.Trim();
             draft.Process=EditProcess.Text.Trim();draft.IssueCategory=EditIssue.Text.Trim();
             var names=GridRow.Split(EditAssignee.Text);

@@ -30,7 +30,7 @@ namespace Brarivo.App
             PresentationTraceSources.DataBindingSource.Switch.Level = SourceLevels.Error;
             try
             {
-                Audit(_license.Features.State == LicenseState.Activated, "Pro機能を有効化して実画面検証");
+                Audit(_license.Features.State == LicenseState.Pro, "Pro機能を有効化して実画面検証");
                 await WaitForRenderAsync();
                 CaptureWindow(Path.Combine(output, "01-project.png"));
                 var starterRow = _rows.First(r => r.Id.HasValue && !r.Source.IsHeading);

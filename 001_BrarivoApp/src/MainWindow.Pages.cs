@@ -186,7 +186,7 @@ partial class MainWindow
     {
         // Each format is gated by its own feature. When the feature is unavailable, this returns
         // false without any dialog or message.
-        if (!_license.Features.IsAvailable(format == "pdf" ? Feature.ExportPdf : Feature.ExportPng)) return false;
+        if (!_license.Features.IsAvailable(format == "pdf" ? Feature.PdfExport : Feature.PngExport)) return false;
         var dialog = new SaveFileDialog
         {
             Filter = format == "pdf" ? "PDF 文書 (*.pdf)|*.pdf" : "PNG 画像 (*.png)|*.png", DefaultExt = "." + format, FileName = ExportFileName(_outputOptions.Title, format), OverwritePrompt = true

@@ -38,7 +38,7 @@ public partial class MainWindow : Window
         }
         // Every shot renders under the evaluation license state, so edition-dependent UI looks the
         // same from run to run.
-        _license.Features.SetState(LicenseState.Evaluation);
+        _license.Features.SetState(LicenseState.Trial);
         ApplyEditionUi();
         var shots = new List<object>();
         if (root.TryGetProperty("shots", out var shotsElem))
