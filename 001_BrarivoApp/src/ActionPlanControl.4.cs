@@ -127,9 +127,9 @@ public sealed partial class ActionPlanControl : UserControl
 
         // 3. Prepare Filtered Events
         var allEvents = _vw.ActionEvents.Where(e => e.IsVisible).ToList();
-        // Named events, holidays and events outside the plan period are left out of the grid but
-        // still passed to the summary refresh below.
-        var normalEvents = allEvents.Where(e => !e.IsNamedEvent && !e.IsHoliday && e.IsWithinPlanPeriod).ToList();
+        // Events outside the plan period are left out of the grid but still passed to the summary
+        // refresh below.
+        var normalEvents = allEvents.Where(e => e.StartDate.Date >= _plan.StartDate.Date && e.StartDate.Date <= _plan.EndDate.Date).ToList();
 
         // 4. Draw Columns, Header labels, Filters Bar, and Action Blocks
         for (int d = 0; d < _totalViewDays; d++)
@@ -190,9 +190,7 @@ public sealed partial class ActionPlanControl : UserControl
 
                 double subLeft = colLeft + l * laneWidth;
                 
-                // The date key must use the same yyyy-MM-dd form as the stored assignment strings
-                // to match.
-                bool isCustom = _plan.DayLaneAssignments?.Any(a => a.DateStr == date.ToString("yyyy-MM-dd") && a.LaneSlotIndex == l) == true;
+                bool isCustom = _plan.DayLaneAssignments?.Any(a => a.Date.Date == date.Date && a.SlotIndex == l) == true;
                 string laneBg = isCustom ? "#E5EFEA" : (isInCurrentPeriod ? "#F8F5EE" : "#EDEAE1");
                 string laneNameColor = isCustom ? "#1E585B" : "#5A6760";
 
@@ -251,7 +249,7 @@ public sealed partial class ActionPlanControl : UserControl
             _gridCanvas.Children.Add(new Line { X1 = colLeft + _colWidth, Y1 = 0, X2 = colLeft + _colWidth, Y2 = totalGridHeight, Stroke = Brush("#DDD8CB"), StrokeThickness = isInCurrentPeriod ? 1.5 : 1 });
 
             // === All-Day Events (Top Filter Chips Band) ===
-            var dayAllDayEvents = normalEvents.Where(e => e.EventDate.Date == date.Date).ToList();
+            var dayAllDayEvents = normalEvents.Where(e => e.StartDate.Date == date.Date && e.StartTime == null).ToList();
             int adIndex = 0;
             foreach (var adEvt in dayAllDayEvents)
             {
@@ -259,7 +257,7 @@ public sealed partial class ActionPlanControl : UserControl
                 // overflow into the next day's column.
                 double chipLeft = colLeft + 2 + adIndex * 75;
                 double chipWidth = Math.Min(_colWidth - 4, 72);
-                var chip = CreateEventChip(adEvt, chipWidth, 22, isAllDayChip: true);
+                var chip = CreateEventChip(adEvt, chipWidth, 22, isAllDay: true);
                 Canvas.SetLeft(chip, chipLeft);
                 Canvas.SetTop(chip, HeaderHeight + 3);
                 _headerCanvas.Children.Add(chip);
@@ -268,7 +266,7 @@ public sealed partial class ActionPlanControl : UserControl
 
             // === Timed Events ===
             double toY(double hour) => (hour - startHour) * rowHeight;
-            var dayNormalEvents = normalEvents.Where(e => e.EventDate.Date == date.Date).ToList();
+            var dayNormalEvents = normalEvents.Where(e => e.StartDate.Date == date.Date && e.StartTime != null).ToList();
             foreach (var evt in dayNormalEvents)
             {
                 // Events are clipped to the visible hour range. The null-forgiving operators
@@ -291,14 +289,14 @@ public sealed partial class ActionPlanControl : UserControl
                 {
                     foreach (var pId in evt.ParticipantIds)
                     {
-                        int dailyIdx = dayLanes.FindIndex(ln => ln.Id == pId);
+                        int dailyIdx = dayLanes.FindIndex(ln => ln.MemberIds.Contains(pId));
                         if (dailyIdx >= 0)
                         {
                             laneIndices.Add(dailyIdx);
                         }
                         else
                         {
-                            int globalIdx = activeLanes.FindIndex(ln => ln.Id == pId);
+                            int globalIdx = activeLanes.FindIndex(ln => ln.MemberIds.Contains(pId));
                             if (globalIdx >= 0 && globalIdx < laneCountPerDay)
                             {
                                 laneIndices.Add(globalIdx);
@@ -474,6 +472,7 @@ public sealed partial class ActionPlanControl : UserControl
             // Capture can be lost without a button-up, for example on focus change. This resets
             // the drag flag but does not save.
             startHandle.LostMouseCapture += (s, ev) => { isDraggingStart = false; };
+            startHandle.LostMouseCapture += OnStartHandleLostMouseCapture;
             Canvas.SetLeft(startHandle, offsetStart - 26);
             Canvas.SetTop(startHandle, 2);
             _headerCanvas.Children.Add(startHandle);
@@ -519,6 +518,7 @@ public sealed partial class ActionPlanControl : UserControl
             };
             endHandle.MouseLeftButtonUp += (s, ev) => { isDraggingEnd = false; endHandle.ReleaseMouseCapture(); _ = AutoSaveAsync(); ev.Handled = true; };
             endHandle.LostMouseCapture += (s, ev) => { isDraggingEnd = false; };
+            endHandle.LostMouseCapture += OnEndHandleLostMouseCapture;
             Canvas.SetLeft(endHandle, offsetEnd - 26);
             Canvas.SetTop(endHandle, 2);
             _headerCanvas.Children.Add(endHandle);
@@ -603,6 +603,7 @@ public sealed partial class ActionPlanControl : UserControl
                 };
                 pbHandle.MouseLeftButtonUp += (s, ev) => { isDraggingPb = false; pbHandle.ReleaseMouseCapture(); _ = AutoSaveAsync(); ev.Handled = true; };
                 pbHandle.LostMouseCapture += (s, ev) => { isDraggingPb = false; };
+                pbHandle.LostMouseCapture += OnPageBreakHandleLostMouseCapture;
                 
                 Canvas.SetLeft(pbHandle, pbOffsetX - 9);
                 Canvas.SetTop(pbHandle, 2);
@@ -614,5 +615,7 @@ public sealed partial class ActionPlanControl : UserControl
         // 7. Update Summary View lists
         // ==========================================
         RefreshBottomListAndSummary(normalEvents, allEvents);
+        // Edits on this page go straight to the store, so the window's undo and dirty state follow each redraw.
+        _mainWindow.UpdateStatus();
     }
 }

@@ -51,7 +51,7 @@ public sealed partial class ActionPlanControl : UserControl
             dynamic sel = _eventsGrid.SelectedItem;
             Guid id = sel.Id;
             var ev = W.ActionEvents.FirstOrDefault(x => x.Id == id);
-            if (ev != null) SelectEvent(ev, scroll: true);
+            if (ev != null) SelectEvent(ev, refreshVisuals: true);
         }
     }
 
@@ -114,7 +114,7 @@ public sealed partial class ActionPlanControl : UserControl
         };
 
         _store.AddActionEvent(ev);
-        SelectEvent(ev, scroll: true);
+        SelectEvent(ev, refreshVisuals: true);
     }
 
     private void EndDrag(FrameworkElement container, ActionEvent ev)
@@ -396,7 +396,7 @@ public sealed partial class ActionPlanControl : UserControl
         // The copy keeps the same date, time and lane, so it lands on top of the original.
         clone.Title += " (コピー)";
         _store.AddActionEvent(clone);
-        SelectEvent(clone, scroll: true);
+        SelectEvent(clone, refreshVisuals: true);
     }
 
     private void OnNewEventClicked()
@@ -415,7 +415,7 @@ public sealed partial class ActionPlanControl : UserControl
             ParticipantIds = _plan.Members.Take(1).ToList()
         };
         _store.AddActionEvent(ev);
-        SelectEvent(ev, scroll: true);
+        SelectEvent(ev, refreshVisuals: true);
     }
 
     private void CheckExceedsParentTask()

@@ -11,8 +11,6 @@ namespace Brarivo.App;
 /// </summary>
 public sealed class ActionPlanLaneDialog : Window
 {
-    private record MemberChoice(Guid? Id, string Name);
-
     public ActionPlanLaneDialog(MainWindow owner, ActionPlan plan)
     {
         Owner = owner;
@@ -84,13 +82,13 @@ public sealed class ActionPlanLaneDialog : Window
         StackPanel laneRowsStack = new() { Margin = new Thickness(0, 0, 0, 10) };
 
         // 状態管理（参照を保持するリスト）
-        List<MemberChoice> memberChoices = new()
+        List<Choice<Guid?>> memberChoices = new()
         {
-            new MemberChoice(null, "(メンバー未選択)")
+            new Choice<Guid?>(null, "(メンバー未選択)")
         };
         foreach (var m in owner.Store.Data.Members.Where(m => !m.IsArchived || plan.Members.Contains(m.Id)))
         {
-            memberChoices.Add(new MemberChoice(m.Id, m.Name));
+            memberChoices.Add(new Choice<Guid?>(m.Id, m.Name));
         }
 
         List<(TextBox NameBox, ComboBox MemberCombo, Border RowEditor)> laneDrafts = new();
@@ -108,22 +106,22 @@ public sealed class ActionPlanLaneDialog : Window
             // A new list is assigned rather than the old one refilled, so every combo's
             // ItemsSource must be reset below; rows created later pick up the new list because the
             // lambdas capture the variable, not the list.
-            memberChoices = new List<MemberChoice>
+            memberChoices = new List<Choice<Guid?>>
             {
-                new MemberChoice(null, "(メンバー未選択)")
+                new Choice<Guid?>(null, "(メンバー未選択)")
             };
             foreach (var member in owner.Store.Data.Members.Where(x => !x.IsArchived || plan.Members.Contains(x.Id)))
             {
-                memberChoices.Add(new MemberChoice(member.Id, member.Name));
+                memberChoices.Add(new Choice<Guid?>(member.Id, member.Name));
             }
 
             foreach (var draft in laneDrafts)
             {
                 // The old selection is an instance from the previous list, so it is matched again
                 // by Id; a row left on "unselected" maps back to the null-Id entry.
-                MemberChoice? selected = draft.MemberCombo.SelectedItem as MemberChoice;
+                Choice<Guid?>? selected = draft.MemberCombo.SelectedItem as Choice<Guid?>;
                 draft.MemberCombo.ItemsSource = memberChoices;
-                draft.MemberCombo.SelectedItem = memberChoices.FirstOrDefault(c => c.Id == selected?.Id);
+                draft.MemberCombo.SelectedItem = memberChoices.FirstOrDefault(c => c.Value == selected?.Value);
             }
         };
         stack.Children.Add(registerBtn);
@@ -177,7 +175,7 @@ public sealed class ActionPlanLaneDialog : Window
             memberCombo.ItemsSource = memberChoices;
             // An Id not present in the choices (e.g. an archived member outside the plan) falls
             // back to the "unselected" entry rather than leaving the combo empty.
-            MemberChoice? initialSelected = memberChoices.FirstOrDefault(c => c.Id == initialMemberId) ?? memberChoices[0];
+            Choice<Guid?>? initialSelected = memberChoices.FirstOrDefault(c => c.Value == initialMemberId) ?? memberChoices[0];
             memberCombo.SelectedItem = initialSelected;
             Grid.SetColumn(memberCombo, 1);
 
@@ -187,7 +185,7 @@ public sealed class ActionPlanLaneDialog : Window
             // 担当メンバー一覧と連動してオートフィル
             memberCombo.SelectionChanged += (_, _) =>
             {
-                if (memberCombo.SelectedItem is MemberChoice c && c.Id.HasValue)
+                if (memberCombo.SelectedItem is Choice<Guid?> c && c.Value.HasValue)
                 {
                     // The name is only overwritten when it is blank or still equals some member's
                     // name, so a lane name the user typed by hand survives a member change.
@@ -284,7 +282,7 @@ public sealed class ActionPlanLaneDialog : Window
             int nextIdx = laneDrafts.Count + 1;
             // Collects members already chosen in any row so a new lane is prefilled with the first
             // active member not yet used, or a numbered name if none remain.
-            var usedMemberIds = laneDrafts.Select(d => ((MemberChoice?)d.MemberCombo.SelectedItem)?.Id).Where(id => id.HasValue).ToHashSet();
+            var usedMemberIds = laneDrafts.Select(d => ((Choice<Guid?>?)d.MemberCombo.SelectedItem)?.Value).Where(id => id.HasValue).ToHashSet();
             Member? unusedMember = owner.Store.Data.Members.FirstOrDefault(m => !m.IsArchived && !usedMemberIds.Contains(m.Id));
             Border newRow = createLaneRow(unusedMember?.Name ?? $"レーン {nextIdx}", unusedMember?.Id);
             Grid gr = (Grid)newRow.Child;
@@ -321,8 +319,8 @@ public sealed class ActionPlanLaneDialog : Window
                 // Blank names become the positional default, e.g. the third row saves as "レーン 3".
                 if (string.IsNullOrWhiteSpace(name)) name = $"レーン {i + 1}";
 
-                MemberChoice? choice = (MemberChoice?)draft.MemberCombo.SelectedItem;
-                Guid? memberId = choice?.Id;
+                Choice<Guid?>? choice = (Choice<Guid?>?)draft.MemberCombo.SelectedItem;
+                Guid? memberId = choice?.Value;
 
                 LaneDefinition laneDef = new()
                 {

@@ -96,15 +96,15 @@ public partial class MainWindow : Window
     {
         var id = _selected;
         if (id is null) return;
-        var item = _schedule.FirstOrDefault(i => i.Id == id.Value);
+        var item = W.ScheduleItems.FirstOrDefault(i => i.Id == id.Value);
         if (item is null) return;
         var name = new TextBox { Text = item.Name };
-        var start = new DatePicker { SelectedDate = item.Start };
-        var end = new DatePicker { SelectedDate = item.End };
+        var start = new DatePicker { SelectedDate = item.StartDate };
+        var end = new DatePicker { SelectedDate = item.EndDate };
         // Status can only be edited on leaf tasks, because a parent's status is aggregated from
         // its children.
-        var status = new ComboBox { ItemsSource = Enum.GetValues<TaskStatus>(), SelectedItem = item.Status, IsEnabled = item.ChildIds.Count == 0 };
-        var assignee = new TextBox { Text = item.Assignee };
+        var status = new ComboBox { ItemsSource = Enum.GetValues<ItemStatus>(), SelectedItem = item.Status, IsEnabled = W.ScheduleItems.All(i => i.ParentId != item.Id) };
+        var assignee = new TextBox { Text = string.Join("、", item.AssigneeIds.Select(a => W.Members.First(m => m.Id == a).Name)) };
         var deliverable = new TextBox { Text = item.Deliverable };
         var dialog = new Window
         {
@@ -137,24 +137,24 @@ public partial class MainWindow : Window
         if (dialog.ShowDialog() != true || string.IsNullOrWhiteSpace(name.Text)) return;
         // An empty date picker falls back to the stored date both in this check and when saving,
         // so clearing a field keeps the old value rather than failing.
-        if ((start.SelectedDate ?? item.Start) > (end.SelectedDate ?? item.End)) { Error("終了日は開始日以降にしてください。"); return; }
+        if ((start.SelectedDate ?? item.StartDate) > (end.SelectedDate ?? item.EndDate)) { Error("終了日は開始日以降にしてください。"); return; }
         _store.Execute("日程の更新", w =>
         {
             // The task is looked up again inside the working copy, because item belongs to the
             // displayed list rather than to the state that Execute changes.
             var target = w.ScheduleItems.First(i => i.Id == id.Value);
             target.Name = name.Text.Trim();
-            target.Start = start.SelectedDate ?? target.Start;
-            target.End = end.SelectedDate ?? target.End;
+            target.StartDate = start.SelectedDate ?? target.StartDate;
+            target.EndDate = end.SelectedDate ?? target.EndDate;
             // The enum value is boxed in the ComboBox; a null selection keeps the current status.
-            target.Status = (TaskStatus)(status.SelectedItem ?? target.Status);
-            target.Assignee = assignee.Text.Trim();
+            target.Status = (ItemStatus)(status.SelectedItem ?? target.Status);
+            target.AssigneeIds = MemberDirectory.Resolve(w, GridRow.Split(assignee.Text));
             target.Deliverable = deliverable.Text.Trim();
         });
         // The selection is restored after the update so that Refresh keeps the edited task
         // highlighted in both the list and the Gantt view.
-        Selected(id.Value);
-        GanttView.SelectedTaskId = id;
+        Select(id.Value);
+        Gantt.SelectedId = id;
         Refresh();
     }
 
@@ -162,7 +162,7 @@ public partial class MainWindow : Window
     {
         var panel = new StackPanel { Margin = new Thickness(20) };
         void Add(UIElement o) => panel.Children.Add(o);
-        Add(Title("定型フォーマット反復出力"));
+        Add(Heading("定型フォーマット反復出力"));
         var title = new TextBox { Text = _outputOptions.Title };
         var date = new DatePicker { SelectedDate = _outputOptions.Date };
         var views = new ComboBox
@@ -196,12 +196,13 @@ public partial class MainWindow : Window
         var notes = new CheckBox { Content = "ノート", IsChecked = _outputOptions.Notes };
         var important = new CheckBox { Content = "重要変更のみ", IsChecked = _outputOptions.ImportantOnly };
         var overlay = new CheckBox { Content = "前版以降を差分表示", IsChecked = _outputOptions.Overlay };
-        var blocks = W.ReportBlocks.Order().ToList();
+        // One choice per view and block, valued by the block key that the policies are stored under.
+        var blocks = new[] { V }.Concat(W.ViewTemplates).DistinctBy(v => v.Id).SelectMany(v => new[] { "全体サマリー", "日程", "プロジェクト別進捗", "主要マイルストーン", "変更点", "リスク・課題", "担当者・簡易稼働", "メモ" }.Select(b => new Choice<string>(ReportOptions.BlockKey(v.Id, b), v.Name + " / " + b))).ToList();
         var blockSelector = new ComboBox
         {
             ItemsSource = blocks,
-            DisplayMemberPath = nameof(ReportBlock.Name),
-            SelectedValuePath = nameof(ReportBlock.Id),
+            DisplayMemberPath = nameof(Choice<string>.Name),
+            SelectedValuePath = nameof(Choice<string>.Value),
             MinWidth = 220,
         };
         var policyEditors = new Dictionary<string, PaginationEditor>();
@@ -268,7 +269,7 @@ public partial class MainWindow : Window
                 ? W.ViewTemplates.Single(v => v.Id == id) : V;
             // The view is cloned so that applying the chosen style never changes the stored
             // template.
-            var copy = v.Clone();
+            var copy = WorkspaceFile.Clone(v);
             copy.StylePresetId = _outputStyle;
             return copy;
         }
@@ -278,7 +279,7 @@ public partial class MainWindow : Window
             _outputSize = (string)size.SelectedItem;
             // With no template selected, a new default ReportTemplate is used; the chosen slide
             // size always overrides the template's size.
-            var report = (templates.SelectedItem as ReportTemplate)?.Clone() ?? new ReportTemplate();
+            var report = WorkspaceFile.Clone(templates.SelectedItem as ReportTemplate) ?? new ReportTemplate();
             report.SlideSize = _outputSize;
             return report;
         }
@@ -468,6 +469,6 @@ public partial class MainWindow : Window
             status));
         Add(Group("生成されるファイル", previewBox, previewInfo));
         panel.Children.Add(Note("一度に生成されたページ数の一覧。全ページはPDFを保存すると得られます。1枚は必要な資料だけ抜き出す下書きです。"));
-        PropertyPanel.Children.Add(panel);
+        OtherPage.Children.Add(panel);
     }
 }

@@ -15,6 +15,12 @@ public partial class MainWindow : Window
 {
     private sealed partial class eh
     {
+        public MainWindow apk = null!;
+        public HashSet<string> editedPolicies = null!;
+        public TextBlock status = null!, previewInfo = null!;
+        public Action render = null!, refresh = null!;
+        internal void aqa(int index) { apk._outputSlideIndex = index; render(); }
+        internal void aqb() => refresh();
         internal void RefreshPreview_Click(object sender, RoutedEventArgs e) => aqb();
     }
 
@@ -339,7 +345,7 @@ public partial class MainWindow : Window
         /// when a key exists in only one plan.
         /// </summary>
         internal List<ScheduleRow> Align(List<ScheduleRow> source, List<ScheduleRow> other, List<string> keys) =>
-            keys.Select(key => AlignRow(source, other, key)).ToList();
+            keys.Select(key => Owner.ComparisonRow(key, source, other)).ToList();
 
         /// <summary>
         /// Any change to a selection, the mode or the size recomputes the comparison, with errors

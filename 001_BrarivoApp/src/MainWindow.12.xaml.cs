@@ -27,13 +27,18 @@ public partial class MainWindow : Window
         var row = source.FirstOrDefault(r => r.Key == key);
         if (row is null)
         {
-            row = other.First(r => r.Key == key) with { };
-            row.Label = "（この計画にはありません）";
-            row.Item = null;
-            row.Start = V.DisplayEnd.AddDays(1);
-            row.End = V.DisplayEnd.AddDays(1);
+            row = other.First(r => r.Key == key) with { Label = "（この計画にはありません）", Item = null, Start = V.DisplayEnd.AddDays(1), End = V.DisplayEnd.AddDays(1) };
         }
         return row;
+    }
+
+    /// <summary>A comparison chart under its own date header, scrolling together.</summary>
+    UIElement ComparisonTimeline(GanttSurface surface)
+    {
+        var header = new Canvas { Height = UiDensityService.GetColumnHeaderHeight(UiDensityService.CurrentDensity) };
+        PopulateAxisHeader(header, surface.Axis, 0);
+        var panel = new StackPanel { HorizontalAlignment = HorizontalAlignment.Left, Children = { header, surface } };
+        return new ScrollViewer { Content = panel, HorizontalScrollBarVisibility = ScrollBarVisibility.Auto, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
     }
 
     sealed class TimelineProfileEditor

@@ -166,7 +166,7 @@ internal bool IsSelectedMember(Member m){return draft.TargetMembers.Contains(m.I
 internal void EditTimeline(){object d = timeline.SelectedValue;
         Guid? a = d is Guid b && b != Guid.Empty ? b : null;
         Guid? c =
-            owner.EditTimelineProfile(a);
+            owner.ShowTimelineProfileEditor(a);
         if (c.HasValue)
         {
         MainWindow.BindChoices(timeline, System.Linq.Enumerable.Concat(new Choice<Guid> [] { new Choice<Guid>(Guid.Empty, "既存の時間軸を使用") }, System.Linq.Enumerable.Select(owner.W.TimelineProfiles, (TimelineProfile p) =>

@@ -58,10 +58,10 @@ public partial class MainWindow : Window
     }
     void SetParentChoices(Guid project,Guid? parent)
     {
-        // The selected item's descendants are left out as parents so a phase cannot be placed
-        // under itself or its own children.
+        // Only groups can hold items; the selected item's descendants are left out so a group
+        // cannot be placed under itself or its own children.
         var excluded=_selected.HasValue?_store.Descendants(_selected.Value):new HashSet<Guid>();
-        var choices=new[]{new Choice<Guid?>(null,"プロジェクト直下")}.Concat(W.ScheduleItems.Where(i=>i.ProjectId==project&&i.Type==ItemType.Phase&&!excluded.Contains(i.Id)).Select(i=>new Choice<Guid?>(i.Id,i.Name))).ToList();
+        var choices=new[]{new Choice<Guid?>(null,"プロジェクト直下")}.Concat(W.ScheduleItems.Where(i=>i.ProjectId==project&&i.Type==ItemType.Group&&!excluded.Contains(i.Id)).Select(i=>new Choice<Guid?>(i.Id,i.Name))).ToList();
         EditParent.ItemsSource=choices;EditParent.SelectedItem=choices.FirstOrDefault(c=>c.Value==parent)??choices[0];
     }
     void DetailProjectChanged(object sender,SelectionChangedEventArgs e)
@@ -84,9 +84,9 @@ public partial class MainWindow : Window
             draft.Progress=progress;
             if(EditStart.SelectedDate==null||EditEnd.SelectedDate==null||!DateTime.TryParse(EditStart.Text,out DateTime start)||!DateTime.TryParse(EditEnd.Text,out DateTime end))throw new InvalidDataException("開始日と終了日を入力してください。");
             draft.StartDate=start.Date;draft.EndDate=end.Date;
-            // Milestones, deadlines and tasks are single-day items: the end date is forced to the
-            // start date whatever the end picker holds.
-            if(draft.Type==ItemType.Milestone||draft.Type==ItemType.Deadline||draft.Type==ItemType.Task)draft.EndDate=draft.StartDate;
+            // Milestones, events and manufacturing starts are single-day items: the end date is
+            // forced to the start date whatever the end picker holds.
+            if(draft.Type==ItemType.Milestone||draft.Type==ItemType.Event||draft.Type==ItemType.ManufacturingStart)draft.EndDate=draft.StartDate;
             draft.Status=EditStatus.SelectedValue is ItemStatus status?status:draft.Status;
             draft.Tags=GridRow.Split(EditTags.Text);draft.IsImportant=EditImportant.IsChecked==true;draft.IsReportVisible=EditReport.IsChecked==true;draft.IsExternalVisible=EditExternal.IsChecked==true;
             draft.Memo=EditMemo.Text;draft.ChangeReason=EditReason.Text;
@@ -98,9 +98,10 @@ public partial class MainWindow : Window
             draft.Process=EditProcess.Text.Trim();draft.IssueCategory=EditIssue.Text.Trim();
             var names=GridRow.Split(EditAssignee.Text);
             var currentNames=_detailOriginal.AssigneeIds.Select(id=>W.Members.Single(m=>m.Id==id).Name);
-            // Assignees are passed only when the typed names differ, ignoring case and keeping
-            // order, from the current ones; null leaves the assignee list untouched.
-            _store.UpdateItem(draft,names.SequenceEqual(currentNames,StringComparer.OrdinalIgnoreCase)?null:names);
+            // Assignees are resolved only when the typed names differ, ignoring case and keeping
+            // order, from the current ones; otherwise the assignee list is left untouched.
+            if(!names.SequenceEqual(currentNames,StringComparer.OrdinalIgnoreCase))_store.Execute("担当者登録",w=>draft.AssigneeIds=MemberDirectory.Resolve(w,names));
+            _store.UpdateItem(draft);
             // The snapshot is re-read from the store so the next commit starts from what the store
             // actually kept.
             _detailOriginal=WorkspaceFile.Clone(W.ScheduleItems.Single(i=>i.Id==draft.Id));
@@ -136,7 +137,7 @@ public partial class MainWindow : Window
         if(!CommitDetail()||_selected==null)return;
         var item=WorkspaceFile.Clone(W.ScheduleItems.Single(i=>i.Id==_selected));
         item.PredecessorIds=DependencyList.SelectedItems.OfType<ScheduleItem>().Select(i=>i.Id).ToList();
-        _store.UpdateItem(item,null);Refresh("前後関係を更新しました",null);
+        _store.UpdateItem(item);Refresh("前後関係を更新しました",null);
     });
 
     void GridSelectionChanged(object sender,SelectionChangedEventArgs e)
@@ -170,7 +171,7 @@ public partial class MainWindow : Window
             case 4:item.StartDate=DateTime.Parse(value,CultureInfo.CurrentCulture).Date;
                 // Same single-day rule as the detail form: moving the start of these types drags
                 // the end with it.
-                if(item.Type==ItemType.Milestone||item.Type==ItemType.Deadline||item.Type==ItemType.Task)item.EndDate=item.StartDate;break;
+                if(item.Type==ItemType.Milestone||item.Type==ItemType.Event||item.Type==ItemType.ManufacturingStart)item.EndDate=item.StartDate;break;
             case 5:item.EndDate=DateTime.Parse(value,CultureInfo.CurrentCulture).Date;break;
             // A trailing percent sign is accepted, so "40%" gives 40.
             case 6:item.Progress=int.Parse(value.TrimEnd('%'));break;

@@ -17,8 +17,8 @@ public partial class MainWindow : Window
         if (_license.Features.IsPro) Field(panel, "表示名", name);
         var description = new TextBox { Text = draft.Description, AcceptsReturn = true, Height = 58, TextWrapping = TextWrapping.Wrap };
         if (_license.Features.IsPro) Field(panel, "説明", description);
-        // Non-Pro editions may only group by None, Week, Project, Owner or Status.
-        var allowedAxes = _license.Features.IsPro ? Axes : Axes.Where(a=>a.Value is GroupAxis.None or GroupAxis.Week or GroupAxis.Project or GroupAxis.Owner or GroupAxis.Status).ToArray();
+        // Non-Pro editions may only group by None, Project or Member (plus the draft's own axes).
+        var allowedAxes = _license.Features.IsPro ? Axes : Axes.Where(new ViewEditorState{draft=draft}.IsAxisOffered).ToArray();
         var axis1 = new ComboBox(); BindChoices(axis1, allowedAxes); axis1.SelectedValue = draft.GroupBy1;
         var axis2 = new ComboBox(); BindChoices(axis2, allowedAxes); axis2.SelectedValue = draft.GroupBy2;
         var grid = new UniformGrid { Columns = 2 }; var a=new StackPanel(); var b=new StackPanel();
@@ -88,9 +88,11 @@ public partial class MainWindow : Window
         }
         var favorite = new CheckBox { Content = "お気に入り", IsChecked = draft.IsFavorite };
         if (_license.Features.IsPro) panel.Children.Add(favorite);
+        var st=new ViewEditorState{draft=draft,owner=this,timeline=timeline,name=name,description=description,axis1=axis1,axis2=axis2,sort=sort,depth=depth,projectList=projectList,memberList=memberList,start=start,end=end,scale=scale,pagination=pagination,search=search,category=category,tag=tag,department=department,issue=issue,status=status,important=important,milestones=milestones,report=report,external=external,late=late,checks=checks,today=today,showMilestone=showMilestone,showLate=showLate,styles=styles,reports=reports,favorite=favorite,snapshot=snapshot,saveAs=saveAs,done=done,preview=preview};
+        ViewTemplate ReadDraft()=>st.ReadTemplate(); bool IsDirty()=>st.IsDirty(); void SaveTemplate(bool asNew){st.saveAs=asNew;st.SaveTemplate();}
         // This snapshot is taken after every control is filled from the draft, so it records the
         // unedited state.
-        var baseline = WorkspaceFile.Serialize(ReadDraft());
+        st.baseline = WorkspaceFile.Serialize(ReadDraft());
 
         if (preview is not null)
         {
@@ -119,15 +121,15 @@ public partial class MainWindow : Window
 
         var footer = new DockPanel();
         var actions=new WrapPanel{Margin=new Thickness(8)};
-        actions.Children.Add(ActionButton("この表示を適用", () =>
+        actions.Children.Add(ActionButton("この表示を適用", () => Run(() =>
         {
-            Session.ClearChanged(_activeItem?.Id);
+            st.ApplyNow();
             // Moving the baseline to the applied state makes later edits count against what was
             // just applied.
-            _current=ReadDraft(); _selectedTemplateId=_current.Id; baseline=WorkspaceFile.Serialize(_current); ShowTemplateList(); ApplyTemplate(); RefreshTabHeaders(); done();
-        }, true));
+            st.baseline=WorkspaceFile.Serialize(V); done();
+        }), true));
         if (_license.Features.IsPro)
-            actions.Children.Add(ActionButton(saveAs ? "新しいテンプレートとして保存" : "テンプレートを保存", () => SaveTemplate(saveAs), true));
+            actions.Children.Add(ActionButton(saveAs ? "新しいテンプレートとして保存" : "テンプレートを保存", st.Save, true));
         if(preview is not null)actions.Children.Add(ActionButton("プレビュー更新", Preview));
         // Stores this editor's preview refresh under the template ID so it can be triggered from
         // outside the editor.
@@ -139,8 +141,8 @@ public partial class MainWindow : Window
         void Preview()
         {
             // The timeline profile is looked up by the selected item's string. If the selection is
-            // not a string, null is passed.
-            preview?.PreviewTemplate(ReadDraft(), Timeline(timeline.SelectedItem as string));
+            // not a string, null is passed. Half-typed input keeps the last good preview.
+            try { preview?.PreviewTemplate(ReadDraft(), Timeline(timeline.SelectedItem as string)); st.ShowPreview(ReadDraft()); } catch { }
         }
         // Draws the first preview right away instead of waiting for an edit.
         Preview();

@@ -19,7 +19,7 @@ public partial class MainWindow : Window
     private void ChangeName_Click(object sender, RoutedEventArgs e)
     {
         // Change events raised while the form is being loaded must not rename anything.
-        if (_loading)
+        if (_detailLoading)
             return;
         if (StructureTree.SelectedItem is not TreeNode node)
         {
@@ -261,8 +261,8 @@ public partial class MainWindow : Window
                     .ToList();
                 ItemType[] types =
                 [
-                    ItemType.Task, ItemType.Milestone, ItemType.Inspection, ItemType.Phase,
-                    ItemType.Meeting, ItemType.Deadline, ItemType.Event
+                    ItemType.Task, ItemType.Milestone, ItemType.ManufacturingStart, ItemType.Phase,
+                    ItemType.PeriodEvent, ItemType.Custom, ItemType.Event
                 ];
                 for (var n = 0; n < items.Count; n++)
                 {
@@ -275,14 +275,14 @@ public partial class MainWindow : Window
                     // 11 days.
                     items[n].StartDate = sample.Settings.ActiveView.DisplayStart.AddDays(n * 2 + 5);
                     // Point types start and end on the same day; the others span 35 days.
-                    var point = type is ItemType.Milestone or ItemType.Inspection or ItemType.Deadline;
+                    var point = type is ItemType.Milestone or ItemType.Event or ItemType.ManufacturingStart;
                     items[n].EndDate = point ? items[n].StartDate : items[n].StartDate.AddDays(35);
                 }
                 sample.ScheduleItems = items;
                 sample.Settings.ActiveView.ShowLateTask = false;
-                // Grouping by phase type gives each sample its own row, and heading rows are
-                // filtered out below.
-                sample.Settings.ActiveView.GroupBy1 = GroupAxis.PhaseType;
+                // Each sample gets its own row under its project, and heading rows are filtered out
+                // below.
+                sample.Settings.ActiveView.GroupBy1 = GroupAxis.Project;
                 preview.SetData(sample,
                     ViewEngine.Build(sample, sample.Settings.ActiveView, DateTime.Today)
                         .Where(r => !r.IsHeading).ToList(),

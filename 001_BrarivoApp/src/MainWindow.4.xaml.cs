@@ -22,7 +22,7 @@ public partial class MainWindow : Window
         try
         {
             Check(_license.Features.State == LicenseState.Free, "初回起動はFree");
-            Check(!_license.Features.IsAvailable(Feature.View) && _license.Features.IsAvailable(Feature.Report), "機能表のFree境界");
+            Check(!_license.Features.IsAvailable(Feature.CustomViewTemplate) && _license.Features.IsAvailable(Feature.PdfExport), "機能表のFree境界");
             Check(Navigation.Children.OfType<Button>().Where(b => b.Tag?.ToString() is "比較" or "テンプレート").All(b => b.Visibility == Visibility.Collapsed), "Proナビゲーションを非表示");
             Check(SaveViewButton.Visibility == Visibility.Collapsed && EditStyle.Visibility == Visibility.Collapsed && CustomFieldsTab.Visibility == Visibility.Collapsed && IssueViewButton.Visibility == Visibility.Collapsed && ExecutiveViewButton.Visibility == Visibility.Collapsed, "Pro専用の表示・スタイル・項目を非表示");
             _page = "出力"; SchedulePage.Visibility = Visibility.Collapsed; OtherPage.Visibility = Visibility.Visible; ShowOutputPage(); UpdateLayout();
@@ -91,6 +91,8 @@ public partial class MainWindow : Window
         };
         _timelineClock.Start();
         Closed += (_, _) => _timelineClock.Stop();
+        // Unsaved work stays in the recovery file for the next start; a clean close leaves none.
+        Closed += (_, _) => { _autosave.Stop(); SaveSession(); if (_store.IsDirty) AutoSave(); else File.Delete(_recoveryFile); };
         BindChoices(EditType, Types); BindChoices(EditStatus, Statuses); BindChoices(ScaleSelector, Scales); BindChoices(DensityQuickSelector, Densities);
         foreach (var column in TaskGrid.Columns)
             if (column is DataGridBoundColumn { Binding: Binding binding }) { binding.ValidatesOnExceptions = true; binding.NotifyOnValidationError = true; }
@@ -127,6 +129,8 @@ public partial class MainWindow : Window
             RefreshRows();
             UpdateStatus("検索結果を更新しました");
         };
+        SearchBox.TextChanged += (_, _) => { if (!_refreshing) { _searchTimer.Stop(); _searchTimer.Start(); } };
+        ProjectFilter.SelectionChanged += FilterChanged; MemberFilter.SelectionChanged += FilterChanged; ImportantFilter.Click += FilterChanged;
         Loaded += async (_, _) =>
         {
             var automationState = GetArg("--automation-state");
@@ -173,10 +177,10 @@ public partial class MainWindow : Window
         combo.ItemsSource = choices; combo.DisplayMemberPath = "Name"; combo.SelectedValuePath = "Value";
     }
 
-    void Run(Action action)
+    bool Run(Action action)
     {
-        try { action(); }
-        catch (Exception error) { Error(error); }
+        try { action(); return true; }
+        catch (Exception error) { Error(error); return false; }
     }
 
     void Error(Exception e)

@@ -121,7 +121,7 @@ public partial class MainWindow : Window
             TaskGrid.SelectedItem = selected;
             DrawGantt();
             _gridScroll?.ScrollToVerticalOffset(scrollY);
-            SelectionSummary.Text = $"表示: {_rows.Count(r => !r.IsHeading)} 行 / {W.ScheduleItems.Count(i => i.Type != ItemType.MonthlyRecurring)} タスク\nCtrl/Shiftで複数選択 · Ctrl+C/Vでセル編集";
+            SelectionSummary.Text = $"表示: {_rows.Count(r => !r.IsHeading)} 行 / {W.ScheduleItems.Count} タスク\nCtrl/Shiftで複数選択 · Ctrl+C/Vでセル編集";
         }
         finally { _loadingRows = false; }
     }

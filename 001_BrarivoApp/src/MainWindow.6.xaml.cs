@@ -46,7 +46,7 @@ public partial class MainWindow
                 var id = targets[rowOffset].Id!.Value;
                 // Each item is cloned before it is edited. If SetCell throws partway through,
                 // nothing has been written back into the workspace yet.
-                var item = changes.GetValueOrDefault(id) ?? W.ScheduleItems.Single(item => item.Id == id).Clone();
+                var item = changes.GetValueOrDefault(id) ?? WorkspaceFile.Clone(W.ScheduleItems.Single(item => item.Id == id));
                 var values = lines[rowOffset].Split('\t');
                 var visible = TaskGrid.Columns.Where(column => column.Visibility == Visibility.Visible)
                     .OrderBy(column => column.DisplayIndex).ToList();
@@ -196,7 +196,7 @@ public partial class MainWindow
             }
             else
             {
-                _store.Move(node.Id, node.ProjectId);
+                _store.Move(node.Id, node.ProjectId, null);
             }
 
             Refresh("最上位へ移動しました", node.IsProject ? null : node.Id);
@@ -313,7 +313,7 @@ public partial class MainWindow
                     }
                     else
                     {
-                        w.Groups.Single(group => group.Id == node.Id).Name = name;
+                        w.ScheduleItems.Single(item => item.Id == node.Id).Name = name;
                     }
                 });
             }
@@ -373,24 +373,24 @@ public partial class MainWindow
             return;
         }
         var owner = node.ProjectId;
-        var parent = node.IsProject ? (Guid?)null : node.Id;
+        // Only groups hold items, so a selected task gets a sibling under its own parent.
+        var parent = node.IsProject ? (Guid?)null : node.IsGroup ? node.Id : W.ScheduleItems.Single(i => i.Id == node.Id).ParentId;
         // New items go after every sibling group and task under the same parent. With no siblings,
         // the order is 0.
-        var order = W.Groups.Where(g => g.ProjectId == owner && g.ParentGroupId == parent).Select(g => g.SortOrder)
-            .Concat(W.ScheduleItems.Where(i => i.ProjectId == owner && i.ParentGroupId == parent).Select(i => i.SortOrder))
+        var order = W.ScheduleItems.Where(i => i.ProjectId == owner && i.ParentId == parent).Select(i => i.SortOrder)
             .DefaultIfEmpty(-1).Max() + 1;
         ScheduleItem? item = null;
-        Group? group = null;
+        ScheduleItem? group = null;
         _store.Execute(type == ItemType.Group ? "グループ追加" : "タスク追加", w =>
         {
             if (type == ItemType.Group)
             {
-                group = new Group { ProjectId = owner, ParentGroupId = parent, Name = "新しいグループ", SortOrder = order };
-                w.Groups.Add(group);
+                group = new ScheduleItem { Type = ItemType.Group, ProjectId = owner, ParentId = parent, Name = "新しいグループ", StartDate = V.DisplayStart, EndDate = V.DisplayStart, SortOrder = order };
+                w.ScheduleItems.Add(group);
             }
             else
             {
-                item = new ScheduleItem { ProjectId = owner, ParentGroupId = parent, Name = "新しいタスク", StartDate = V.DisplayStart, EndDate = V.DisplayStart, SortOrder = order };
+                item = new ScheduleItem { ProjectId = owner, ParentId = parent, Name = "新しいタスク", StartDate = V.DisplayStart, EndDate = V.DisplayStart, SortOrder = order };
                 w.ScheduleItems.Add(item);
             }
         });
@@ -447,9 +447,7 @@ public partial class MainWindow
         var id = _store.Duplicate(source.Value);
         Refresh("子階層と属性を複製しました", id); Select(id);
     });
-    private void DeleteClick(object sender, RoutedEventArgs e) =>
-        Run(() => { if (CommitPending() && StructureTree.SelectedItem is TreeNode node && ((node is TreeProject project && Confirm($"『{project.Name}』の{project.ProjectCounts}を削除しますか？"))
-            || (node is not TreeProject && Confirm("『" + node.Name + "』を削除しますか？")))) { _store.Remove(node.Id); _detailOriginal = null; Refresh("要素を削除しました"); } });
+    private void DeleteClick(object sender, RoutedEventArgs e) => Run(() => DeleteSelectedCommand(sender));
     /// <summary>
     /// In test mode Confirm always returns false, so deletes never go through without a dialog.
     /// </summary>
@@ -465,7 +463,7 @@ public partial class MainWindow
         CaptureUiState();
         // The template is cloned so that later edits to the active view do not change the saved
         // template.
-        W.Settings.ActiveView = view.Clone();
+        W.Settings.ActiveView = WorkspaceFile.Clone(view);
         Refresh("表示テンプレートを適用しました");
     }
     private void QuickViewClick(object sender, RoutedEventArgs e)
@@ -481,7 +479,7 @@ public partial class MainWindow
             var preset = W.ViewTemplates.FirstOrDefault(v => v.Name == "役員報告");
             if (preset is not null)
             {
-                W.Settings.ActiveView = preset.Clone();
+                W.Settings.ActiveView = WorkspaceFile.Clone(preset);
             }
             else
             {
@@ -495,7 +493,7 @@ public partial class MainWindow
             V.Filters.ImportantOnly = V.Filters.MilestoneOnly = V.Filters.ReportOnly = V.Filters.LateOnly = false;
             // Grouping by person needs a Project column. Grouping by project makes that column
             // redundant.
-            if (V.GroupBy1 == GroupAxis.Person && !V.VisibleColumns.Contains("Project")) V.VisibleColumns.Insert(1, "Project");
+            if (V.GroupBy1 == GroupAxis.Member && !V.VisibleColumns.Contains("Project")) V.VisibleColumns.Insert(1, "Project");
             if (V.GroupBy1 == GroupAxis.Project) V.VisibleColumns.Remove("Project"); }
         Refresh("表示を切り替えました");
     }
@@ -528,7 +526,7 @@ public partial class MainWindow
         Gantt.RowHeight = UiDensityService.GetRowHeight(density);
         AxisHeaderRow.Height = new(UiDensityService.GetColumnHeaderHeight(density));
         DetailRow.Height = new(UiDensityService.GetDetailRowHeight(density, ActualHeight));
-        DetailRow.MinHeight = density == UiDensity.Compact ? 115 : density == UiDensity.Standard ? 135 : 170;
+        DetailRow.MinHeight = density == UiDensity.Compact ? 115 : density == UiDensity.Comfortable ? 135 : 170;
         if (_actionPlanControl is not null)
             _actionPlanControl.UpdateDensity(density);
         if (IsLoaded && !_refreshing) { RefreshRows(); DrawGantt(); UpdateLayout(); }

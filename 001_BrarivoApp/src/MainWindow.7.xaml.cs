@@ -215,7 +215,7 @@ public partial class MainWindow : Window
     {
         // Pending edits must commit first; if the commit fails, the profile editor is not opened.
         if (!CommitPending()) return;
-        var id = EditTimelineProfile(V.TimelineProfileId);
+        var id = ShowTimelineProfileEditor(V.TimelineProfileId);
         // A null id means the editor was cancelled, so the current profile is kept.
         if (id != null) { V.TimelineProfileId = id; Refresh("時間軸プロファイルを適用しました"); }
     }

@@ -67,10 +67,10 @@ public partial class MainWindow : Window
         var name = new TextBox { Text = draft.Name };
         Field(editor, "保存名", name);
         var anchor = new ComboBox();
-        BindChoices(anchor, [
+        BindChoices<AnchorMode>(anchor, [
             new(AnchorMode.Today, "今日"),
-            new(AnchorMode.DisplayStart, "表示開始日"),
-            new(AnchorMode.CustomDate, "指定した基準日")
+            new(AnchorMode.ViewStartDate, "表示開始日"),
+            new(AnchorMode.CustomReferenceDate, "指定した基準日")
         ]);
         anchor.SelectedValue = draft.AnchorMode;
         Field(editor, "基準日", anchor);
@@ -87,17 +87,17 @@ public partial class MainWindow : Window
         Field(editor, "全体表示期間（未指定時はビューの開始・終了を使用）", rangeValue);
         editor.Children.Add(rangeUnit);
         var week = new ComboBox();
-        BindChoices(week, [
+        BindChoices<DayOfWeek>(week, [
             new(DayOfWeek.Monday, "月曜始まり"),
             new(DayOfWeek.Sunday, "日曜始まり")
         ]);
         week.SelectedValue = draft.WeekStart;
         Field(editor, "週の開始", week);
         var mode = new ComboBox();
-        BindChoices(mode, [
-            new(ScaleWidthMode.FixedWidth, "固定幅（横スクロール）"),
-            new(ScaleWidthMode.FitAll, "全体を表示幅に合わせる"),
-            new(ScaleWidthMode.FitProportional, "比率で表示幅に合わせる")
+        BindChoices<ScaleWidthMode>(mode, [
+            new(ScaleWidthMode.Fixed, "固定幅（横スクロール）"),
+            new(ScaleWidthMode.AutoFit, "全体を表示幅に合わせる"),
+            new(ScaleWidthMode.Weighted, "比率で表示幅に合わせる")
         ]);
         mode.SelectedValue = draft.WidthMode;
         Field(editor, "列幅の設定", mode);
@@ -188,9 +188,9 @@ public partial class MainWindow : Window
                 AnchorMode = (AnchorMode)(anchor.SelectedValue ?? draft.AnchorMode),
                 CustomReferenceDate = customDate.SelectedDate ?? draft.CustomReferenceDate,
                 DisplayRange = useRange.IsChecked == true && int.TryParse(rangeValue.Text, out var range) && range > 0
-                    ? new TimelineDuration(range, (DurationUnit)(rangeUnit.SelectedValue ?? DurationUnit.Month)) : null,
+                    ? new TimelineDuration { Value = range, Unit = (DurationUnit)(rangeUnit.SelectedValue ?? DurationUnit.Month) } : null,
                 WeekStart = (DayOfWeek)(week.SelectedValue ?? DayOfWeek.Monday),
-                WidthMode = (ScaleWidthMode)(mode.SelectedValue ?? ScaleWidthMode.FitAll),
+                WidthMode = (ScaleWidthMode)(mode.SelectedValue ?? ScaleWidthMode.AutoFit),
                 Segments = [.. segments]
             };
             try
@@ -226,9 +226,9 @@ public partial class MainWindow : Window
                     Name = name.Text.Trim(), AnchorMode = (AnchorMode)(anchor.SelectedValue ?? AnchorMode.Today),
                     CustomReferenceDate = customDate.SelectedDate ?? DateTime.Today,
                     DisplayRange = useRange.IsChecked == true && int.TryParse(rangeValue.Text, out var r) && r > 0
-                        ? new TimelineDuration(r, (DurationUnit)(rangeUnit.SelectedValue ?? DurationUnit.Month)) : null,
+                        ? new TimelineDuration { Value = r, Unit = (DurationUnit)(rangeUnit.SelectedValue ?? DurationUnit.Month) } : null,
                     WeekStart = (DayOfWeek)(week.SelectedValue ?? DayOfWeek.Monday),
-                    WidthMode = (ScaleWidthMode)(mode.SelectedValue ?? ScaleWidthMode.FitAll),
+                    WidthMode = (ScaleWidthMode)(mode.SelectedValue ?? ScaleWidthMode.AutoFit),
                     Segments = [.. segments]
                 };
                 preview_shape.Children.Clear();
@@ -281,7 +281,7 @@ public partial class MainWindow : Window
     private static ComboBox DurationChoices(DurationUnit unit)
     {
         var combo = new ComboBox();
-        BindChoices(combo, [
+        BindChoices<DurationUnit>(combo, [
             new(DurationUnit.Day, "日間"), new(DurationUnit.Week, "週間"),
             new(DurationUnit.Month, "か月"), new(DurationUnit.Year, "年間")
         ]);

@@ -67,21 +67,21 @@ public partial class MainWindow
     private static readonly string[] ColumnKeys = ["Name","Project","Assignee","Category","Start","End","Progress","Important","Tags"];
     private static readonly Choice<ItemType>[] Types =
     [
-        new(ItemType.Task,"タスク"),new(ItemType.GroupContainer,"グループ"),
+        new(ItemType.Task,"タスク"),new(ItemType.Group,"グループ"),
         new(ItemType.Milestone,"マイルストーン"),
-        new(ItemType.Event,"イベント"),new(ItemType.SpanEvent,"期間イベント"),new(ItemType.Phase,"フェーズ"),new(ItemType.ProductionStart,"製造開始"),
+        new(ItemType.Event,"イベント"),new(ItemType.PeriodEvent,"期間イベント"),new(ItemType.Phase,"フェーズ"),new(ItemType.ManufacturingStart,"製造開始"),
         new(ItemType.Custom,"カスタム")
     ];
     private static readonly Choice<ItemStatus>[] Statuses =
     [
         new(ItemStatus.NotStarted,"未着手"),new(ItemStatus.InProgress,"進行中"),
-        new(ItemStatus.Completed,"完了"),new(ItemStatus.OnHold,"保留")
+        new(ItemStatus.Complete,"完了"),new(ItemStatus.OnHold,"保留")
     ];
     private static readonly Choice<GroupAxis>[] Axes = [new(GroupAxis.Project,"プロジェクト"),
-        new(GroupAxis.Assignee,"担当者"),new(GroupAxis.Category,"分類"),new(GroupAxis.IssueCategory,"課題カテゴリ"),
+        new(GroupAxis.Member,"担当者"),new(GroupAxis.Category,"分類"),new(GroupAxis.IssueCategory,"課題カテゴリ"),
         new(GroupAxis.Department,"部署"),new(GroupAxis.Team,"チーム"),new(GroupAxis.None,"グループなし")];
     private static readonly Choice<TimeScale>[] Scales = [new(TimeScale.Day,"日"),
-        new(TimeScale.Week,"週"),new(TimeScale.Month,"月"),new(TimeScale.DayWeekMonth,"日＋週＋月"),
+        new(TimeScale.Week,"週"),new(TimeScale.Month,"月"),new(TimeScale.Mixed,"日＋週＋月"),
         new(TimeScale.Year,"年")];
     private static readonly Choice<UiDensity>[] Densities =
     [

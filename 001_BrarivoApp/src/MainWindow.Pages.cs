@@ -114,6 +114,8 @@ partial class MainWindow
         var edited = new HashSet<string>();
         var status = Note("");
         optionsPanel.Children.Add(status);
+        var page = new eh { apk = this, editedPolicies = edited, status = status, previewInfo = previewInfo };
+        page.render = RenderOutputPreview; page.refresh = Status;
         // The handler is attached before the initial selection is set, so StoreAndRefresh also
         // runs for the default "日程" block.
         blockSelector.SelectionChanged += (_, _) => StoreAndRefresh();
@@ -137,6 +139,84 @@ partial class MainWindow
             box!.Click += (_, _) => Status();
         // The view handler has not fired yet, so the first thumbnails are built here.
         RefreshOutputThumbnails();
+
+        // Shows the selected block's pagination editor; each block keeps one editor, whose changes
+        // become that block's policy.
+        void StoreAndRefresh()
+        {
+            if (blockSelector.SelectedValue is not string key) return;
+            if (!policies.TryGetValue(key, out var editor))
+            {
+                var scope = new PolicyKeyScope { Key = key, Page = page };
+                var view = new[] { V }.Concat(W.ViewTemplates).First(scope.Matches);
+                editor = policies[key] = new PaginationEditor(_outputOptions.BlockPolicies.GetValueOrDefault(key) ?? view.PaginationPolicy ?? (templates.SelectedItem as ReportTemplate)?.PaginationPolicy ?? new PaginationPolicy(), W);
+                editor.Changed += new PolicyEditorScope { LocalEditor = editor, Scope = scope }.Apply;
+            }
+            policyHost.Child = editor;
+        }
+        ViewTemplate SelectedView()
+        {
+            _outputView = views.SelectedValue as Guid?;
+            return _outputView is Guid id && id != Guid.Empty ? W.ViewTemplates.Single(new TemplateIdMatch { Id = id }.Matches) : V;
+        }
+        // Reads the options from the page and builds the selected view, or every saved view for a
+        // batch, with the chosen template, size and style.
+        List<ReportSlide> reportSlides(List<ViewTemplate>? batch = null)
+        {
+            _outputOptions.Title = title.Text.Trim();
+            _outputOptions.Date = date.SelectedDate ?? DateTime.Today;
+            _outputOptions.SnapshotId = sources.SelectedValue is Guid snapshot && snapshot != Guid.Empty ? snapshot : null;
+            (_outputOptions.Summary, _outputOptions.Schedule, _outputOptions.ProjectProgress, _outputOptions.Milestones, _outputOptions.Changes) = (summary.IsChecked == true, schedule.IsChecked == true, projects.IsChecked == true, milestones.IsChecked == true, changes.IsChecked == true);
+            (_outputOptions.Risks, _outputOptions.Resources, _outputOptions.Notes, _outputOptions.ImportantOnly, _outputOptions.Overlay) = (risks.IsChecked == true, resources.IsChecked == true, notes.IsChecked == true, important.IsChecked == true, overlay.IsChecked == true);
+            var report = WorkspaceFile.Clone(templates.SelectedItem as ReportTemplate) ?? new ReportTemplate();
+            report.SlideSize = _outputSize ?? report.SlideSize;
+            var view = WorkspaceFile.Clone(SelectedView());
+            view.StylePresetId = styles.SelectedValue as Guid? ?? view.StylePresetId;
+            return batch == null ? ReportEngine.Build(W, view, report, _outputOptions) : ReportEngine.BuildBatch(W, batch, report, _outputOptions);
+        }
+        void Generate() => Export("pptx", Feature.PowerPointExport, null);
+        void ExportBatch(string format) => Export(format, Feature.BatchExport, W.ViewTemplates);
+        void Export(string format, Feature feature, List<ViewTemplate>? batch) => Run(() =>
+        {
+            if (!_license.Features.IsAvailable(feature) || !CommitPending()) return;
+            CommitPageDrafts();
+            var slides = reportSlides(batch);
+            var dialog = new SaveFileDialog { Filter = format == "pdf" ? "PDF 文書 (*.pdf)|*.pdf" : "PowerPoint プレゼンテーション (*.pptx)|*.pptx", DefaultExt = "." + format, FileName = ExportFileName(_outputOptions.Title + (batch == null ? "" : "-全ビュー"), format), OverwritePrompt = true };
+            if (dialog.ShowDialog(this) != true) return;
+            if (format == "pdf") RasterReportWriter.WritePdf(dialog.FileName, slides); else PowerPointWriter.Write(dialog.FileName, slides);
+            status.Text = $"保存しました: {dialog.FileName}\n{slides.Count}ページ";
+            UpdateStatus(format.ToUpperInvariant() + "を保存しました");
+        });
+        // Draws the selected slide in the large preview.
+        void RenderOutputPreview()
+        {
+            if (_outputSlides.Count == 0) return;
+            _outputSlideIndex = Math.Clamp(_outputSlideIndex, 0, _outputSlides.Count - 1);
+            var slide = _outputSlides[_outputSlideIndex];
+            previewBox.Child = new ReportCanvas(slide);
+            previewInfo.Text = $"{_outputSlideIndex + 1} / {_outputSlides.Count}　{slide.BlockName} {slide.BlockPageNumber} / {slide.BlockPageCount}" + (slide.Layout?.Warning is { Length: > 0 } warning ? "\n" + warning : "");
+        }
+        // Rebuilds the slides and the thumbnail strip; a build error is shown in place of the
+        // preview.
+        void RefreshOutputThumbnails()
+        {
+            thumbnailPanel.Children.Clear();
+            try { _outputSlides = reportSlides(); }
+            catch (Exception ex) { _outputSlides = []; previewBox.Child = Note(ex.Message); status.Text = previewInfo.Text = ex.Message; return; }
+            for (var i = 0; i < _outputSlides.Count; i++)
+            {
+                var thumbnail = new Button { Content = new Viewbox { Child = new ReportCanvas(_outputSlides[i]), Width = 150, Height = 86 }, Padding = new Thickness(3), Margin = new Thickness(4), ToolTip = _outputSlides[i].BlockName };
+                thumbnail.Click += new PageIndexScope { Index = i, Page = page }.Select_Click;
+                thumbnailPanel.Children.Add(thumbnail);
+            }
+            RenderOutputPreview();
+        }
+        // Applies the changed options and reports the page count and layout of each block.
+        void Status()
+        {
+            RefreshOutputThumbnails();
+            if (_outputSlides.Count > 0) status.Text = string.Join("\n", ReportPackage.FromSlides(_outputSlides).Blocks.Select(DescribeBlock));
+        }
     }
 
     void ShowFreeOutputPage()
@@ -177,9 +257,11 @@ partial class MainWindow
         // an unavailable feature stays silent.
         panel.Children.Add(ActionButton("PDFを保存", () => { if (ExportRaster("pdf", pages)) UpdateStatus("PDFを保存しました"); }, true));
         panel.Children.Add(ActionButton("PNGを保存", () => { if (ExportRaster("png", pages)) UpdateStatus("PNGを保存しました"); }, false));
+        var free = new ReportPreview { Owner = this, Title = title, Pagination = pagination, Preview = preview, PageBar = pageBar, Status = status };
         pagination.Changed += () => RenderFreePages();
         title.TextChanged += (_, _) => RenderFreePages();
         RenderFreePages();
+        void RenderFreePages() { free.Reload(); pages = free.Pages; index = free.Index; }
     }
 
     bool ExportRaster(string format, IReadOnlyList<ReportSlide> slides)

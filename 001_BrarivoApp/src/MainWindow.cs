@@ -281,66 +281,47 @@ public partial class MainWindow : Window
         // Only an empty name is replaced, for example with "計画 03/14 09:05", so a name the user
         // typed survives rebuilds.
         if (_snapshotName.Length == 0) _snapshotName = "計画 " + DateTime.Now.ToString("MM/dd HH:mm");
-        var name = new TextBox { Text = _snapshotName };
+        var state = new ComparisonState { Owner = this };
+        var name = state.Name = new TextBox { Text = _snapshotName };
         Field(left, "Snapshot名", name);
-        var author = new TextBox { Text = _snapshotAuthor };
+        var author = state.Author = new TextBox { Text = _snapshotAuthor };
         Field(left, "作成者（任意）", author);
-        var memo = new TextBox { Text = _snapshotMemo, AcceptsReturn = true, Height = 70, TextWrapping = TextWrapping.Wrap };
+        var memo = state.Memo = new TextBox { Text = _snapshotMemo, AcceptsReturn = true, Height = 70, TextWrapping = TextWrapping.Wrap };
         Field(left, "メモ", memo);
-        name.TextChanged += (_, _) => _snapshotName = name.Text;
-        author.TextChanged += (_, _) => _snapshotAuthor = author.Text;
-        memo.TextChanged += (_, _) => _snapshotMemo = memo.Text;
-        left.Children.Add(ActionButton("現在の計画を保存", () => { Mutate("Snapshot作成", w => w.Snapshots.Add(ComparisonEngine.Capture(w, name.Text, author.Text, memo.Text))); _page = "比較"; ShowComparisonPage(); }, true));
-        var snapshots = new ListBox { ItemsSource = W.Snapshots.OrderByDescending(s => s.CreatedAt).ToList(), DisplayMemberPath = "Name", Height = 160 };
+        name.TextChanged += state.Name_TextChanged;
+        author.TextChanged += state.Author_TextChanged;
+        memo.TextChanged += state.Memo_TextChanged;
+        left.Children.Add(ActionButton("現在の計画を保存", state.SaveSnapshot, true));
+        var snapshots = state.Snapshots = new ListBox { ItemsSource = W.Snapshots.OrderByDescending(s => s.CreatedAt).ToList(), DisplayMemberPath = "Name", Height = 160 };
         // Preselects the baseline snapshot, or the last stored one when there is no baseline. The
         // selection is null when there are no snapshots.
         Field(left, "保存済みSnapshot", snapshots); snapshots.SelectedItem = W.Snapshots.FirstOrDefault(s => s.Id == W.BaselineSnapshotId) ?? W.Snapshots.LastOrDefault();
-        var info = Note(""); left.Children.Add(info);
-        snapshots.SelectionChanged += (_, _) => UpdateInfo();
-        UpdateInfo();
-        void UpdateInfo() { if (snapshots.SelectedItem is Snapshot s) info.Text = $"{s.Name}\n作成: {s.CreatedAt:yyyy/MM/dd HH:mm}\n作成者: {s.CreatedBy}\n日程 {s.ScheduleItems.Count}件 / マイルストーン {s.Milestones.Count}件\nBaseline: {(W.BaselineSnapshotId == s.Id ? "あり" : "なし")}"; }
+        var info = state.Info = Note(""); left.Children.Add(info);
+        snapshots.SelectionChanged += state.Snapshots_SelectionChanged;
+        state.ShowSnapshotInfo();
         left.Children.Add(Note("Baseline: " + (W.Snapshots.FirstOrDefault(s => s.Id == W.BaselineSnapshotId)?.Name ?? "未指定")));
-        // The new side of the comparison also moves to the chosen snapshot, so the next rebuild
+        // The old side of the comparison moves to the chosen snapshot, so the next rebuild
         // compares against it.
-        left.Children.Add(ActionButton("正式なBaselineに指定", () => { if (snapshots.SelectedItem is Snapshot s) Mutate("Baseline指定", w => w.BaselineSnapshotId = s.Id); _comparisonNew = (snapshots.SelectedItem as Snapshot)?.Id ?? _comparisonNew; _page = "比較"; ShowComparisonPage(); }, false));
-        left.Children.Add(ActionButton("Baselineを解除", () => { Mutate("Baseline解除", w => w.BaselineSnapshotId = null); _page = "比較"; ShowComparisonPage(); }, false));
+        left.Children.Add(ActionButton("正式なBaselineに指定", state.SetBaseline, false));
+        left.Children.Add(ActionButton("Baselineを解除", state.ClearBaseline, false));
         // If the baseline snapshot is deleted, the baseline is cleared in the same mutation, so
         // the Id never points at a removed snapshot.
-        left.Children.Add(ActionButton("Snapshotを削除", () => { if (snapshots.SelectedItem is Snapshot s) Mutate("Snapshot削除", w => { w.Snapshots.RemoveAll(x => x.Id == s.Id); if (w.BaselineSnapshotId == s.Id) w.BaselineSnapshotId = null; }); _page = "比較"; ShowComparisonPage(); }, false));
+        left.Children.Add(ActionButton("Snapshotを削除", state.DeleteSnapshot, false));
         // Guid.Empty stands for the live plan and is always the first choice.
-        var options = new List<Choice<Guid>> { new(Guid.Empty, "Current（現在の計画）") }.Concat(W.Snapshots.Select(s => new Choice<Guid>(s.Id, s.Name))).ToList();
+        var options = new List<Choice<Guid>> { new(Guid.Empty, "Current（現在の計画）") }.Concat(W.Snapshots.Select(state.ToChoice)).ToList();
         // The old side falls back from the last user choice to the baseline, then to the last
         // option. That is the newest listed snapshot, or Current when none exist.
-        var oldChoice = new ComboBox(); BindChoices(oldChoice, options); oldChoice.SelectedValue = _comparisonOld ?? W.BaselineSnapshotId ?? options.Last().Value;
-        var newChoice = new ComboBox(); BindChoices(newChoice, options); newChoice.SelectedValue = _comparisonNew ?? Guid.Empty;
+        var oldChoice = state.OldChoice = new ComboBox(); BindChoices(oldChoice, options); oldChoice.SelectedValue = _comparisonOld ?? W.BaselineSnapshotId ?? options.Last().Value;
+        var newChoice = state.NewChoice = new ComboBox(); BindChoices(newChoice, options); newChoice.SelectedValue = _comparisonNew ?? Guid.Empty;
         Field(left, "比較元（旧）", oldChoice); Field(left, "比較先（新）", newChoice);
-        var mode = Options(new[] { "重ね表示", "上下比較", "差分一覧" }, "差分一覧"); Field(left, "表示方法", mode);
-        var title = Heading("", 16); DockPanel.SetDock(title, Dock.Top); right.Children.Add(title);
-        var result = new ContentControl(); right.Children.Add(result);
-        oldChoice.SelectionChanged += (_, _) => { _comparisonOld = oldChoice.SelectedValue as Guid?; Show(); };
-        newChoice.SelectionChanged += (_, _) => { _comparisonNew = newChoice.SelectedValue as Guid?; Show(); };
-        mode.SelectionChanged += (_, _) => Show();
+        var mode = state.Mode = Options(new[] { "重ね表示", "上下比較", "差分一覧" }, "差分一覧"); Field(left, "表示方法", mode);
+        var title = state.Title = Heading("", 16); DockPanel.SetDock(title, Dock.Top); right.Children.Add(title);
+        var result = state.Result = new ContentControl(); right.Children.Add(result); state.Content = right;
+        oldChoice.SelectionChanged += state.OldChoice_SelectionChanged;
+        newChoice.SelectionChanged += state.NewChoice_SelectionChanged;
+        mode.SelectionChanged += state.Mode_SelectionChanged;
         // Redrawing on size change lets the comparison fill the right pane after resizing.
-        right.SizeChanged += (_, _) => Show();
-        Show();
-        void Show()
-        {
-            // Current is captured fresh on every redraw, so unsaved edits are always included.
-            Snapshot? old = _comparisonOld == Guid.Empty ? ComparisonEngine.Capture(W, "Current", null, null) : W.Snapshots.FirstOrDefault(s => s.Id == _comparisonOld);
-            Snapshot? now = _comparisonNew == Guid.Empty ? ComparisonEngine.Capture(W, "Current", null, null) : W.Snapshots.FirstOrDefault(s => s.Id == _comparisonNew);
-            // old is dereferenced only when now is non-null. A stored Id that no longer matches a
-            // snapshot reaches the null check on the next line.
-            title.Text = now == null ? "比較している計画がありません" : $"{old!.Name} → {now.Name}";
-            if (old == null || now == null) { result.Content = Note("比較元と比較先を選択してください。"); return; }
-            if (Equals(mode.SelectedItem, "差分一覧"))
-            {
-                var list = new ListView(); var view = new GridView(); list.View = view;
-                AddGrid(view, "種別", nameof(DiffRow.Kind), 135); AddGrid(view, "名称", nameof(DiffRow.Name), 250); AddGrid(view, "項目", nameof(DiffRow.Item), 160); AddGrid(view, "旧", nameof(DiffRow.Old), 170); AddGrid(view, "新", nameof(DiffRow.New), 170); AddGrid(view, "差分", nameof(DiffRow.Delta), 160); AddGrid(view, "理由", nameof(DiffRow.Reason), 220);
-                view.Columns[0].CellTemplate = EditorTemplate;
-                // An empty diff shows a note instead of an empty table.
-                var rows = ComparisonEngine.Diff(old, now); list.ItemsSource = rows; result.Content = list; if (rows.Count == 0) result.Content = Note("表示中の日程に差分はありません。");
-                return;
-            }
-        }
+        right.SizeChanged += state.Content_SizeChanged;
+        Run(state.Compare);
     }
 }

@@ -12,17 +12,17 @@ public static class UiDensityService
     private static readonly string SettingsFile = Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ValreTia", "Brarivo", "app-settings.json");
 
-    public static UiDensity CurrentDensity { get; private set; } = UiDensity.Standard;
+    public static UiDensity CurrentDensity { get; private set; } = UiDensity.Comfortable;
 
     public static ResourceDictionary CreateTokens(UiDensity density)
     {
-        // Step index for the linear formulas below: 0 for Standard and for any unlisted value, 1
-        // for Compact, 2 for Spacious. For example, the base font is 12, 11 and 10, and the title
+        // Step index for the linear formulas below: 0 for Comfortable and for any unlisted value, 1
+        // for Compact, 2 for Dense. For example, the base font is 12, 11 and 10, and the title
         // font is 24, 21 and 18.
         var t = density switch
         {
             UiDensity.Compact => 1,
-            UiDensity.Spacious => 2,
+            UiDensity.Dense => 2,
             _ => 0
         };
         return new ResourceDictionary
@@ -61,24 +61,24 @@ public static class UiDensityService
     /// These getters repeat the numbers in CreateTokens for callers that need plain doubles. Change
     /// both places together, or code sizing and XAML sizing will drift apart.
     /// </summary>
-    public static double GetRowHeight(UiDensity density) => density switch { UiDensity.Compact => 27, UiDensity.Spacious => 22, _ => 34 };
-    public static double GetColumnHeaderHeight(UiDensity density) => density switch { UiDensity.Compact => 36, UiDensity.Spacious => 30, _ => 48 };
+    public static double GetRowHeight(UiDensity density) => density switch { UiDensity.Compact => 27, UiDensity.Dense => 22, _ => 34 };
+    public static double GetColumnHeaderHeight(UiDensity density) => density switch { UiDensity.Compact => 36, UiDensity.Dense => 30, _ => 48 };
     public static double GetDetailRowHeight(UiDensity density, double windowHeight)
     {
         // Windows shorter than 800 get the smaller detail row, for example 175 instead of 245 at
-        // Standard.
+        // Comfortable.
         bool short_window = windowHeight < 800;
         return density switch
         {
             UiDensity.Compact => short_window ? 140 : 185,
-            UiDensity.Spacious => short_window ? 115 : 155,
+            UiDensity.Dense => short_window ? 115 : 155,
             _ => short_window ? 175 : 245
         };
     }
-    public static double GetActionPlanHourHeight(UiDensity density) => density switch { UiDensity.Compact => 32, UiDensity.Spacious => 24, _ => 44 };
-    public static double GetActionPlanHeaderHeight(UiDensity density) => density switch { UiDensity.Compact => 36, UiDensity.Spacious => 30, _ => 48 };
-    public static double GetActionPlanAllDayHeight(UiDensity density) => density switch { UiDensity.Compact => 22, UiDensity.Spacious => 18, _ => 28 };
-    public static double GetActionPlanEventsRowHeight(UiDensity density) => density switch { UiDensity.Compact => 22, UiDensity.Spacious => 18, _ => 28 };
+    public static double GetActionPlanHourHeight(UiDensity density) => density switch { UiDensity.Compact => 32, UiDensity.Dense => 24, _ => 44 };
+    public static double GetActionPlanHeaderHeight(UiDensity density) => density switch { UiDensity.Compact => 36, UiDensity.Dense => 30, _ => 48 };
+    public static double GetActionPlanAllDayHeight(UiDensity density) => density switch { UiDensity.Compact => 22, UiDensity.Dense => 18, _ => 28 };
+    public static double GetActionPlanEventsRowHeight(UiDensity density) => density switch { UiDensity.Compact => 22, UiDensity.Dense => 18, _ => 28 };
 
     public static void Apply(UiDensity density)
     {
@@ -100,15 +100,15 @@ public static class UiDensityService
             {
                 using var doc = JsonDocument.Parse(File.ReadAllText(SettingsFile));
                 // Parsing ignores case, so "compact" is accepted. A missing key or an unknown name
-                // falls through to Standard. A non-string value makes GetString throw, and the
+                // falls through to Comfortable. A non-string value makes GetString throw, and the
                 // catch below handles it.
                 if (doc.RootElement.TryGetProperty("UiDensity", out var prop) &&
                     Enum.TryParse<UiDensity>(prop.GetString(), true, out var d))
                     return d;
             }
         }
-        catch { /* fallback to Standard */ }
-        return UiDensity.Standard;
+        catch { /* fallback to Comfortable */ }
+        return UiDensity.Comfortable;
     }
 
     public static void SaveDensity(UiDensity density)

@@ -11,5 +11,5 @@ public sealed class TimelineSegment{public TimelineScaleType ScaleType{get;set;}
  /// Unknown JSON properties are kept here so that reading and writing a segment does not drop them.
  /// </summary>
  [JsonExtensionData]public Dictionary<string,JsonElement>Extra{get;set;}=new();}
-public sealed class TimelineProfile{public Guid Id{get;set;}public string Name{get;set;}="";public AnchorMode AnchorMode{get;set;}public DateTime CustomReferenceDate{get;set;}public TimelineDuration DisplayRange{get;set;}=new();public List<TimelineSegment> Segments{get;set;}=new();public DayOfWeek WeekStart{get;set;}public ScaleWidthMode WidthMode{get;set;}
+public sealed class TimelineProfile{public Guid Id{get;set;}=Guid.NewGuid();public string Name{get;set;}="";public AnchorMode AnchorMode{get;set;}public DateTime CustomReferenceDate{get;set;}=DateTime.Today;public TimelineDuration? DisplayRange{get;set;}public List<TimelineSegment> Segments{get;set;}=new();public DayOfWeek WeekStart{get;set;}public ScaleWidthMode WidthMode{get;set;}
 [JsonExtensionData]public Dictionary<string,JsonElement>Extra{get;set;}=new();}

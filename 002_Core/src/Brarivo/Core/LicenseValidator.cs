@@ -7,7 +7,7 @@ public static class LicenseValidator
  const string PublicKey="-----BEGIN PUBLIC KEY-----\nMFkwEwYHKoZIzj0CAQYIKoZIzj0DAQcDQgAEMaB7oghLIP4G3nOzHSgiVD1dnUVl\nb4/Xf7RVJDCpQkxi6jI5uVhAxUPM1e5oe0kc6+4+cOhaR06ZvyjsmmhFTQ==\n-----END PUBLIC KEY-----";
  public static bool TryValidate(string serial,out LicensePayload? payload)
  {payload=null;try
-  {if(serial.Length>1024||!serial.StartsWith("BRARIVO-",StringComparison.Ordinal))return false;var parts=serial[7..].Split('.');if(parts.Length!=2)return false;var json=Convert.FromBase64String(Unbase64Url(parts[0]));var signature=Convert.FromBase64String(Unbase64Url(parts[1]));if(json.Length>512||signature.Length!=64)return false;using var key=ECDsa.Create();key.ImportFromPem(PublicKey);if(!key.VerifyData(json,signature,HashAlgorithmName.SHA256))return false;
+  {if(serial.Length>1024||!serial.StartsWith("BRARIVO-",StringComparison.Ordinal))return false;var parts=serial[8..].Split('.');if(parts.Length!=2)return false;var json=Convert.FromBase64String(Unbase64Url(parts[0]));var signature=Convert.FromBase64String(Unbase64Url(parts[1]));if(json.Length>512||signature.Length!=64)return false;using var key=ECDsa.Create();key.ImportFromPem(PublicKey);if(!key.VerifyData(json,signature,HashAlgorithmName.SHA256))return false;
    // Fields are checked only after the signature passes, so the payload is never trusted from an
    // unsigned key.
    var p=JsonSerializer.Deserialize<LicensePayload>(json);if(p is null||p.Product!="Brarivo"||p.Edition!="Pro"||p.Version!=1||string.IsNullOrWhiteSpace(p.LicenseId)||p.LicenseId.Length>80)return false;payload=p;return true;}

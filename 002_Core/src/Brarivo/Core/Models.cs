@@ -3,17 +3,25 @@ using System.Text.Json.Serialization;
 
 namespace Brarivo.Core;
 
+/// <summary>Common base of the saved libraries (report templates, style presets).</summary>
+public abstract class SavedItem
+{
+    public abstract Guid Id { get; set; }
+    public abstract string Name { get; set; }
+    public SavedItem DeepCopy() => (SavedItem)JsonSerializer.Deserialize(JsonSerializer.Serialize(this, GetType(), WorkspaceFile.Options), GetType(), WorkspaceFile.Options)!;
+}
+
 /// <summary>
 /// Settings for one report template. Unknown JSON properties land in Extra and are written back on
 /// save, so files carrying extra fields keep them through a load and save.
 /// </summary>
-public sealed class ReportTemplate
+public sealed class ReportTemplate : SavedItem
 {
     /// <summary>
     /// A new Id is generated for each instance, and a deserialized value replaces it.
     /// </summary>
-    public Guid Id { get; set; } = Guid.NewGuid();
-    public string Name { get; set; } = "週次報告";
+    public override Guid Id { get; set; } = Guid.NewGuid();
+    public override string Name { get; set; } = "週次報告";
     public bool Logo { get; set; } = false;
     public string SlideSize { get; set; } = "16:9";
     public string TitleArea { get; set; } = "Top";
@@ -39,10 +47,10 @@ public sealed class ReportTemplate
 /// <summary>
 /// A named visual style preset. Extra keeps unknown JSON members, as in ReportTemplate.
 /// </summary>
-public sealed class StylePreset
+public sealed class StylePreset : SavedItem
 {
-    public Guid Id { get; set; } = Guid.NewGuid();
-    public string Name { get; set; } = "Planvy標準";
+    public override Guid Id { get; set; } = Guid.NewGuid();
+    public override string Name { get; set; } = "Planvy標準";
     public string Shape { get; set; } = "種別に従う";
     public string Fill { get; set; } = "#4F8C90";
     public bool UseProjectColor { get; set; } = true;
@@ -94,5 +102,8 @@ public sealed class WorkspaceSettings
     /// The default autosave interval is one minute.
     /// </summary>
     public int AutosaveSeconds { get; set; } = 60;
+    public UiDensity UiDensity { get; set; }
+    public Guid? ActiveActionPlanId { get; set; }
+    public string? ActionPlanViewMode { get; set; }
     [JsonExtensionData] public Dictionary<string, JsonElement> Extra { get; set; } = new();
 }

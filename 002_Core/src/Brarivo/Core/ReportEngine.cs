@@ -14,7 +14,7 @@ public static class ReportEngine{
         var slides=new List<ReportSlide>();
         double width=template.SlideSize=="4:3"?720:template.SlideSize=="A4横"?841.89:960,height=template.SlideSize=="A4横"?595.28:540;
         if(options.Summary)AddSlide("全体サマリー",[$"対象: {items.Count}件 / {items.Select(i=>i.ProjectId).Distinct().Count()}プロジェクト",$"平均進捗: {(items.Count==0?0:items.Average(i=>i.Progress)):0}% / 完了: {items.Count(i=>i.Progress==100||i.Status==ItemStatus.Complete)}件",$"遅延: {items.Count(i=>ViewEngine.IsLate(i,options.Date))}件 / 重要: {items.Count(i=>i.IsImportant)}件",$"表示期間: {v.DisplayStart:yyyy/MM/dd} ～ {v.DisplayEnd:yyyy/MM/dd}"]);
-        if(options.Schedule)AddTimelineBlock(rows,"");
+        if(options.Schedule)AddTimelineBlock(rows,"日程");
         if(options.ProjectProgress)AddSlide("プロジェクト別進捗",items.GroupBy(i=>i.ProjectId).Select(g=>$"{w.Projects.Single(p=>p.Id==g.Key).Name} / {g.Count()}件 / 平均進捗 {g.Average(i=>i.Progress):0}% / 遅延 {g.Count(i=>ViewEngine.IsLate(i,options.Date))}件"));
         if(options.Milestones)AddTimelineBlock(rows.Where(r=>r.Item?.Type is ItemType.Milestone or ItemType.ManufacturingStart).ToList(),"主要マイルストーン");
         if(options.Changes){if(baseline==null)throw new InvalidDataException("変更点の出力にはBaselineを指定してください。");var visible=items.Select(i=>i.Id).Concat(ViewEngine.Build(baseline,v,options.Date).Where(r=>r.Item!=null).Select(r=>r.Item!.Id)).ToHashSet();AddSlide("変更点",ComparisonEngine.Diff(baseline,w).Where(d=>visible.Contains(d.ItemId)).Select(d=>$"{d.Task} / {d.Change} / {d.Old} → {d.New} {d.Delta}\n理由: {d.Reason}"));}

@@ -4,7 +4,7 @@ public static class ReportLayoutEngine{
  /// Reserves 210 points for non-row space; for example, a height of 540 with an 18-point minimum
  /// row height (raised to 24) gives 13 rows per page, so 40 rows make 4 pages.
  /// </summary>
- public static int RecommendedCount(int rows,double height,PaginationPolicy p,double multiplier=1)=>Math.Clamp((int)Math.Ceiling(rows/Math.Max(1,(height-210)/(Math.Max(24,p.MinimumRowHeight)*multiplier))),1,100);
+ public static int RecommendedCount(int rows,double height,PaginationPolicy p,double multiplier=1)=>Math.Clamp((int)Math.Ceiling(rows/Math.Max(1,Math.Floor((height-210)/(Math.Max(24,p.MinimumRowHeight)*multiplier)))),1,100);
  /// <summary>
  /// Auto mode raises the row height so the minimum font and symbol still fit, scaling each minimum
  /// by the template's row-to-font and row-to-18 ratios.

@@ -23,3 +23,4 @@ public enum Feature { BasicSchedule, ProjectView, PersonView, PdfExport, PngExpo
 public enum LicenseState { Free, Trial, Pro, Invalid }
 public enum PageMode { FitToOne, FixedPageCount, Auto }
 public enum ReportDensity { Auto, Comfortable, Standard, Compact, Dense }
+public enum UiDensity { Comfortable, Compact, Dense }

@@ -20,6 +20,9 @@ public sealed class Workspace
     public List<ReportTemplate> ReportTemplates { get; set; } = [];
     public List<Snapshot> Snapshots { get; set; } = [];
     public List<TimelineProfile> TimelineProfiles { get; set; } = [];
+    public List<ActionPlan> ActionPlans { get; set; } = [];
+    public List<ActionEvent> ActionEvents { get; set; } = [];
+    public List<PlanRelation> PlanRelations { get; set; } = [];
     public Guid? BaselineSnapshotId { get; set; }
     public WorkspaceSettings Settings { get; set; } = new();
     [JsonExtensionData] public Dictionary<string, JsonElement> Extra { get; set; } = new();
@@ -80,6 +83,7 @@ public sealed class ScheduleItem
     public bool IsExternalVisible { get; set; }
     public string Memo { get; set; } = "";
     public string ChangeReason { get; set; } = "";
+    public string Deliverable { get; set; } = "";
     public Dictionary<string, string> CustomFields { get; set; } = [];
     public int SortOrder { get; set; }
     public DateTime CreatedAt { get; set; } = DateTime.UtcNow;

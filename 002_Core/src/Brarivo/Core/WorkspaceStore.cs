@@ -5,6 +5,8 @@ public sealed class WorkspaceStore
     private readonly List<(string Json, string Label)> _undo = [];
     private readonly Stack<(string Json, string Label)> _redo = [];
     private string _saved;
+    /// <summary>Data as serialized after the last recorded step, undo or redo.</summary>
+    private string _last;
     public Workspace Data { get; private set; }
     /// <summary>
     /// Dirty means the current serialization differs from the last saved one, so undoing back to
@@ -15,19 +17,20 @@ public sealed class WorkspaceStore
     public bool CanRedo => _redo.Count > 0;
     public string UndoLabel => CanUndo ? _undo[^1].Label : "";
     public string RedoLabel => CanRedo ? _redo.Peek().Label : "";
-    public WorkspaceStore(Workspace data) { WorkspaceFile.Validate(data); Data = data; _saved = WorkspaceFile.Serialize(data); }
+    public WorkspaceStore(Workspace data) { WorkspaceFile.Validate(data); Data = data; _saved = _last = WorkspaceFile.Serialize(data); }
     public void MarkSaved() => _saved = WorkspaceFile.Serialize(Data);
     /// <summary>
     /// An empty saved snapshot never matches a serialized workspace, so recovered data always
     /// counts as unsaved.
     /// </summary>
     public void MarkRecovered() => _saved = "";
-    public void Execute(string label, Action<Workspace> action)
+    /// <summary>Runs one undoable edit; <paramref name="before"/> overrides the state the step restores.</summary>
+    public void Execute(string label, Action<Workspace> action, string? before = null)
     {
-        var before = WorkspaceFile.Serialize(Data);
+        before ??= WorkspaceFile.Serialize(Data);
         try { action(Data); WorkspaceFile.Validate(Data); }
         catch { Data = JsonSerializer.Deserialize<Workspace>(before, WorkspaceFile.Options)!; throw; }
-        var after = WorkspaceFile.Serialize(Data);
+        var after = _last = WorkspaceFile.Serialize(Data);
         // Edits that change nothing serialized leave no undo step and keep the redo stack.
         if (before == after) return;
         // Only the newest 80 steps are kept; the oldest is dropped first. Any real edit clears
@@ -65,10 +68,12 @@ public sealed class WorkspaceStore
         if (Data.Settings.ActiveView.PaginationPolicy?.TimelineProfileId is { } reportProfileId && Data.TimelineProfiles.All(p => p.Id != reportProfileId))
             Data.Settings.ActiveView.PaginationPolicy = WorkspaceFile.Clone(view.PaginationPolicy);
         Data.Settings.ExpandedTreeIds = current.ExpandedTreeIds;
+        Data.Settings.ActiveActionPlanId = current.ActiveActionPlanId; Data.Settings.ActionPlanViewMode = current.ActionPlanViewMode;
         var previousSelection = Data.Settings.SelectedItemId;
         // Selection prefers the current item, then the snapshot's, and clears if neither exists in
         // the restored items.
         Data.Settings.SelectedItemId = Data.ScheduleItems.Any(i => i.Id == current.SelectedItemId) ? current.SelectedItemId : Data.ScheduleItems.Any(i => i.Id == previousSelection) ? previousSelection : null;
+        _last = WorkspaceFile.Serialize(Data);
     }
     public ScheduleItem Add(Guid project, Guid? parent, ItemType type)
     {
@@ -122,4 +127,27 @@ public sealed class WorkspaceStore
         // When project or parent changes, every descendant follows the item into the new project.
         Execute("タスク編集", w => { candidate.UpdatedAt = DateTime.UtcNow; w.ScheduleItems[w.ScheduleItems.FindIndex(i => i.Id == candidate.Id)] = candidate; if (changedLocation) foreach (var item in w.ScheduleItems.Where(i => descendants.Contains(i.Id))) item.ProjectId = candidate.ProjectId; });
     }
+    public ActionPlan AddActionPlan(string title, DateTime start, DateTime end, ScheduleItem? parentTask = null)
+    {
+        var plan = new ActionPlan { Title = title, StartDate = start.Date, EndDate = end.Date, ParentTaskId = parentTask?.Id, ParentProjectId = parentTask?.ProjectId };
+        Execute("行動計画の追加", w => w.ActionPlans.Add(plan)); return plan;
+    }
+    // The app edits the live plan or event before these two calls, so the step restores the state
+    // of the last recorded step rather than the already edited data.
+    public void UpdateActionPlan(ActionPlan plan) => Execute("行動計画の編集", w => w.ActionPlans[w.ActionPlans.FindIndex(p => p.Id == plan.Id)] = plan, _last);
+    public void UpdateActionEvent(ActionEvent ev) => Execute("予定の編集", w => w.ActionEvents[w.ActionEvents.FindIndex(e => e.Id == ev.Id)] = ev, _last);
+    public void AddActionEvent(ActionEvent ev) => Execute("予定の追加", w => w.ActionEvents.Add(ev));
+    public void DeleteActionEvent(Guid id) => Execute("予定の削除", w => w.ActionEvents.RemoveAll(e => e.Id == id));
+    /// <summary>True when the plan's events run outside its parent task; the required range covers both.</summary>
+    public bool CheckPlanExceedsParentTask(ActionPlan plan, out ScheduleItem parentTask, out DateTime requiredStart, out DateTime requiredEnd)
+    {
+        parentTask = Data.ScheduleItems.FirstOrDefault(i => i.Id == plan.ParentTaskId)!;
+        var events = Data.ActionEvents.Where(e => e.ActionPlanId == plan.Id).ToList();
+        if (parentTask == null || events.Count == 0) { requiredStart = requiredEnd = default; return false; }
+        requiredStart = events.Select(e => e.StartDate.Date).Append(parentTask.StartDate).Min();
+        requiredEnd = events.Select(e => e.EndDate.Date).Append(parentTask.EndDate).Max();
+        return requiredStart < parentTask.StartDate || requiredEnd > parentTask.EndDate;
+    }
+    public void UpdateParentTaskDates(Guid taskId, DateTime start, DateTime end) =>
+        Execute("上位タスク期間の更新", w => { var t = w.ScheduleItems.Single(i => i.Id == taskId); t.StartDate = start; t.EndDate = end; t.UpdatedAt = DateTime.UtcNow; });
 }

@@ -1,0 +1,46 @@
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Data;
+using Microsoft.Win32;
+using Brarivo.Core;
+
+namespace Brarivo.App;
+
+public partial class MainWindow
+{
+    void FileNewClick(object sender, RoutedEventArgs e) => NewWorkspace();
+    void FileOpenClick(object sender, RoutedEventArgs e) => Run(() =>
+    {
+        var dialog = new OpenFileDialog { Filter = "Brarivo ワークスペース (*.brarivo)|*.brarivo" };
+        if (dialog.ShowDialog(this) == true) ReplaceWorkspace(WorkspaceFile.Read(dialog.FileName), dialog.FileName);
+    });
+    void FileSaveClick(object sender, RoutedEventArgs e) => Save(false, null);
+    void FileSaveAsClick(object sender, RoutedEventArgs e) => Save(true, null);
+}
+
+/// <summary>A grid column shown as text and edited in a DatePicker, or, with ChoicesFrom, in an editable ComboBox listing that named element's items.</summary>
+public sealed class GridEditColumn : DataGridBoundColumn
+{
+    public string ChoicesFrom { get; set; }
+    protected override FrameworkElement GenerateElement(DataGridCell cell, object dataItem)
+    {
+        var text = new TextBlock();
+        BindingOperations.SetBinding(text, TextBlock.TextProperty, Binding);
+        return text;
+    }
+    protected override FrameworkElement GenerateEditingElement(DataGridCell cell, object dataItem)
+    {
+        if (ChoicesFrom != null)
+        {
+            var combo = new ComboBox { IsEditable = true, ItemsSource = (DataGridOwner.FindName(ChoicesFrom) as ItemsControl)?.ItemsSource };
+            BindingOperations.SetBinding(combo, ComboBox.TextProperty, Binding);
+            return combo;
+        }
+        var picker = new DatePicker();
+        BindingOperations.SetBinding(picker, DatePicker.SelectedDateProperty, Binding);
+        // Text the picker cannot parse is kept in Tag, where EditingValue reports it.
+        picker.DateValidationError += (_, e) => picker.Tag = e.Text;
+        picker.SelectedDateChanged += (_, _) => picker.Tag = null;
+        return picker;
+    }
+}
