@@ -19,13 +19,13 @@ public partial class MainWindow : Window
 	/// </summary>
 	readonly Dictionary<string,UIElement> _presetEditors=new();void RefreshAdvancedAfterHistory(){int otherTab=FindVisual<TabControl>(OtherPage)?.SelectedIndex??0;foreach(string key in _pageDrafts.Where(d=>!d.Value.Dirty()).Select(d=>d.Key).ToList())if(key.StartsWith("スタイル/")||key.StartsWith("レポート/")){_presetEditors.Remove(key);_pageDrafts.Remove(key);}else if(key.StartsWith("テンプレート/")&&Guid.TryParse(key["テンプレート/".Length..],out Guid id)){_templateEditorCache.Remove(id);_templatePreviewActions.Remove(id);_pageDrafts.Remove(key);}_pageCache.Remove("テンプレート");if(_page=="テンプレート"){ShowTemplatePage();if(FindVisual<TabControl>(OtherPage) is TabControl tabs)tabs.SelectedIndex=Math.Clamp(otherTab,0,tabs.Items.Count-1);}else if(_page=="比較")ShowComparisonPage();else if(_page=="出力")ShowOutputPage();else if(_page=="サマリー")ShowResourcePage();else if(_page=="行動計画")_actionPlanControl.Refresh();}
 	Guid? _comparisonOld,_comparisonNew;
-	ReportOptions _outputOptions;
+	ReportOptions _outputOptions=new();
 	Guid? _outputView,_outputTemplate;
 	List<ReportSlide> _outputSlides;
 	int _outputSlideIndex;
 	string _outputSize;
 	Guid? _outputStyle;
-	string _snapshotName,_snapshotAuthor,_snapshotMemo;
+	string _snapshotName="",_snapshotAuthor="",_snapshotMemo="";
 	readonly GanttSurface _templatePreview=new();
 	readonly Canvas _templateHeader=new();
 	readonly Dictionary<Guid,Action> _templatePreviewActions=new();
