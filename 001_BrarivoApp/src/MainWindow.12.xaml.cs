@@ -180,7 +180,7 @@ public partial class MainWindow : Window
         {
             var start = VisualChildren<Button>(dialog).FirstOrDefault(b => b.Content?.ToString() == "始める");
             Check(start is not null && !VisualChildren<Button>(dialog).Any(b => b.Content?.ToString()?.Contains("購入") ?? false), "歓迎案内は開始ボタンだけで購入を強制しない");
-            CaptureTrialDialog(dialog, Path.Combine(output, "trial-welcome.png"));
+            CaptureWindow(dialog, Path.Combine(output, "trial-welcome.png"));
             start!.RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
         }
 
@@ -189,7 +189,7 @@ public partial class MainWindow : Window
             var buttons = VisualChildren<Button>(dialog).ToList();
             var ok = buttons.FirstOrDefault(b => b.Content?.ToString() == "OK");
             Check(ok is not null && buttons.Any(b => b.Content?.ToString() == "シリアルキーを入力"), "Trial終了案内はFree継続とシリアル入力を選べる");
-            CaptureTrialDialog(dialog, Path.Combine(output, "trial-expired.png"));
+            CaptureWindow(dialog, Path.Combine(output, "trial-expired.png"));
             ok!.RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
         }
     }

@@ -25,6 +25,9 @@ namespace Brarivo.App
                 if (!passed) throw new InvalidOperationException(message);
                 log.Add("PASS " + message);
             }
+            var test = new UiSelfTest { log = log, output = output, window = this };
+            Task WaitForRenderAsync() => test.WaitForLayout();
+            Task CaptureAfterRenderAsync(string scenario) => test.CheckRowAlignment(scenario);
             var bindings = new BindingLog();
             PresentationTraceSources.DataBindingSource.Listeners.Add(bindings);
             PresentationTraceSources.DataBindingSource.Switch.Level = SourceLevels.Error;
@@ -105,7 +108,7 @@ namespace Brarivo.App
                 CommitDetail(silent: true);
                 Audit(W.ScheduleItems.Single(i => i.Id == item.Id).Department == "検証部門" && W.ScheduleItems.Single(i => i.Id == item.Id).IssueCategory == "品質課題", "リソース属性を正本へ反映");
                 var yamada = W.Members.First(m => m.Name == "山田").Id;
-                Audit(_rows.Where(r => r.Id.HasValue && r.Source.Item.AssigneeList.Contains(yamada)).Select(r => r.Source.Item.ProjectId).Distinct().Count() == 3, "山田の3プロジェクト横断");
+                Audit(_rows.Where(r => r.Id.HasValue && r.Source.Item.AssigneeIds.Contains(yamada)).Select(r => r.Source.Item.ProjectId).Distinct().Count() == 3, "山田の3プロジェクト横断");
                 await WaitForRenderAsync();
                 CaptureWindow(Path.Combine(output, "02-member.png"));
                 _store.Execute("一括検証", w => { foreach (var i in w.ScheduleItems.Where(i => i.Type == ItemType.Task).Take(3)) { i.Category = "一括カテゴリ"; i.Tags.Add("検証"); } });
@@ -122,15 +125,15 @@ namespace Brarivo.App
                 var firstStart = first.StartDate;
                 Gantt.ChangeDatesForVerification(first.Id, firstStart.AddDays(4), first.EndDate.AddDays(4));
                 Audit(W.ScheduleItems.Single(i => i.Id == first.Id).StartDate == firstStart.AddDays(4), "ガント日付イベントの通常更新経路");
-                V.TimeScale = TimeScale.MixedWeekday; Refresh(); await WaitForRenderAsync();
+                V.TimeScale = TimeScale.Mixed; Refresh(); await WaitForRenderAsync();
                 CaptureWindow(Path.Combine(output, "03-mixed-scale.png"));
                 Audit(Gantt.Axis.Cells.Select(c => c.Scale).Distinct().Count() == 3, "混在時間軸3粒度");
                 var milestone = W.ScheduleItems.First(i => i.Type == ItemType.Milestone);
                 var destination = W.Projects.Last().Id;
-                _store.Move(milestone.Id, destination);
+                _store.Move(milestone.Id, destination, null);
                 _detailOriginal = null;
                 Refresh();
-                Audit(_store.Descendants(milestone.Id).All(id => W.FindItem(id)!.ProjectId == destination), "階層移動の子所属更新");
+                Audit(_store.Descendants(milestone.Id).All(id => W.ScheduleItems.Single(i => i.Id == id).ProjectId == destination), "階層移動の子所属更新");
                 var copyId = _store.Duplicate(milestone.Id);
                 Refresh();
                 Audit(_store.Descendants(copyId).Count == _store.Descendants(milestone.Id).Count, "グループ複製");
@@ -147,7 +150,7 @@ namespace Brarivo.App
                 await WaitForRenderAsync();
                 Audit(Math.Abs(TaskGrid.Columns[0].ActualWidth - 260) < 1, "保存列幅を初期UIの幅で上書きせず復元");
                 Audit(W.ScheduleItems.Single(i => i.Id == item.Id).Memo == "表示切替直前の編集内容", "保存再読込で最後の編集保持");
-                Audit(V.TimeScale == TimeScale.MixedWeekday, "保存再読込で表示状態保持");
+                Audit(V.TimeScale == TimeScale.Mixed, "保存再読込で表示状態保持");
                 _path = sessionFile;
                 _store.MarkSaved();
                 SaveSession();
@@ -219,9 +222,9 @@ namespace Brarivo.App
                 CaptureWindow(Path.Combine(output, "10-milestone-alignment.png"));
                 V.Filters.MilestoneOnly = false; V.TargetProjects = new List<Guid> { W.Projects.First().Id };
                 await CaptureAfterRenderAsync("プロジェクト絞り込み");
-                V.TimeScale = TimeScale.Weekday; await CaptureAfterRenderAsync("週表示");
+                V.TimeScale = TimeScale.Week; await CaptureAfterRenderAsync("週表示");
                 V.TimeScale = TimeScale.Month; await CaptureAfterRenderAsync("月表示");
-                V.TargetProjects = new List<Guid>(); V.TargetMembers = new List<Guid> { W.Members.First(m => m.Name == "山田").Id }; V.GroupBy1 = GroupAxis.Member; V.TimeScale = TimeScale.Weekday;
+                V.TargetProjects = new List<Guid>(); V.TargetMembers = new List<Guid> { W.Members.First(m => m.Name == "山田").Id }; V.GroupBy1 = GroupAxis.Member; V.TimeScale = TimeScale.Week;
                 WindowState = WindowState.Maximized;
                 await CaptureAfterRenderAsync("最大化・山田の週次確認");
                 CaptureWindow(Path.Combine(output, "12-maximized-member.png"));
@@ -333,7 +336,7 @@ namespace Brarivo.App
                 CaptureWindow(Path.Combine(output, "17-report-editor.png"));
                 // 出力設定からスライド一覧・サムネイル・PowerPointを生成する。
                 _outputOptions = new ReportOptions { Title = "製品開発部 週次報告", Changes = true, Overlay = true, ProjectProgress = true, Resources = true, Risks = true };
-                _outputOptions.BlockPolicies[ReportOptions.BlockKey(V.Id, "日程")] = new PaginationPolicy { PageMode = PageMode.ManualFixed, PageCount = 3, KeepGroupsTogether = false };
+                _outputOptions.BlockPolicies[ReportOptions.BlockKey(V.Id, "日程")] = new PaginationPolicy { PageMode = PageMode.FixedPageCount, PageCount = 3, KeepGroupsTogether = false };
                 NavigateClick(new Button { Tag = "出力" }, new RoutedEventArgs()); await WaitForRenderAsync();
                 Audit(_outputSlides.Count >= 7 && VisualChildren<ReportCanvas>(OtherPage).Count() > 1, "出力設定からスライドとサムネイルを実表示");
                 CaptureWindow(Path.Combine(output, "18-output-preview.png"));
@@ -342,7 +345,7 @@ namespace Brarivo.App
                 // スライドを実描画し、タスクバー上に文字が描かれることを画素で確認する。
                 var slide = _outputSlides[_outputSlideIndex]; var slideCanvas = new ReportCanvas(slide); slideCanvas.Measure(new Size(slide.Width, slide.Height)); slideCanvas.Arrange(new Rect(0, 0, slide.Width, slide.Height)); slideCanvas.UpdateLayout();
                 var render = new RenderTargetBitmap((int)slide.Width, (int)slide.Height, 96, 96, PixelFormats.Pbgra32); render.Render(slideCanvas);
-                var task = slide.Shapes.First(s => s.Type == ShapeType.TaskBar);
+                var task = slide.Shapes.First(s => s.Kind == "roundRect");
                 int sampleWidth = Math.Min(180, (int)task.Width), sampleHeight = (int)task.Height; var pixels = new byte[sampleWidth * sampleHeight * 4];
                 render.CopyPixels(new Int32Rect((int)task.X, (int)task.Y, sampleWidth, sampleHeight), pixels, sampleWidth * 4, 0);
                 Audit(Enumerable.Range(0, pixels.Length / 4).Count(p => pixels[p * 4] > 230 && pixels[p * 4 + 1] > 230 && pixels[p * 4 + 2] > 230) > 5, "大きいスタイル文字もレポートのバー上へ実描画");

@@ -346,7 +346,7 @@ public partial class MainWindow : Window
 
         // The page count is fixed at 2, and groups may split, so the page count depends only on
         // this setting.
-        V.PaginationPolicy = new PaginationPolicy { PageMode = PageMode.PageCount, PageCount = 2, KeepGroupsTogether = false };
+        V.PaginationPolicy = new PaginationPolicy { PageMode = PageMode.FixedPageCount, PageCount = 2, KeepGroupsTogether = false };
         _outputOptions = new ReportOptions { Title = "可変時間軸・共通レイアウト検証", Summary = false, Milestones = false };
         // Cached output state and the cached page are cleared so the output page is rebuilt from
         // the options set above.
@@ -359,7 +359,7 @@ public partial class MainWindow : Window
         check(_outputSlides.Count == 2 && ReferenceEquals(_outputSlides[0].Layout, _outputSlides[1].Layout),
             "出力UIで2ページが同じLayoutSpecを参照");
         var editor = FindVisual<PaginationEditor>(OtherPage);
-        VisualChildren<ComboBox>(editor).First().SelectedValue = PageMode.PageCount;
+        VisualChildren<ComboBox>(editor).First().SelectedValue = PageMode.FixedPageCount;
         // Changing the editor's text to 3 must repaginate to 3 pages that all use the same font
         // size.
         VisualChildren<TextBox>(editor).First().Text = "3";

@@ -59,7 +59,7 @@ public partial class MainWindow : Window
                     // schedule shot starts unfiltered whatever an earlier shot left behind.
                     case "PL-01": _page = "日程"; OtherPage.Visibility = Visibility.Collapsed; SchedulePage.Visibility = Visibility.Visible; V.Filters = new(); V.TargetMembers = new(); V.TargetProjects = new(); V.GroupBy1 = GroupAxis.Project; V.TimeScale = TimeScale.Month; Refresh(); await WaitForUi(350); break;
                     case "PL-02": _page = "日程"; OtherPage.Visibility = Visibility.Collapsed; SchedulePage.Visibility = Visibility.Visible; V.Filters = new(); V.TargetMembers = new(); V.TargetProjects = new(); QuickViewClick(new Button { Tag = "Member", Content = "担当者別" }, new RoutedEventArgs()); await WaitForUi(350); break;
-                    case "PL-03": _page = "日程"; OtherPage.Visibility = Visibility.Collapsed; SchedulePage.Visibility = Visibility.Visible; V.Filters = new(); V.TargetMembers = new(); V.TargetProjects = new(); V.GroupBy1 = GroupAxis.Project; V.TimeScale = TimeScale.Quarter; Refresh(); await WaitForUi(350); break;
+                    case "PL-03": _page = "日程"; OtherPage.Visibility = Visibility.Collapsed; SchedulePage.Visibility = Visibility.Visible; V.Filters = new(); V.TargetMembers = new(); V.TargetProjects = new(); V.GroupBy1 = GroupAxis.Project; V.TimeScale = TimeScale.Mixed; Refresh(); await WaitForUi(350); break;
                     case "PL-04":
                         // Falls back to the first preset when the workspace has no profiles. The
                         // preset is added only if its Id is not already present, so reruns add no
@@ -160,7 +160,7 @@ public partial class MainWindow : Window
                         // The policy is keyed by view Id plus block name, so it applies only to
                         // this view's schedule block. The schedule splits into 3 pages with groups
                         // allowed to break.
-                        _outputOptions.BlockPolicies[ReportOptions.BlockKey(V.Id, "日程")] = new PaginationPolicy { PageMode = PageMode.PageCount, PageCount = 3, KeepGroupsTogether = false };
+                        _outputOptions.BlockPolicies[ReportOptions.BlockKey(V.Id, "日程")] = new PaginationPolicy { PageMode = PageMode.FixedPageCount, PageCount = 3, KeepGroupsTogether = false };
                         // Clearing the stored output view, template, style and size makes the
                         // output page pick its own defaults again.
                         _outputView = _outputTemplate = _outputStyle = null;
@@ -176,7 +176,7 @@ public partial class MainWindow : Window
                         await WaitForUi(350);
                         break;
                     case "PL-08":
-                        V.PaginationPolicy = new PaginationPolicy { PageMode = PageMode.PageCount, PageCount = 2, KeepGroupsTogether = false };
+                        V.PaginationPolicy = new PaginationPolicy { PageMode = PageMode.FixedPageCount, PageCount = 2, KeepGroupsTogether = false };
                         _outputOptions = new() { Title = "複数ページ共通レイアウト帳票", Summary = false, Milestones = false, Schedule = true };
                         _outputView = _outputTemplate = _outputStyle = null;
                         _outputSize = null;
@@ -224,14 +224,14 @@ public partial class MainWindow : Window
     {
         // The 300 ms delay lets deferred extension logic run before layout is flushed and the axis
         // is read.
-        async Task Wait() { await Task.Delay(300); FlushLayout(); }
+        async Task Wait() { await Task.Delay(300); UpdateLayout(); }
         // Math.Max keeps the offset at zero or more when the extent is not yet measured.
         void ScrollToMiddle() => GanttScroll.ScrollToHorizontalOffset(Math.Max(0, GanttScroll.ExtentWidth * 0.5));
 
         // The one-pixel allowance absorbs rounding, so a pane at exactly 40% of the split still
         // passes.
         check(TaskPaneColumn.ActualWidth <= ScheduleSplit.ActualWidth * 0.4 + 1, "初期分割は一覧を抑えて日程領域を優先");
-        foreach (var scale in new[] { TimeScale.Day, TimeScale.Week, TimeScale.Month, TimeScale.Quarter, TimeScale.Year })
+        foreach (var scale in new[] { TimeScale.Day, TimeScale.Week, TimeScale.Month, TimeScale.Mixed, TimeScale.Year })
         {
             V.TimeScale = scale;
             Refresh();

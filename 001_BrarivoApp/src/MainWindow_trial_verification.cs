@@ -84,7 +84,7 @@ public partial class MainWindow
             // than closing it inside the callback itself.
             ShowTrialStartupNotice(dialog=>
             {
-                CaptureTrialDialog(dialog,Path.Combine(output,"trial-expired-dialog.png"));
+                CaptureWindow(dialog,Path.Combine(output,"trial-expired-dialog.png"));
                 dialog.Dispatcher.BeginInvoke(dialog.Close);
             });
             // A second LicenseService is built over the same data folder so that the dismissed
@@ -115,7 +115,7 @@ public partial class MainWindow
         }
     }
 
-    private static void CaptureTrialDialog(Window dialog,string path)
+    private static void CaptureWindow(Window dialog,string path)
     {
         var root=(FrameworkElement)dialog.Content;
         // Width and height are rounded up, so a 300.4 by 120.6 dialog renders to 301 by 121 pixels
