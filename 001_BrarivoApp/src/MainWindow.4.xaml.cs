@@ -73,7 +73,7 @@ public partial class MainWindow : Window
         Directory.CreateDirectory(_dataFolder);
         if (args.Contains("--verify-expired-ui")) _ = new LicenseService(_dataFolder, () => DateTimeOffset.UtcNow.AddDays(-15));
         _license = new LicenseService(_testMode ? _dataFolder : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ValreTia", "Brarivo"), null);
-        if (args.Contains("--verify-ui") || args.Contains("--automation-state")) _license.Features.SetState(LicenseState.Pro);
+        if ((args.Contains("--verify-ui") || args.Contains("--automation-state")) && _license.Features.IsPro) _license.Features.SetState(LicenseState.Pro);
         if (args.Contains("--verify-free-ui")) _license.Features.SetState(LicenseState.Free);
         if (args.Contains("--verify-activation") && !_license.Activate(GetArg("--serial") ?? "")) throw new InvalidOperationException("検証用シリアルを認証できません。");
         _recoveryFile = Path.Combine(_dataFolder, "recovery-" + Guid.NewGuid().ToString("N") + ".brarivo");

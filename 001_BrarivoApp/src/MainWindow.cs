@@ -37,8 +37,8 @@ public partial class MainWindow : Window
             if (widthProp.TryGetProperty("height", out var h)) Height = h.GetDouble();
         }
         // Every shot renders under the evaluation license state, so edition-dependent UI looks the
-        // same from run to run.
-        _license.Features.SetState(LicenseState.Trial);
+        // same from run to run; a Free edition stays Free.
+        if (_license.Features.IsPro) _license.Features.SetState(LicenseState.Trial);
         ApplyEditionUi();
         var shots = new List<object>();
         if (root.TryGetProperty("shots", out var shotsElem))
