@@ -17,19 +17,8 @@ public sealed class ActionPlanSettingsDialog : Window
         Title = "行動計画の設定";
         Width = 480;
         Height = 600;
-        WindowStartupLocation = WindowStartupLocation.CenterOwner;
-        ResizeMode = ResizeMode.NoResize;
-        Background = (Brush)new BrushConverter().ConvertFromString("#FCFAF5")!;
-
         DockPanel root = new() { Margin = new Thickness(20, 16, 20, 16) };
-        DockPanel actionPanel = new() { Margin = new Thickness(0, 14, 0, 0) };
-        DockPanel.SetDock(actionPanel, Dock.Bottom);
-        Button cancel = new() { Content = "キャンセル", Style = (Style)Application.Current.FindResource("Secondary"), Width = 96, Height = 32 };
-        cancel.Click += (_, _) => DialogResult = false;
-        Button ok = new() { Content = "保存", Style = (Style)Application.Current.FindResource("Primary"), Width = 96, Height = 32, HorizontalAlignment = HorizontalAlignment.Right, IsDefault = true };
-        actionPanel.Children.Add(ok);
-        actionPanel.Children.Add(cancel);
-        root.Children.Add(actionPanel);
+        Button ok = Frame(this, root);
 
         StackPanel stack = new() { Margin = new Thickness(0, 0, 10, 0) };
         List<string> hours = Enumerable.Range(0, 25).Select(h => $"{h:D2}:00").ToList();
@@ -73,5 +62,25 @@ public sealed class ActionPlanSettingsDialog : Window
 
         root.Children.Add(new ScrollViewer { Content = stack, VerticalScrollBarVisibility = ScrollBarVisibility.Auto });
         Content = root;
+    }
+
+    /// <summary>
+    /// The plan dialogs' shared frame: centred, fixed size, the paper background and a bottom bar
+    /// with 保存 and キャンセル; returns 保存.
+    /// </summary>
+    internal static Button Frame(Window window, DockPanel root)
+    {
+        window.WindowStartupLocation = WindowStartupLocation.CenterOwner;
+        window.ResizeMode = ResizeMode.NoResize;
+        window.Background = (Brush)new BrushConverter().ConvertFromString("#FCFAF5")!;
+        DockPanel actionPanel = new() { Margin = new Thickness(0, 14, 0, 0) };
+        DockPanel.SetDock(actionPanel, Dock.Bottom);
+        Button cancel = new() { Content = "キャンセル", Style = (Style)Application.Current.FindResource("Secondary"), Width = 96, Height = 32 };
+        cancel.Click += (_, _) => window.DialogResult = false;
+        Button ok = new() { Content = "保存", Style = (Style)Application.Current.FindResource("Primary"), Width = 96, Height = 32, HorizontalAlignment = HorizontalAlignment.Right, IsDefault = true };
+        actionPanel.Children.Add(ok);
+        actionPanel.Children.Add(cancel);
+        root.Children.Add(actionPanel);
+        return ok;
     }
 }

@@ -17,19 +17,8 @@ public sealed class DayLaneSettingsDialog : Window
         Title = $"{date:M/d (ddd)} のレーン構成";
         Width = 460;
         Height = 460;
-        WindowStartupLocation = WindowStartupLocation.CenterOwner;
-        ResizeMode = ResizeMode.NoResize;
-        Background = (Brush)new BrushConverter().ConvertFromString("#FCFAF5")!;
-
         DockPanel root = new() { Margin = new Thickness(20, 16, 20, 16) };
-        DockPanel actionPanel = new() { Margin = new Thickness(0, 14, 0, 0) };
-        DockPanel.SetDock(actionPanel, Dock.Bottom);
-        Button cancel = new() { Content = "キャンセル", Style = (Style)Application.Current.FindResource("Secondary"), Width = 96, Height = 32 };
-        cancel.Click += (_, _) => DialogResult = false;
-        Button ok = new() { Content = "保存", Style = (Style)Application.Current.FindResource("Primary"), Width = 96, Height = 32, HorizontalAlignment = HorizontalAlignment.Right, IsDefault = true };
-        actionPanel.Children.Add(ok);
-        actionPanel.Children.Add(cancel);
-        root.Children.Add(actionPanel);
+        Button ok = ActionPlanSettingsDialog.Frame(this, root);
 
         StackPanel stack = new() { Margin = new Thickness(0, 0, 10, 0) };
         List<LaneDefinition> baseLanes = plan.LaneDefinitions;
