@@ -201,6 +201,9 @@ public sealed partial class ActionPlanControl : UserControl
             // Index 0 is the "all participants" entry with a null id, so every reload resets the
             // filter to show everyone.
             _participantFilterCombo.SelectedIndex = 0;
+            _filterParticipant = null;
+            // After undo or redo the open event may be gone; saving it would fail in the store.
+            if (_selectedEvent != null && W.ActionEvents.All(e => e.Id != _selectedEvent.Id)) { _selectedEvent = null; _detailPanel.Visibility = Visibility.Collapsed; }
 
             // 保存済みの表示モードを反映（初期値は統合表示）
             SetViewMode(W.Settings.ActionPlanViewMode ?? "Merged");

@@ -446,22 +446,19 @@ public sealed partial class ActionPlanControl : UserControl
                 {
                     var pos = ev.GetPosition(_gridCanvas);
                     double droppedX = Math.Max(0, Math.Min(pos.X, _viewStartDate.AddDays(_totalViewDays).Subtract(_viewStartDate).TotalDays * _colWidth));
-                    // Snaps the pointer to the nearest day boundary, then removes the seven
-                    // lead-in days. Half a column is the rounding threshold, so a pointer at
-                    // X=1420 with 190-wide columns gives round(7.47)=7, an offset of 0 days.
-                    int droppedOffsetDays = (int)Math.Round(droppedX / _colWidth) - 7;
-                    // The lead-in days are subtracted in the line above but added back here,
-                    // because the offset is applied to the view start, which already lies seven
-                    // days before the plan start.
+                    // Snaps the pointer to the nearest day boundary, counted from the view start.
+                    // Half a column is the rounding threshold, so a pointer at X=1420 with
+                    // 190-wide columns gives round(7.47)=7, the plan start itself.
+                    int droppedOffsetDays = (int)Math.Round(droppedX / _colWidth);
                     var candidateStartDate = _viewStartDate.Date.AddDays(droppedOffsetDays);
 
                     // Constrain: Cannot move past EndDate
                     if (candidateStartDate <= _plan.EndDate.Date)
                     {
                         _plan.StartDate = candidateStartDate;
-                        // Redrawing during the move lets the period label, column shading and end
-                        // marker follow the drag live.
-                        RefreshGrid();
+                        // Only the handle follows the drag; a redraw would remove the handle that
+                        // holds the mouse. The release redraws through LostMouseCapture.
+                        Canvas.SetLeft(startHandle, droppedOffsetDays * _colWidth - 26);
                     }
                     ev.Handled = true;
                 }
@@ -504,14 +501,15 @@ public sealed partial class ActionPlanControl : UserControl
                 {
                     var pos = ev.GetPosition(_gridCanvas);
                     double droppedX = Math.Max(0, Math.Min(pos.X, _viewStartDate.AddDays(_totalViewDays).Subtract(_viewStartDate).TotalDays * _colWidth));
-                    int droppedOffsetDays = (int)Math.Round(droppedX / _colWidth) - 7;
+                    // The end handle sits on the right edge of the last day, so that day is one before the boundary.
+                    int droppedOffsetDays = (int)Math.Round(droppedX / _colWidth) - 1;
                     var candidateEndDate = _viewStartDate.Date.AddDays(droppedOffsetDays);
 
                     // Constrain: Minimum 1 day range covered
                     if (candidateEndDate >= _plan.StartDate.Date.AddDays(1))
                     {
                         _plan.EndDate = candidateEndDate;
-                        RefreshGrid();
+                        Canvas.SetLeft(endHandle, (droppedOffsetDays + 1) * _colWidth - 26);
                     }
                     ev.Handled = true;
                 }
@@ -572,7 +570,7 @@ public sealed partial class ActionPlanControl : UserControl
                     {
                         var pos = ev.GetPosition(_gridCanvas);
                         double droppedX = Math.Max(0, Math.Min(pos.X, _viewStartDate.AddDays(_totalViewDays).Subtract(_viewStartDate).TotalDays * _colWidth));
-                        int droppedOffsetDays = (int)Math.Round(droppedX / _colWidth) - 7;
+                        int droppedOffsetDays = (int)Math.Round(droppedX / _colWidth);
                         var candidatePb = _viewStartDate.Date.AddDays(droppedOffsetDays);
 
                         if (candidatePb > _plan.StartDate.Date && candidatePb <= _plan.EndDate.Date.AddDays(1))
@@ -596,7 +594,7 @@ public sealed partial class ActionPlanControl : UserControl
                                 _plan.PageBreaks = newBreaks.OrderBy(b => b).ToList();
                                 localTargetPb = candidatePb;
                             }
-                            RefreshGrid();
+                            Canvas.SetLeft(pbHandle, droppedOffsetDays * _colWidth - 9);
                         }
                         ev.Handled = true;
                     }

@@ -161,6 +161,7 @@ namespace Brarivo.App
             // A fresh Id is needed because the clone carries the copied event's Id, and two events
             // in the store would otherwise share it.
             pasted.Id = Guid.NewGuid();
+            pasted.ActionPlanId = _plan.Id;
             pasted.Title += " (コピー)";
 
             // Only a selected event with an end time anchors the paste; otherwise the entry lands

@@ -121,8 +121,8 @@ partial class MainWindow
         blockSelector.SelectionChanged += (_, _) => StoreAndRefresh();
         blockSelector.SelectedValue = ReportOptions.BlockKey(SelectedView().Id, "日程");
         optionsPanel.Children.Add(ActionButton("PowerPointを生成", Generate, true));
-        optionsPanel.Children.Add(ActionButton("PDFを保存", () => ExportRaster("pdf", reportSlides()), false));
-        optionsPanel.Children.Add(ActionButton("PNGを保存", () => ExportRaster("png", reportSlides()), false));
+        optionsPanel.Children.Add(ActionButton("PDFを保存", () => Run(() => ExportRaster("pdf", reportSlides())), false));
+        optionsPanel.Children.Add(ActionButton("PNGを保存", () => Run(() => ExportRaster("png", reportSlides())), false));
         optionsPanel.Children.Add(Heading("複数ビューを一括出力", 15));
         optionsPanel.Children.Add(Note("保存済みの表示テンプレートを順番に1つの資料へまとめます。"));
         optionsPanel.Children.Add(ActionButton("全ビューをPDFへ", () => ExportBatch("pdf"), false));
@@ -255,8 +255,8 @@ partial class MainWindow
         var pages = new List<ReportSlide>(); var index = 0;
         // The status message is shown only when ExportRaster returns true; a cancelled dialog or
         // an unavailable feature stays silent.
-        panel.Children.Add(ActionButton("PDFを保存", () => { if (ExportRaster("pdf", pages)) UpdateStatus("PDFを保存しました"); }, true));
-        panel.Children.Add(ActionButton("PNGを保存", () => { if (ExportRaster("png", pages)) UpdateStatus("PNGを保存しました"); }, false));
+        panel.Children.Add(ActionButton("PDFを保存", () => Run(() => { if (ExportRaster("pdf", pages)) UpdateStatus("PDFを保存しました"); }), true));
+        panel.Children.Add(ActionButton("PNGを保存", () => Run(() => { if (ExportRaster("png", pages)) UpdateStatus("PNGを保存しました"); }), false));
         var free = new ReportPreview { Owner = this, Title = title, Pagination = pagination, Preview = preview, PageBar = pageBar, Status = status };
         pagination.Changed += () => RenderFreePages();
         title.TextChanged += (_, _) => RenderFreePages();
