@@ -130,7 +130,7 @@ public partial class MainWindow : Window
             UpdateStatus("検索結果を更新しました");
         };
         SearchBox.TextChanged += (_, _) => { if (!_refreshing) { _searchTimer.Stop(); _searchTimer.Start(); } };
-        ProjectFilter.SelectionChanged += FilterChanged; MemberFilter.SelectionChanged += FilterChanged; ImportantFilter.Click += FilterChanged;
+        KeyDown += (_, e) => { if (Keyboard.Modifiers == ModifierKeys.Control && e.Key is Key.Z or Key.Y) { e.Handled = true; if (e.Key == Key.Z) UndoClick(this, e); else RedoClick(this, e); } };
         Loaded += async (_, _) =>
         {
             var automationState = GetArg("--automation-state");

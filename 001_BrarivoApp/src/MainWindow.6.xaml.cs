@@ -319,9 +319,10 @@ public partial class MainWindow
             }
             node.Name = name;
             node.IsEditing = false;
+            RefreshRows();
             if (node.Id == _selected)
             {
-                _detailOriginal = null;
+                LoadDetail();
             }
             // Focus goes back to the tree at Background priority, after the edit TextBox has been
             // hidden.

@@ -16,6 +16,16 @@ public partial class MainWindow
     });
     void FileSaveClick(object sender, RoutedEventArgs e) => Save(false, null);
     void FileSaveAsClick(object sender, RoutedEventArgs e) => Save(true, null);
+    // The ★ toggles the saved template that the current view matches; a modified view has none.
+    void FavoriteClick(object sender, RoutedEventArgs e) => Run(() =>
+    {
+        if (W.ViewTemplates.FirstOrDefault(v => v.Id == V.Id) is not { } view || WorkspaceFile.Serialize(view) != WorkspaceFile.Serialize(V)) return;
+        _store.Execute("お気に入り", w => { var t = w.ViewTemplates.Single(v => v.Id == view.Id); t.IsFavorite = !t.IsFavorite; V.IsFavorite = t.IsFavorite; });
+        Refresh();
+    });
+    void SaveViewClick(object sender, RoutedEventArgs e) => OpenViewEditor(true);
+    void LateSummaryClick(object sender, RoutedEventArgs e) { if (!CommitPending()) return; CaptureUiState(); V.Filters.LateOnly = true; Refresh("遅延タスクを表示しました"); }
+    void MilestoneSummaryClick(object sender, RoutedEventArgs e) { if (!CommitPending()) return; CaptureUiState(); V.Filters.MilestoneOnly = true; Refresh("マイルストーンを表示しました"); }
 }
 
 /// <summary>A grid column shown as text and edited in a DatePicker, or, with ChoicesFrom, in an editable ComboBox listing that named element's items.</summary>

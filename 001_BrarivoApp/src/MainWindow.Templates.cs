@@ -15,7 +15,6 @@ public partial class MainWindow
 	/// <summary>Shows a document bundled next to the app.</summary>
 	void OpenDocument(string file)=>Dialog(System.IO.Path.GetFileNameWithoutExtension(file),new ScrollViewer{Content=new TextBlock{Text=System.IO.File.ReadAllText(System.IO.Path.Combine(AppContext.BaseDirectory,file)),TextWrapping=TextWrapping.Wrap,Margin=new(18)}}).ShowDialog();
 	void OpenViewEditor(bool saveAs){Window? d=null;d=Dialog("表示設定",BuildViewEditor(WorkspaceFile.Clone(V),()=>d!.Close(),saveAs),640,780);d.ShowDialog();}
-	void Mutate(string label,Action<Workspace> change)=>Run(()=>{_store.Execute(label,change);Refresh(label);});
 	void ShowResult(string message,bool success)=>ShowStatus(success?message:"操作を完了できません: "+message);
 	void ShowPaywall()=>Dialogs.Show(this,"この操作には Brarivo Pro が必要です。設定の「シリアルキーを入力」から認証できます。","Brarivo Pro",MessageBoxButton.OK,MessageBoxImage.Information);
 	private sealed partial class PresetListContext
