@@ -136,6 +136,7 @@ public partial class MainWindow
         _pageCache.Clear(); _pageDrafts.Clear(); _presetEditors.Clear(); _templateEditorCache.Clear(); _templatePreviewActions.Clear();
         _detailOriginal = null; _selected = W.Settings.SelectedItemId; _roots?.Clear(); _uiInitialized = false;
         _page = "日程"; OtherPage.Visibility = Visibility.Collapsed; SchedulePage.Visibility = Visibility.Visible;
+        _autosave.Interval = TimeSpan.FromSeconds(W.Settings.AutosaveSeconds);
         SaveSession();
         Refresh(path == null ? "新しいワークスペースを作成しました" : "ワークスペースを開きました");
     }

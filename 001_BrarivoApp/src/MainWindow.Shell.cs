@@ -8,9 +8,12 @@ namespace Brarivo.App;
 
 public partial class MainWindow
 {
-    void FileNewClick(object sender, RoutedEventArgs e) => NewWorkspace();
+    // Unsaved changes are dropped only after the user agrees.
+    bool MayDiscard() => CommitPending() && (!_store.IsDirty || Confirm("保存していない変更を破棄しますか？"));
+    void FileNewClick(object sender, RoutedEventArgs e) { if (MayDiscard()) NewWorkspace(); }
     void FileOpenClick(object sender, RoutedEventArgs e) => Run(() =>
     {
+        if (!MayDiscard()) return;
         var dialog = new OpenFileDialog { Filter = "Brarivo ワークスペース (*.brarivo)|*.brarivo" };
         if (dialog.ShowDialog(this) == true) ReplaceWorkspace(WorkspaceFile.Read(dialog.FileName), dialog.FileName);
     });
