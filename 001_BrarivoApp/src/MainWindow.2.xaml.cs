@@ -142,7 +142,7 @@ public partial class MainWindow : Window
         {
             // The timeline profile is looked up by the selected item's string. If the selection is
             // not a string, null is passed. Half-typed input keeps the last good preview.
-            try { preview?.PreviewTemplate(ReadDraft(), Timeline(timeline.SelectedItem as string)); st.ShowPreview(ReadDraft()); } catch { }
+            try { preview?.PreviewTemplate(ReadDraft(), Timeline(timeline.SelectedItem as string)); if (preview is not null) DrawTemplateHeader(0); } catch { }
         }
         // Draws the first preview right away instead of waiting for an edit.
         Preview();
