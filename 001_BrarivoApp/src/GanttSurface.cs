@@ -18,6 +18,11 @@ public sealed class GanttSurface : FrameworkElement
 	public bool EnableContinuousCalendar{get;set;}
 	/// <summary>Draws every item with the default style preset instead of the saved presets.</summary>
 	public bool UseStandardStyle{get;set;}
+	/// <summary>Display options of the older template page: kept for the page that hosts the chart; a preset set here draws every bar, and icons prefix the labels by item type.</summary>
+	public bool DisplayCalendar{get;set;}public bool DisplayOneDayFullCalendar{get;set;}public bool DisplayAssigneeLanes{get;set;}public bool DisplayAssignmentTable{get;set;}public List<string> Columns{get;private set;}=[];public double LaneListWidth{get;private set;}public GanttVisualSettings? Visuals{get;private set;}
+	StylePreset? _preset;Dictionary<string,string> _icons=[];
+	public void SetGrid(List<string> columns)=>Columns=columns;public void SetCols(List<string> columns)=>SetGrid(columns);public void SetLaneListWidth(double width)=>LaneListWidth=width;
+	public void SetPreset(StylePreset? preset){_preset=preset;InvalidateVisual();}public void SetVisuals(Dictionary<string,string> icons,GanttVisualSettings visuals){_icons=icons;Visuals=visuals;InvalidateVisual();}
 	public event Action<Guid>? SelectItem;
 	public event Action<Guid,DateTime,DateTime>? ChangeDates;
 	List<ScheduleRow> _rows=[];ViewTemplate _view=new();string _key="";DateTime _from,_to;double _width=600;
@@ -57,7 +62,7 @@ public sealed class GanttSurface : FrameworkElement
 		var positions=new Dictionary<Guid,(double x,double right,double y)>();
 		for(int r=0;r<_rows.Count;r++)
 		{
-			var row=_rows[r];double y=r*h;var style=UseStandardStyle?new StylePreset():StyleEngine.Resolve(w,row.Item,_view);
+			var row=_rows[r];double y=r*h;var style=UseStandardStyle?new StylePreset():_preset??StyleEngine.Resolve(w,row.Item,_view);
 			DateTime start=row.Start,end=row.End;if(_drag is not null&&row.Item?.Id==_drag.Id){start=start.AddDays(_days);end=end.AddDays(_days);}
 			if(end<Axis.Start||start>=Axis.EndExclusive)continue;
 			if(Reference?.ScheduleItems.FirstOrDefault(i=>i.Id==row.Item?.Id) is {} old)s.Add(new("rect",Axis.ToX(old.StartDate),y+h*.8,Math.Max(2,Axis.ToX(old.EndDate.AddDays(1))-Axis.ToX(old.StartDate)),h*.15,"#BBC0BA"));
@@ -66,7 +71,7 @@ public sealed class GanttSurface : FrameworkElement
 			if(point){bw=bh;l-=bh/2;}
 			ReportEngine.AddSymbol(s,shape,l,by,bw,bh,fill,style,bh*.45);
 			double fs=Math.Min(style.FontSize,h*.45),ty=y+(h-fs*1.4)/2;
-			if(style.LabelPosition!="None"){bool outside=style.LabelPosition=="Outside"||point;double x2=outside?l+bw+3:l+3,w2=outside?width-x2:bw-6;if(w2>8)s.Add(new("text",x2,style.LabelPosition=="Above"?y:ty,w2,fs*1.4,"","",style.Icon+row.Label,style.TextColor,fs,style.Font,style.Bold||row.IsHeading));}
+			if(style.LabelPosition!="None"){bool outside=style.LabelPosition=="Outside"||point;double x2=outside?l+bw+3:l+3,w2=outside?width-x2:bw-6;if(w2>8)s.Add(new("text",x2,style.LabelPosition=="Above"?y:ty,w2,fs*1.4,"","",(_icons.GetValueOrDefault(row.Item?.Type.ToString()??"")??style.Icon)+row.Label,style.TextColor,fs,style.Font,style.Bold||row.IsHeading));}
 			if(style.DatePosition!="None"){double dx=style.DatePosition=="Inside"?l+2:l+bw+2,dw=style.DatePosition=="Inside"?bw-4:width-dx;if(dw>8)s.Add(new("text",dx,y+h-Math.Min(11,h*.4),dw,Math.Min(10,h*.4),"","",$"{start:MM/dd}–{end:MM/dd}",style.TextColor,Math.Min(7,fs),style.Font));}
 			if(row.Item is not null)positions[row.Item.Id]=(l,l+bw,y+h/2);
 		}

@@ -44,6 +44,19 @@ public partial class MainWindow
             if (!LicenseStatus.Evaluate(_license.Features, W).AllowEdit) { ShowPaywall(); return; }
             st.CreateTemplate();
         }, false));
+        // The older create action: it stores a default template at once instead of opening a draft.
+        void CreateDefaultTemplate()
+        {
+            var template = ViewTemplate.DefaultA4();
+            CommitMutation("表示テンプレートを作成", (Workspace w) =>
+            {
+                // DisplayOrder is read inside the mutation, so a new template always goes after
+                // every existing one, e.g. 3 templates give order 3.
+                template.DisplayOrder = w.ViewTemplates.Count;
+                w.ViewTemplates.Add(template);
+            });
+            Refresh($"{template.Name} を作成しました。", template.Id);
+        }
         DockPanel.SetDock(top, Dock.Top);
         left.Children.Add(top);
         var list = new ListBox
@@ -71,8 +84,129 @@ public partial class MainWindow
         right.Children.Add(previewScroll); st.previewScroll = previewScroll;
         page.Children.Add(Card(right));
         Grid.SetColumn(page.Children[^1] as Border, 2);
-        // The editor works on a clone, so edits reach the workspace only through save.
         list.SelectionChanged += st.OnTemplateSelected;
+        // The older editor: the list holds Choice items, so SelectedValue is never a Guid here and
+        // TemplatePageState above opens the editor.
+        list.SelectionChanged += (_, _) =>
+        {
+            // Selection changes raised while the page is being rebuilt (_refreshing) are ignored, as
+            // is a cleared selection.
+            if (_refreshing || list.SelectedValue is not Guid id) return;
+            var selected = W.ViewTemplates.First(v => v.Id == id);
+            // The editor works on a clone, so edits reach the workspace only through save, save-as
+            // or reset.
+            var editing = WorkspaceFile.Clone(selected); var preset = W.StylePresets.FirstOrDefault(p => p.Id == selected.StylePresetId);
+            bool canEditTemplate = LicenseStatus.Evaluate(_license.Features, W).AllowEdit;
+            editorHost.Child = new TemplateEditor(
+                editing, preset, canEditTemplate,
+                markDirty: _ =>
+                {
+                },
+                useCustom: customPath =>
+                {
+                    CommitMutation("報告用ロゴを設定", w =>
+                    {
+                        var t = w.ViewTemplates.First(v => v.Id == selected.Id);
+                        var brand = t.Logo ?? LogoSettings.Default;
+                        brand.UseCustom = true;
+                        brand.CustomPath = customPath;
+                        brand.Mode = LogoMode.ProductWithCustom;
+                        t.Logo = brand;
+                    });
+                    Refresh("アプリケーションロゴと報告用ロゴを設定しました。", selected.Id);
+                },
+                showPro: () => ShowUpgradeNotice("スタイルプリセット・アプリケーションロゴ", "スタイルのご利用には Pro が必要です。"),
+                save: () =>
+                {
+                    // Pending edits elsewhere must commit before this save; if that fails, the
+                    // list selection is restored to this template so the editor stays on it.
+                    if (!CommitPending()) { list.SelectedValue = selected.Id; return; }
+                    var updated = WorkspaceFile.Clone(editing);
+                    // The saved copy keeps the stored template's Gantt preset id so references to
+                    // it stay valid; a new id is issued only when the stored template had no
+                    // preset.
+                    if (updated.GanttPreset != null) updated.GanttPreset.Id = selected.GanttPreset?.Id ?? Guid.NewGuid();
+                    CommitMutation("表示テンプレートを保存", w =>
+                    {
+                        // The index is looked up inside the mutation so it matches the workspace
+                        // being changed; if the template vanished meanwhile, the updated copy is
+                        // appended instead.
+                        var i = w.ViewTemplates.ToList().FindIndex(v => v.Id == selected.Id);
+                        if (i >= 0) w.ViewTemplates[i] = updated; else w.ViewTemplates.Add(updated);
+                    });
+                    Refresh("表示テンプレートを保存しました。", selected.Id);
+                },
+                saveAs: newName =>
+                {
+                    if (!CommitPending()) { list.SelectedValue = selected.Id; return; }
+                    var copy = WorkspaceFile.Clone(editing);
+                    copy.Name = newName;
+                    copy.IsFavorite = false;
+                    // Without Pro, a copy that combined the product logo with a custom one falls
+                    // back to a mode without the custom logo, picking the custom-with-Brarivo mode
+                    // only when a custom logo was in use.
+                    if (copy.Logo?.Mode == LogoMode.ProductWithCustom && !_license.Features.IsPro)
+                    {
+                        copy.Logo.Mode = LogoMode.ProductWithBrarivo;
+                        if (copy.Logo.UseCustom) copy.Logo.Mode = LogoMode.CustomWithBrarivo;
+                        copy.Logo.UseCustom = false;
+                        copy.Logo.CustomPath = null;
+                    }
+                    // A save-as copy never carries a custom logo path, and any custom-based mode
+                    // is mapped to its product-based counterpart.
+                    copy.Logo ??= LogoSettings.Default;
+                    copy.Logo.UseCustom = false;
+                    copy.Logo.CustomPath = null;
+                    if (copy.Logo.Mode == LogoMode.CustomWithBrarivo) copy.Logo.Mode = LogoMode.ProductWithBrarivo;
+                    else if (copy.Logo.Mode == LogoMode.CustomOnly) copy.Logo.Mode = LogoMode.ProductOnly;
+                    CommitMutation("表示テンプレートを別名で保存", w =>
+                    {
+                        // The copy is appended last in the same way as a newly created template.
+                        copy.DisplayOrder = w.ViewTemplates.Count;
+                        w.ViewTemplates.Add(copy);
+                    });
+                    Refresh($"「{copy.Name}」を保存しました。", copy.Id);
+                },
+                reset: () =>
+                {
+                    if (!CommitPending()) { list.SelectedValue = selected.Id; return; }
+                    var fresh = ViewTemplate.DefaultA4();
+                    CommitMutation("表示テンプレートを初期化", w =>
+                    {
+                        // Reset replaces the template in place but keeps its id and favourite
+                        // flag, so the list selection and favourite ordering survive; a template
+                        // no longer present is left alone.
+                        var i = w.ViewTemplates.ToList().FindIndex(v => v.Id == selected.Id);
+                        if (i >= 0)
+                        {
+                            fresh.Id = selected.Id;
+                            fresh.IsFavorite = selected.IsFavorite;
+                            w.ViewTemplates[i] = fresh;
+                        }
+                    });
+                    Refresh("表示テンプレートを初期化しました。", selected.Id);
+                },
+                back: null,
+                selectTemplate: id => { list.SelectedValue = id; });
+            preview.DisplayCalendar = selected.ShowCalendar;
+            preview.DisplayOneDayFullCalendar = V.TimeScale == TimeScale.Month;
+            preview.DisplayAssigneeLanes = selected.ShowAssigneeLanes;
+            preview.SetGrid(selected.VisibleColumns);
+            // Without edit rights the preview shows no style preset; otherwise the template's own
+            // Gantt preset wins over its default style preset.
+            preview.SetPreset(canEditTemplate ? selected.GanttPreset ?? preset : null);
+            preview.SetCols(selected.VisibleColumns);
+            preview.SetVisuals(IconVisual.Resolve(selected.Icons, V.TimeScale), selected.Gantt ?? GanttVisualSettings.LegacyDefaults);
+            preview.DisplayAssignmentTable = selected.Sections.GanttAssignmentTable;
+            // Lane list width is stored in millimetres and converted to device-independent pixels
+            // at 96 per inch, e.g. 50 mm gives about 189 px.
+            preview.SetLaneListWidth(selected.LaneListWidthMm * 96 / 25.4);
+            // The scroll position is reset and the header redrawn at offset 0 so the header lines
+            // up with the new preview.
+            previewScroll.ScrollToHorizontalOffset(0);
+            PopulateAxisHeader(_templateHeader, _templatePreview.Axis, 0);
+            preview.PreviewTemplate(selected, null);
+        };
         tabs.Items.Add(new TabItem { Header = "表示テンプレート", Content = page });
         tabs.Items.Add(new TabItem { Header = "スタイルプリセット", Content = BuildPresetLibrary(false) });
         tabs.Items.Add(new TabItem { Header = "レポートテンプレート", Content = BuildPresetLibrary(true) });

@@ -103,4 +103,12 @@ public partial class MainWindow
 		docs.Children.Add(ActionButton("Brarivo Pro について",s.ShowProduct));docs.Children.Add(ActionButton("利用規約",s.ShowTerms));docs.Children.Add(ActionButton("プライバシー",s.ShowPrivacy));
 		s.baseline=s.Snapshot();_pageDrafts["設定"]=(()=>s.Snapshot()!=s.baseline,Save);
 	}
+	/// <summary>Runs the action as one undoable step.</summary>
+	void ApplyAction(string label,Action action)=>_store.Execute(label,_=>action());
+	void Rebuild()=>Refresh();
+	/// <summary>Reloads the item detail, whose style choices list the presets; the pages rebuild their own lists when shown.</summary>
+	void ReflectPresetLibraries()=>LoadDetail();
+	static double Parse(string text,double min,double max)=>Math.Clamp(double.Parse(text,System.Globalization.CultureInfo.InvariantCulture),min,max);
 }
+/// <summary>Paints the items one row each over their own dates, every bar in the given preset.</summary>
+static class BuildGantt{internal static void Paint(GanttSurface s,Workspace w,List<ScheduleItem> items,double width,double rowHeight,StylePreset style){var c=WorkspaceFile.Clone(w);c.Settings.ActiveView=new(){DisplayStart=items.Min(i=>i.StartDate),DisplayEnd=items.Max(i=>i.EndDate)};s.RowHeight=rowHeight;s.SetPreset(style);s.SetData(c,items.ConvertAll(i=>new ScheduleRow(i.Id.ToString(),i.Name,i,"","",0,false,new Project().Color,i.StartDate,i.EndDate,i.Progress)),width);}}

@@ -19,6 +19,12 @@ public partial class MainWindow
 	// Baseline is the serialized form state when the editor opens, so the draft counts as dirty
 	// only while the current values differ from it. Save validates through StyleEngine.Validate.
 	StylePresetForm f=new(){draft=draft,name=name,shape=shape,fill=fill,projectColor=projectColor,border=border,width=width,line=line,start=start,end=end,font=font,size=size,bold=bold,textColor=textColor,label=label,dates=dates,icon=icon,visible=visible,owner=this,done=done,preview=preview,previewHost=previewHost};f.baseline=WorkspaceFile.Serialize(f.Read());_pageDrafts[key]=(f.IsDirty,f.Save);form.Children.Add(ActionButton("スタイルを保存",f.SaveClick,true));
+	// Builds a fresh preset from the form controls each time; numbers are clamped by Parse, width
+	// to 0–5 and font size to 6–24.
+	StylePreset Current()=>new(){Id=draft.Id,Name=name.Text,Shape=(string)shape.SelectedItem,Fill=fill.Text,Border=border.Text,BorderWidth=Parse(width.Text,0,5),LineStyle=(string)line.SelectedItem,StartMarker=(string)start.SelectedItem,EndMarker=(string)end.SelectedItem,Font=font.Text,FontSize=Parse(size.Text,6,24),Bold=bold.IsChecked==true,TextColor=textColor.Text,LabelPosition=(string)label.SelectedItem,DatePosition=(string)dates.SelectedItem,Icon=icon.Text,UseProjectColor=projectColor.IsChecked==true,PowerPointVisible=visible.IsChecked==true};
+	// Paints a fixed five-day sample task, 1 to 5 May 2026, at 48 units high, using the current
+	// form values in place of the saved preset.
+	void update(){(preview.Width,preview.Height)=StyleEngine.PreviewSize();ScheduleItem sample=new(){Name="記号プレビュー",StartDate=new DateTime(2026,5,1),EndDate=new DateTime(2026,5,5),StylePresetId=draft.Id};BuildGantt.Paint(preview,W,[sample],preview.Width,48,Current());}
 	foreach(TextBox box in new[]{name,fill,border,width,font,size,textColor,icon})box.TextChanged+=f.PreviewText_Changed;
 	foreach(ComboBox combo in new[]{shape,line,start,end,label,dates})combo.SelectionChanged+=f.PreviewSelection_Changed;
 	foreach(CheckBox check in new[]{projectColor,bold,visible})check.Click+=f.PreviewToggle_Changed;
@@ -29,5 +35,12 @@ public partial class MainWindow
 	// Baseline and dirty check work as in the style editor; save validates through StyleEngine.Validate.
 	ReportTemplateForm f=new(){draft=draft,name=name,slideSize=size,title=title,header=header,tableWidth=tableWidth,font=font,fontSize=fontSize,row=row,legend=legend,number=number,footer=footer,pagination=pagination,owner=this,done=done,preview=preview};f.baseline=WorkspaceFile.Serialize(f.Read());_pageDrafts[key]=(f.IsDirty,f.Save);form.Children.Add(ActionButton("レポートテンプレートを保存",f.SaveClick,true));
 	pagination.Changed+=f.RefreshPreview;
+	// The table width is typed as a percentage but parsed with bounds .2 to .65, so the text is
+	// read against those fractional bounds. The pagination policy is deep-copied so the saved
+	// template does not share it with the live editor.
+	ReportTemplate Current()=>new(){Id=draft.Id,Name=name.Text,TitleArea=(string)title.SelectedItem,SlideSize=(string)size.SelectedItem,Header=header.Text,TaskTableWidth=Parse(tableWidth.Text,.2,.65),Font=font.Text,FontSize=Parse(fontSize.Text,6,24),RowHeight=Parse(row.Text,18,48),Legend=legend.IsChecked==true,PageNumber=number.IsChecked==true,Footer=footer.Text,PaginationPolicy=WorkspaceFile.Clone(pagination.Policy),IsBuiltIn=draft.IsBuiltIn};
+	// ReportEngine.Build scales the slide to the chosen size and splits it between table and Gantt:
+	// with a table ratio of .4 the Gantt gets the other .6.
+	void update(){double tableRatio=Parse(tableWidth.Text,.2,.65);ReportTemplate t=Current();t.GanttWidth=1-tableRatio;preview.Child=new ReportCanvas(ReportEngine.Build(W,W.ViewTemplates.FirstOrDefault(),t,new ReportOptions{Title="レポートプレビュー",Summary=false,Milestones=false})[0]);}
 	foreach(TextBox box in new[]{name,header,tableWidth,font,fontSize,row,footer})box.TextChanged+=f.PreviewText_Changed;foreach(ComboBox combo in new[]{size,title})combo.SelectionChanged+=f.PreviewSelection_Changed;foreach(CheckBox check in new[]{legend,number})check.Click+=f.PreviewToggle_Changed;f.RefreshPreview();return root;}
 }

@@ -299,6 +299,8 @@ public partial class MainWindow : Window
         var info = state.Info = Note(""); left.Children.Add(info);
         snapshots.SelectionChanged += state.Snapshots_SelectionChanged;
         state.ShowSnapshotInfo();
+        // The older info text, beside ComparisonState.ShowSnapshotInfo that the page runs.
+        void UpdateInfo() { if (snapshots.SelectedItem is Snapshot s) info.Text = $"{s.Name}\n作成: {s.CreatedAt:yyyy/MM/dd HH:mm}\n作成者: {s.CreatedBy}\n日程 {s.ScheduleData.Count}件 / マイルストーン {s.ScheduleData.Count(i => i.Type == ItemType.Milestone)}件\nBaseline: {(W.BaselineSnapshotId == s.Id ? "あり" : "なし")}"; }
         left.Children.Add(Note("Baseline: " + (W.Snapshots.FirstOrDefault(s => s.Id == W.BaselineSnapshotId)?.Name ?? "未指定")));
         // The old side of the comparison moves to the chosen snapshot, so the next rebuild
         // compares against it.
@@ -323,5 +325,25 @@ public partial class MainWindow : Window
         // Redrawing on size change lets the comparison fill the right pane after resizing.
         right.SizeChanged += state.Content_SizeChanged;
         Run(state.Compare);
+        // The older diff-only view, beside ComparisonState.Compare that the page runs.
+        void Show()
+        {
+            // Current is captured fresh on every redraw, so unsaved edits are always included.
+            Snapshot? old = _comparisonOld == Guid.Empty ? ComparisonEngine.Capture(W, "Current", null, null) : W.Snapshots.FirstOrDefault(s => s.Id == _comparisonOld);
+            Snapshot? now = _comparisonNew == Guid.Empty ? ComparisonEngine.Capture(W, "Current", null, null) : W.Snapshots.FirstOrDefault(s => s.Id == _comparisonNew);
+            // old is dereferenced only when now is non-null. A stored Id that no longer matches a
+            // snapshot reaches the null check on the next line.
+            title.Text = now == null ? "比較している計画がありません" : $"{old!.Name} → {now.Name}";
+            if (old == null || now == null) { result.Content = Note("比較元と比較先を選択してください。"); return; }
+            if (Equals(mode.SelectedItem, "差分一覧"))
+            {
+                var list = new ListView(); var view = new GridView(); list.View = view;
+                AddGrid(view, "種別", nameof(ScheduleDiff.Change), 135); AddGrid(view, "名称", nameof(ScheduleDiff.Task), 250); AddGrid(view, "項目", nameof(ScheduleDiff.ItemId), 160); AddGrid(view, "旧", nameof(ScheduleDiff.Old), 170); AddGrid(view, "新", nameof(ScheduleDiff.New), 170); AddGrid(view, "差分", nameof(ScheduleDiff.Delta), 160); AddGrid(view, "理由", nameof(ScheduleDiff.Reason), 220);
+                view.Columns[0].CellTemplate = EditorTemplate;
+                // An empty diff shows a note instead of an empty table.
+                var rows = ComparisonEngine.Diff(ComparisonEngine.At(W, _comparisonOld), ComparisonEngine.At(W, _comparisonNew)); list.ItemsSource = rows; result.Content = list; if (rows.Count == 0) result.Content = Note("表示中の日程に差分はありません。");
+                return;
+            }
+        }
     }
 }

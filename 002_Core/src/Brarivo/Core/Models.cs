@@ -8,7 +8,7 @@ public abstract class SavedItem
 {
     public abstract Guid Id { get; set; }
     public abstract string Name { get; set; }
-    public SavedItem DeepCopy() => (SavedItem)JsonSerializer.Deserialize(JsonSerializer.Serialize(this, GetType(), WorkspaceFile.Options), GetType(), WorkspaceFile.Options)!;
+    public bool IsBuiltIn { get; set; }
 }
 
 /// <summary>
@@ -38,6 +38,7 @@ public sealed class ReportTemplate : SavedItem
     public string Footer { get; set; } = "";
     public bool PageNumber { get; set; } = true;
     public PaginationPolicy PaginationPolicy { get; set; } = new();
+    public Guid? PaginationLinkedPresetId { get; set; }
     /// <summary>
     /// Holds JSON members that match no property here, so they survive a round trip.
     /// </summary>

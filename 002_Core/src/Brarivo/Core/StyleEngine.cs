@@ -1,4 +1,6 @@
 namespace Brarivo.Core; public static class StyleEngine{public static readonly string[] Shapes={"種別に従う","Rectangle","RoundedRectangle","Diamond","Ellipse","Period","Phase","ManufacturingStart"};public static readonly string[] Markers={"","Circle","Diamond","Arrow"};
+ /// <summary>The style editor's symbol preview: the 500-unit width StylePresetForm falls back to, one 48-unit row high.</summary>
+ public static (double Width,double Height) PreviewSize()=>(500,48);
  /// <summary>
  /// An item's own preset takes priority over the view's preset. An unknown id falls back to a new
  /// default preset instead of null.

@@ -23,10 +23,20 @@ public sealed class Workspace
     public List<ActionPlan> ActionPlans { get; set; } = [];
     public List<ActionEvent> ActionEvents { get; set; } = [];
     public List<PlanRelation> PlanRelations { get; set; } = [];
+    public List<CalendarTemplate> CalendarTemplates { get; set; } = [];
+    public List<Slide> Slides { get; set; } = [];
+    public List<MemoDocument> Memos { get; set; } = [];
+    public BarChartSettings BarChartSettings { get; set; } = new();
     public Guid? BaselineSnapshotId { get; set; }
     public WorkspaceSettings Settings { get; set; } = new();
     [JsonExtensionData] public Dictionary<string, JsonElement> Extra { get; set; } = new();
 }
+
+/// <summary>What the preset library reads to tell whether a preset is in use; Extra keeps the other JSON members.</summary>
+public sealed class CalendarTemplate { public Guid? ReportTemplateId { get; set; } [JsonExtensionData] public Dictionary<string, JsonElement> Extra { get; set; } = new(); }
+public sealed class Slide { public Guid? ReportTemplateId { get; set; } [JsonExtensionData] public Dictionary<string, JsonElement> Extra { get; set; } = new(); }
+public sealed class MemoDocument { public Guid? StyleId { get; set; } [JsonExtensionData] public Dictionary<string, JsonElement> Extra { get; set; } = new(); }
+public sealed class BarChartSettings { public Guid? StylePresetId { get; set; } [JsonExtensionData] public Dictionary<string, JsonElement> Extra { get; set; } = new(); }
 
 public sealed class Project
 {
@@ -126,6 +136,40 @@ public sealed class ViewTemplate
     public bool ShowLateTask { get; set; } = true;
     public bool ShowToday { get; set; } = true;
     public bool ShowSnapshot { get; set; }
+    // Members of the older template page (ShowTemplatePage's TemplateEditor): list order, an own
+    // Gantt preset, the report logo and the preview's display options.
+    public int DisplayOrder { get; set; }
+    public StylePreset? GanttPreset { get; set; }
+    public LogoSettings? Logo { get; set; }
+    public bool ShowCalendar { get; set; }
+    public bool ShowAssigneeLanes { get; set; }
+    /// <summary>Label prefix symbols by item type name.</summary>
+    public Dictionary<string, string> Icons { get; set; } = [];
+    public GanttVisualSettings? Gantt { get; set; }
+    public TemplateSections Sections { get; set; } = new();
+    public double LaneListWidthMm { get; set; } = 50;
+    /// <summary>A fresh template with the defaults, as the template page creates and resets one.</summary>
+    public static ViewTemplate DefaultA4() => new();
+}
+
+public enum LogoMode { ProductOnly, ProductWithBrarivo, ProductWithCustom, CustomWithBrarivo, CustomOnly }
+
+public sealed class LogoSettings
+{
+    public LogoMode Mode { get; set; }
+    public bool UseCustom { get; set; }
+    public string? CustomPath { get; set; }
+    public static LogoSettings Default => new();
+}
+
+public sealed class GanttVisualSettings
+{
+    public static GanttVisualSettings LegacyDefaults => new();
+}
+
+public sealed class TemplateSections
+{
+    public bool GanttAssignmentTable { get; set; }
 }
 
 public sealed class ViewFilter
