@@ -384,8 +384,8 @@ public sealed partial class ActionPlanControl : UserControl
 
         // Each binding name must match a property on the items set as ItemsSource, because
         // AutoGenerateColumns is off and a wrong name simply shows an empty cell.
-        _eventsGrid.Columns.Add(new DataGridTextColumn { Header = "開始日時", Binding = new Binding("DisplayStart"), Width = 110 });
-        _eventsGrid.Columns.Add(new DataGridTextColumn { Header = "終了日時", Binding = new Binding("DisplayEnd"), Width = 110 });
+        _eventsGrid.Columns.Add(new DataGridTextColumn { Header = "開始日時", Binding = new Binding("Start"), Width = 110 });
+        _eventsGrid.Columns.Add(new DataGridTextColumn { Header = "終了日時", Binding = new Binding("End"), Width = 110 });
         _eventsGrid.Columns.Add(new DataGridTextColumn { Header = "タイトル", Binding = new Binding("Title"), Width = 160 });
         _eventsGrid.Columns.Add(new DataGridTextColumn { Header = "参加者", Binding = new Binding("Participants"), Width = 100 });
         _eventsGrid.Columns.Add(new DataGridTextColumn { Header = "場所", Binding = new Binding("Location"), Width = 120 });

@@ -85,7 +85,7 @@ public sealed partial class ActionPlanControl : UserControl
         content.Children.Add(_editTitle);
 
         content.Children.Add(new TextBlock { Text = "種別", FontSize = 11, FontWeight = FontWeights.SemiBold, Margin = new Thickness(0, 4, 0, 2) });
-        _editActivity.ItemsSource = new[] { "移動", "訪問", "会議", "工場見学", "作業", "打合せ", "食事", "宿泊", "待機", "イベント", "その他" };
+        _editActivity.ItemsSource = new[] { "移動", "訪問", "会議", "Web会議", "工場見学", "作業", "打合せ", "社内打合せ", "食事", "宿泊", "待機", "イベント", "その他" };
         _editActivity.Margin = new Thickness(0, 0, 0, 8);
         content.Children.Add(_editActivity);
 

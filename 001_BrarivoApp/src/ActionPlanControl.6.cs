@@ -429,7 +429,9 @@ public sealed partial class ActionPlanControl : UserControl
                       $"上位タスクの期間を {requiredStart:yyyy/MM/dd} ～ {requiredEnd:yyyy/MM/dd} まで変更しますか？";
             if (Dialogs.Show(_mainWindow, msg, "上位タスク期間の更新確認", MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes)
             {
-                _store.UpdateParentTaskDates(parentTask.Id, requiredStart, requiredEnd);
+                // A single-day parent (milestone, event, manufacturing start) refuses a range; the
+                // store then rolls back to a new copy of the data, so the plan is reloaded.
+                if (!_mainWindow.Run(() => _store.UpdateParentTaskDates(parentTask.Id, requiredStart, requiredEnd))) Refresh();
             }
         }
     }

@@ -140,9 +140,10 @@ public partial class MainWindow : Window
         footer.Children.Add(actions);footer.Children.Add(new ScrollViewer{Content=panel,VerticalScrollBarVisibility=ScrollBarVisibility.Auto});
         void Preview()
         {
-            // The timeline profile is looked up by the selected item's string. If the selection is
-            // not a string, null is passed. Half-typed input keeps the last good preview.
-            try { preview?.PreviewTemplate(ReadDraft(), Timeline(timeline.SelectedItem as string)); if (preview is not null) DrawTemplateHeader(0); } catch { }
+            // The draft (with its timeline profile) is drawn over a clone of the current workspace,
+            // so the surface has one from the first preview on. Half-typed input keeps the last
+            // good preview.
+            try { st.ShowPreview(ReadDraft()); } catch { }
         }
         // Draws the first preview right away instead of waiting for an edit.
         Preview();

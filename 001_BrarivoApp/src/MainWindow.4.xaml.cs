@@ -91,8 +91,10 @@ public partial class MainWindow : Window
         };
         _timelineClock.Start();
         Closed += (_, _) => _timelineClock.Stop();
-        // Unsaved work stays in the recovery file for the next start; a clean close leaves none.
-        Closed += (_, _) => { _autosave.Stop(); SaveSession(); if (_store.IsDirty) AutoSave(); else File.Delete(_recoveryFile); };
+        // Closing asks about unsaved work as 新規 and 開く do (test modes do not ask).
+        Closing += (_, e) => { if (_testMode) return; var answer = AskSave(); _closeDiscards = answer == MessageBoxResult.No; e.Cancel = answer == MessageBoxResult.Cancel || answer == MessageBoxResult.Yes && !Save(false, null); };
+        // Unsaved work stays in the recovery file for the next start; a clean or discarded close leaves none.
+        Closed += (_, _) => { _autosave.Stop(); SaveSession(); if (_store.IsDirty && !_closeDiscards) AutoSave(); else DropRecovery(); };
         BindChoices(EditType, Types); BindChoices(EditStatus, Statuses); BindChoices(ScaleSelector, Scales); BindChoices(DensityQuickSelector, Densities);
         foreach (var column in TaskGrid.Columns)
             if (column is DataGridBoundColumn { Binding: Binding binding }) { binding.ValidatesOnExceptions = true; binding.NotifyOnValidationError = true; }
@@ -143,7 +145,7 @@ public partial class MainWindow : Window
             if (!_testMode) RestoreSession();
             var density = !_testMode && W.Settings.UiDensity == default(UiDensity) ? UiDensityService.LoadSavedDensity() : W.Settings.UiDensity;
             ApplyUiDensity(density, false);
-            Refresh("ワークスペースを開きました", null);
+            Refresh(_restoredRecovery != null ? StatusLabel.Text : "ワークスペースを開きました", null);
             StartAutosave();
             if (_args.Contains("--verify-reopen")) { RunWorkspaceReopenVerification(); return; }
             if (!_testMode) ShowTrialStartupNotice(null);
@@ -177,7 +179,7 @@ public partial class MainWindow : Window
         combo.ItemsSource = choices; combo.DisplayMemberPath = "Name"; combo.SelectedValuePath = "Value";
     }
 
-    bool Run(Action action)
+    internal bool Run(Action action)
     {
         try { action(); return true; }
         catch (Exception error) { Error(error); return false; }

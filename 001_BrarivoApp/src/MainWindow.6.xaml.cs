@@ -152,11 +152,14 @@ public partial class MainWindow
         UpdateDetailedPlanMenu(node);
         if (!node.IsProject) { Select(node.Id); return; }
         // Selecting a project makes it the only target project of the active view. Other nodes
-        // only move the selection.
+        // only move the selection. With no item selected, the rebuilt tree selects that project
+        // again (IsSelectedProject), and that selection changes nothing.
+        if (IsSelectedProject(node.Id)) return;
         V.TargetProjects = [node.ProjectId];
-        _detailOriginal = null;
+        _detailOriginal = null; _selected = null;
         Refresh("プロジェクトを表示しました");
     }
+    bool IsSelectedProject(Guid id) => _selected == null && V.TargetProjects.SequenceEqual([id]);
     private void TreeMouseDown(object sender, MouseButtonEventArgs e)
     {
         _renameTimer.Stop();
@@ -455,9 +458,9 @@ public partial class MainWindow
     private bool Confirm(string message) => !_testMode
         && Dialogs.Show(this, message, "Brarivo", MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes;
     private void UndoClick(object sender, RoutedEventArgs e) =>
-        Run(() => { if (CommitPending()) { _store.Undo(); _detailOriginal = null; Refresh("変更を元に戻しました"); RefreshAdvancedAfterHistory(); } });
+        Run(() => { if (CommitPending()) { _store.Undo(); _detailOriginal = null; ApplyUiDensity(W.Settings.UiDensity, false); Refresh("変更を元に戻しました"); RefreshAdvancedAfterHistory(); } });
     private void RedoClick(object sender, RoutedEventArgs e) =>
-        Run(() => { if (CommitPending()) { _store.Redo(); _detailOriginal = null; Refresh("変更をやり直しました"); RefreshAdvancedAfterHistory(); } });
+        Run(() => { if (CommitPending()) { _store.Redo(); _detailOriginal = null; ApplyUiDensity(W.Settings.UiDensity, false); Refresh("変更をやり直しました"); RefreshAdvancedAfterHistory(); } });
     private void SavedViewChanged(object sender, SelectionChangedEventArgs e)
     {
         if (_refreshing || ViewSelector.SelectedItem is not ViewTemplate view || !CommitPending()) return;
@@ -510,9 +513,9 @@ public partial class MainWindow
         if (W.Settings.UiDensity != density)
         {
             // recordHistory set to false writes the setting directly, without an undo entry, for
-            // example when restoring state.
+            // example when restoring state; a clean workspace stays clean.
             if (recordHistory) _store.Execute("表示密度変更", w => w.Settings.UiDensity = density);
-            else W.Settings.UiDensity = density;
+            else { var clean = !_store.IsDirty; W.Settings.UiDensity = density; if (clean) _store.MarkSaved(); }
         }
         if (DensityQuickSelector is not null && DensityQuickSelector.SelectedValue as UiDensity? != density)
         {

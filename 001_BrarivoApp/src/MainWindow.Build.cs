@@ -70,7 +70,7 @@ public partial class MainWindow
   {
    foreach(Project d in owner.W.Projects.Where(p=>p.ParentId==parent).OrderBy(p=>p.SortOrder))
    {
-    TreeNode e=new(){Id=d.Id,ProjectId=d.Id,IsProject=true,Name=d.Name,EditName=d.Name,Color=d.Color,IsExpanded=expanded.Contains(d.Id),HasDetailedPlan=relatedProjects.Contains(d.Id)};
+    TreeNode e=new(){Id=d.Id,ProjectId=d.Id,IsProject=true,Name=d.Name,EditName=d.Name,Color=d.Color,IsExpanded=expanded.Contains(d.Id),HasDetailedPlan=relatedProjects.Contains(d.Id),IsSelected=owner.IsSelectedProject(d.Id)};
     // Subprojects are added before the project's own top-level items, so they are listed first
     // under it.
     AddProjects(e.Children,d.Id);

@@ -32,13 +32,13 @@ public partial class MainWindow
     static string ExportFileName(string title, string extension) =>
         (string.IsNullOrWhiteSpace(title) ? "Planvy出力" : string.Concat(title.Trim().Select(c => Path.GetInvalidFileNameChars().Contains(c) ? '_' : c))) + $"_{DateTime.Now:yyyyMMdd_HHmmss}.{extension}";
 
-    /// <summary>The summary page (サマリー): ComparisonEngine.Resources for the active view, one row per member.</summary>
+    /// <summary>The summary page (サマリー): ComparisonEngine.Resources for the active view over its resolved display range, as the schedule and the report, one row per member.</summary>
     void ShowResourcePage()
     {
         OtherPage.Children.Clear();
         var panel = new DockPanel { Margin = new Thickness(16) };
         var heading = Heading("担当者・簡易稼働 / " + V.Name, 20); DockPanel.SetDock(heading, Dock.Top); panel.Children.Add(heading);
-        var grid = new DataGrid { ItemsSource = ComparisonEngine.Resources(W, V, DateTime.Today), AutoGenerateColumns = false, IsReadOnly = true, CanUserAddRows = false };
+        var grid = new DataGrid { ItemsSource = ComparisonEngine.Resources(W, TimelineProfileService.ResolveView(W, V, DateTime.Today), DateTime.Today), AutoGenerateColumns = false, IsReadOnly = true, CanUserAddRows = false };
         foreach (var (header, path) in new[] { ("担当者", "Member"), ("タスク", "Tasks"), ("プロジェクト", "Projects"), ("簡易稼働 %", "Workload"), ("遅延", "Late"), ("重要", "Important") })
             grid.Columns.Add(new DataGridTextColumn { Header = header, Binding = new Binding(path) { StringFormat = path == "Workload" ? "0" : null } });
         panel.Children.Add(grid);

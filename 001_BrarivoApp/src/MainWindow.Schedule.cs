@@ -50,7 +50,7 @@ public partial class MainWindow
         var f = _license.Features;
         static Visibility Show(bool on) => on ? Visibility.Visible : Visibility.Collapsed;
         foreach (var b in Navigation.Children.OfType<Button>().Where(b => b.Tag?.ToString() is "比較" or "テンプレート")) b.Visibility = Show(f.IsPro);
-        SaveViewButton.Visibility = Show(f.IsAvailable(Feature.CustomViewTemplate));
+        SaveViewButton.Visibility = FavoriteButton.Visibility = Show(f.IsAvailable(Feature.CustomViewTemplate));
         EditStyle.Visibility = Show(f.IsAvailable(Feature.CustomStylePreset));
         CustomFieldsTab.Visibility = Show(f.IsAvailable(Feature.CustomField));
         IssueViewButton.Visibility = ExecutiveViewButton.Visibility = Show(f.IsPro);
@@ -105,8 +105,8 @@ public partial class MainWindow
     /// <summary>Saves to the given path, the current path, or a chosen file (always chosen for save-as).</summary>
     bool Save(bool saveAs, string? path)
     {
-        if (!CommitPending()) return false;
-        CommitPageDrafts();
+        // A page draft that its own save refuses is reported like any refused edit, and the save stops.
+        if (!CommitPending() || !Run(CommitPageDrafts)) return false;
         if (path == null && (saveAs || _path == null))
         {
             var dialog = new SaveFileDialog { Filter = "Brarivo ワークスペース (*.brarivo)|*.brarivo", FileName = _path != null ? Path.GetFileName(_path) : W.Name + ".brarivo" };
@@ -119,25 +119,32 @@ public partial class MainWindow
             WorkspaceFile.Write(path ?? _path!, W);
             _path = path ?? _path;
             _store.MarkSaved();
-            foreach (var file in new[] { _recoveryFile, _restoredRecovery }) if (file != null) File.Delete(file);
-            _restoredRecovery = null;
+            DropRecovery();
             SaveSession();
             UpdateStatus("保存しました");
             return true;
         }
         catch (Exception error) { Error(error); return false; }
     }
+    /// <summary>Deletes this session's recovery file and the restored one, once their work is saved or discarded.</summary>
+    void DropRecovery()
+    {
+        foreach (var file in new[] { _recoveryFile, _restoredRecovery }) if (file != null) File.Delete(file);
+        _restoredRecovery = null;
+    }
     void NewWorkspace() => ReplaceWorkspace(new Workspace { Name = "未割り当て" }, null);
-    /// <summary>Puts a workspace in place of the current one: history, caches and drafts of the old one are dropped.</summary>
+    /// <summary>Puts a workspace in place of the current one: history, caches, drafts and recovery files of the old one are dropped, and the UI takes its density.</summary>
     void ReplaceWorkspace(Workspace workspace, string? path)
     {
         _store = new WorkspaceStore(workspace);
+        DropRecovery();
         _path = path;
         _pageCache.Clear(); _pageDrafts.Clear(); _presetEditors.Clear(); _templateEditorCache.Clear(); _templatePreviewActions.Clear();
         _detailOriginal = null; _selected = W.Settings.SelectedItemId; _roots?.Clear(); _uiInitialized = false;
         _page = "日程"; OtherPage.Visibility = Visibility.Collapsed; SchedulePage.Visibility = Visibility.Visible;
         _autosave.Interval = TimeSpan.FromSeconds(W.Settings.AutosaveSeconds);
         SaveSession();
+        ApplyUiDensity(!_testMode && W.Settings.UiDensity == default(UiDensity) ? UiDensityService.LoadSavedDensity() : W.Settings.UiDensity, false);
         Refresh(path == null ? "新しいワークスペースを作成しました" : "ワークスペースを開きました");
     }
     string SessionFile => Path.Combine(_dataFolder, "session.json");
@@ -175,12 +182,15 @@ public partial class MainWindow
     /// <summary>Writes unsaved work, with the detail form and a cell still being edited, to the recovery file; the store and the editors stay as they are.</summary>
     void AutoSave()
     {
+        var (live, original) = (_store, _detailOriginal);
         try
         {
-            CommitDetail(silent: true);
+            // The detail form is committed into a store over a copy; the live store and the form's snapshot are put back.
+            var draft = _store = new WorkspaceStore(WorkspaceFile.Clone(live.Data));
+            try { CommitDetail(silent: true); } finally { (_store, _detailOriginal) = (live, original); }
             (Guid Id, int Column, string Value)? editing = HasEditingCell() && TaskGrid.CurrentCell is { Item: GridRow { Id: Guid id }, Column: { } column } cell ? (id, TaskGrid.Columns.IndexOf(column), EditingValue(column.GetCellContent(cell.Item))) : null;
-            if (!_store.IsDirty && editing == null) return;
-            var copy = WorkspaceFile.Clone(W);
+            if (!_store.IsDirty && !draft.IsDirty && editing == null) return;
+            var copy = draft.Data;
             if (editing is { } e) SetCell(copy, copy.ScheduleItems.Single(i => i.Id == e.Id), e.Column, e.Value);
             WorkspaceFile.Write(_recoveryFile, copy);
             if (_restoredRecovery != null) { File.Delete(_restoredRecovery); _restoredRecovery = null; }
@@ -189,14 +199,14 @@ public partial class MainWindow
         }
         catch (Exception error) { StatusLabel.Text = "復旧用保存に失敗しました: " + error.Message; }
     }
-    /// <summary>Shows the welcome notice on the first start of the trial, or the trial-ended notice once.</summary>
+    /// <summary>Shows the welcome notice on the first start of the trial, or the trial-ended notice once, which also offers the serial entry.</summary>
     void ShowTrialStartupNotice(Action<Window>? shown)
     {
         if (_license.TrialStartedNow)
             Dialogs.Show(this, $"Brarivo Pro Trial を開始しました。{_license.TrialEnds.LocalDateTime:yyyy/MM/dd HH:mm} まで、すべてのPro機能をお使いいただけます。", "Brarivo Pro Trial", MessageBoxButton.OK, MessageBoxImage.Information, shown);
         else if (_license.TrialExpiredNoticePending)
         {
-            Dialogs.Show(this, "Brarivo Pro Trial は終了しました。引き続きFree版としてお使いいただけます。Pro機能は設定画面からシリアルキーを入力するとご利用いただけます。", "Brarivo Pro Trial", MessageBoxButton.OK, MessageBoxImage.Information, shown);
+            if (Dialogs.Show(this, "Brarivo Pro Trial は終了しました。引き続きFree版としてお使いいただけます。Pro機能は設定画面からシリアルキーを入力するとご利用いただけます。", "Brarivo Pro Trial", MessageBoxButton.OK, MessageBoxImage.Information, shown, "シリアルキーを入力") == MessageBoxResult.Yes) EnterSerial();
             _license.DismissTrialExpiredNotice();
         }
     }

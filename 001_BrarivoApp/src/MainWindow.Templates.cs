@@ -95,14 +95,16 @@ public partial class MainWindow
 		panel.Children.Add(Heading("ライセンス",16));
 		var state=_license.Features.State;
 		panel.Children.Add(Note(state==LicenseState.Pro?"Brarivo Pro（認証済み）":state==LicenseState.Trial?$"Brarivo Pro Trial　Trial残り {Math.Ceiling((_license.TrialEnds-DateTimeOffset.Now).TotalDays)}日　終了日時 {_license.TrialEnds.ToLocalTime():yyyy/MM/dd HH:mm}":"Brarivo Free"+(_license.TrialEnds<DateTimeOffset.Now?"　Pro Trialは終了しました":"")));
-		// The serial is checked by LicenseService.Activate; no key is made here.
-		if(state!=LicenseState.Pro)panel.Children.Add(ActionButton("シリアルキーを入力",()=>{var box=new TextBox();var p=new StackPanel{Margin=new(18)};Field(p,"シリアルキー",box);Window? d=null;p.Children.Add(ActionButton("認証",()=>d!.DialogResult=true,true));d=Dialog("シリアルキーを入力",p,460,220);if(d.ShowDialog()!=true)return;
-			bool ok=_license.Activate(box.Text.Trim());Dialogs.Show(this,ok?"Brarivo Pro を認証しました。":"シリアルキーを認証できません。入力内容を確認してください。","Brarivo",MessageBoxButton.OK,ok?MessageBoxImage.Information:MessageBoxImage.Warning);
-			if(ok){_pageCache.Remove("設定");ApplyEditionUi();ShowSettingsPage();}},true));
+		if(state!=LicenseState.Pro)panel.Children.Add(ActionButton("シリアルキーを入力",EnterSerial,true));
 		panel.Children.Add(Heading("ドキュメント",16));var docs=new WrapPanel();panel.Children.Add(docs);
 		docs.Children.Add(ActionButton("Brarivo Pro について",s.ShowProduct));docs.Children.Add(ActionButton("利用規約",s.ShowTerms));docs.Children.Add(ActionButton("プライバシー",s.ShowPrivacy));
 		s.baseline=s.Snapshot();_pageDrafts["設定"]=(()=>s.Snapshot()!=s.baseline,Save);
 	}
+	/// <summary>The serial entry of the settings page and of the trial-ended notice; an activation refreshes the window to the new edition.
+	/// The serial is checked by LicenseService.Activate; no key is made here.</summary>
+	void EnterSerial(){var box=new TextBox();var p=new StackPanel{Margin=new(18)};Field(p,"シリアルキー",box);Window? d=null;p.Children.Add(ActionButton("認証",()=>d!.DialogResult=true,true));d=Dialog("シリアルキーを入力",p,460,220);if(d.ShowDialog()!=true)return;
+		bool ok=_license.Activate(box.Text.Trim());Dialogs.Show(this,ok?"Brarivo Pro を認証しました。":"シリアルキーを認証できません。入力内容を確認してください。","Brarivo",MessageBoxButton.OK,ok?MessageBoxImage.Information:MessageBoxImage.Warning);
+		if(ok){_pageCache.Remove("設定");ApplyEditionUi();ShowSettingsPage();Refresh();}}
 	/// <summary>Runs the action as one undoable step.</summary>
 	void ApplyAction(string label,Action action)=>_store.Execute(label,_=>action());
 	void Rebuild()=>Refresh();

@@ -72,7 +72,7 @@ void Delete(){if(list.SelectedValue is not Guid id)return;if(report&&W.ReportTem
 	ScrollViewer _gridScroll;
 	Point _treeDown;
 	TreeNode _dragNode;
-	bool _treeWasSelected;
+	bool _treeWasSelected,_closeDiscards;
 	readonly DispatcherTimer _renameTimer=new(){Interval=TimeSpan.FromMilliseconds(500)},_autosave=new(),_timelineClock=new(){Interval=TimeSpan.FromMinutes(1)};
 	DateTime _timelineDate=DateTime.Today;
 	readonly DispatcherTimer _searchTimer=new(){Interval=TimeSpan.FromMilliseconds(300)};

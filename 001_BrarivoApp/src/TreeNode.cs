@@ -21,5 +21,3 @@ public class TreeNode : INotifyPropertyChanged
     public event PropertyChangedEventHandler PropertyChanged;
     void Set<T>(ref T field, T value, [CallerMemberName] string name = null) { if (EqualityComparer<T>.Default.Equals(field, value)) return; field = value; PropertyChanged?.Invoke(this, new(name)); }
 }
-/// <summary>A project node; ProjectCounts describes what deleting it removes.</summary>
-public sealed class TreeProject : TreeNode { public string ProjectCounts { get; set; } = ""; }
