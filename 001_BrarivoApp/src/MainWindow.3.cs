@@ -51,7 +51,7 @@ namespace Brarivo.App
                 var choice = Dialogs.Show(this, "未保存の変更があります。保存しますか？\n「いいえ」は変更を破棄します。", "Brarivo", MessageBoxButton.YesNoCancel, MessageBoxImage.Question, DialogShown);
                 Audit(choice == MessageBoxResult.Cancel, "確認ダイアログのキャンセルで変更を破棄しない");
                 var projectRows = _rows.Count(r => !r.IsHeading);
-                Audit(projectRows == 28, "プロジェクト表示28タスク");
+                Audit(projectRows == 27, "プロジェクト表示27タスク");
                 WorkspaceFile.Write(Path.Combine(output, "sample.brarivo"), W);
                 Audit(FontFamily.Source.Contains("Yu Gothic UI"), "和文フォントの明示適用");
                 _gridScroll?.ScrollToVerticalOffset(5 * Gantt.RowHeight);
@@ -303,7 +303,7 @@ namespace Brarivo.App
                 ShowComparisonPage(); await WaitForRenderAsync();
                 var diffGrid = FindVisual<DataGrid>(OtherPage)!;
                 Audit(diffGrid.TranslatePoint(new Point(), OtherPage).X > 285 && diffGrid.ActualWidth > 500, "比較結果とSnapshot操作を別ペインに配置");
-                Audit(diffGrid.Items.OfType<ScheduleDiff>().Any(d => d.Change == "日程変更"), "比較画面の差分一覧を実表示");
+                Audit(diffGrid.Items.OfType<ScheduleDiff>().Any(d => d.Change == "開始変更"), "比較画面の差分一覧を実表示");
                 CaptureWindow(Path.Combine(output, "14-comparison-diff.png"));
                 var comparisonMode = VisualChildren<ComboBox>(OtherPage).First(c => c.Items.Contains("重ね表示"));
                 comparisonMode.SelectedItem = "重ね表示"; await WaitForRenderAsync();

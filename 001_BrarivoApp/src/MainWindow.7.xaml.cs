@@ -61,7 +61,7 @@ public partial class MainWindow : Window
 
         AddItem(ItemType.Task);
         await Task.Delay(80);
-        var row = _rows.First(r => r.Kind != GridRowKind.Measure);
+        var row = _rows.Last(r => r.Kind != GridRowKind.Measure);
         // Column 2 is the assignee column of the schedule grid.
         TaskGrid.CurrentCell = new DataGridCellInfo(row, TaskGrid.Columns[2]);
         check(TaskGrid.BeginEdit(), "QA-003 日程表の担当セル編集を開始");

@@ -34,8 +34,9 @@ public partial class MainWindow
         _page = ((FrameworkElement)sender).Tag?.ToString() ?? "日程";
         SchedulePage.Visibility = _page == "日程" ? Visibility.Visible : Visibility.Collapsed;
         OtherPage.Visibility = _page == "日程" ? Visibility.Collapsed : Visibility.Visible;
-        // Each page builds itself into OtherPage and keeps its own drafts (_pageCache, _pageDrafts).
-        switch (_page) { case "比較": ShowComparisonPage(); break; case "出力": ShowOutputPage(); break; case "テンプレート": ShowTemplatePage(); break; case "サマリー": ShowResourcePage(); break; case "設定": ShowSettingsPage(); break; }
+        // Each page builds itself into OtherPage and keeps its own drafts (_pageCache, _pageDrafts); the templates page
+        // is shown again from _pageCache while one of its editors (テンプレート/, スタイル/, レポート/) has an unsaved draft.
+        switch (_page) { case "比較": ShowComparisonPage(); break; case "出力": ShowOutputPage(); break; case "テンプレート": if (_pageDrafts.Any(d => d.Key.Contains('/') && d.Value.Dirty()) && _pageCache.TryGetValue(_page, out var cached)) { OtherPage.Children.Clear(); OtherPage.Children.Add(cached); } else ShowTemplatePage(); break; case "サマリー": ShowResourcePage(); break; case "設定": ShowSettingsPage(); break; }
         Refresh();
     }
     /// <summary>Marks the quick view button (Tag = GroupAxis name or "Executive") that matches the active view.</summary>

@@ -83,14 +83,14 @@ public partial class MainWindow
 		s.grid.Columns.Add(new DataGridCheckBoxColumn{Header="アーカイブ",Binding=new Binding("IsArchived"),IsReadOnly=true});Field(panel,"メンバー",s.grid);
 		var memberButtons=new WrapPanel();panel.Children.Add(memberButtons);
 		memberButtons.Children.Add(ActionButton("メンバーを追加",()=>Run(()=>{MemberInput.Show(this,_store);s.AddNewMembers();})));
-		memberButtons.Children.Add(ActionButton("選択メンバーをアーカイブ",s.ArchiveSelected));
+		memberButtons.Children.Add(ActionButton("選択メンバーを候補から除外",s.ArchiveSelected));
 		_syncSettingsMembers=s.AddNewMembers;
 		// Members are merged by Id, so members added elsewhere since the page was built are kept.
 		void Save(){var name=s.name.Text.Trim();var seconds=(s.autosave.SelectedItem as int?)??W.Settings.AutosaveSeconds;var members=s.members.Select(WorkspaceFile.Clone<Member>).ToList();
 			_store.Execute("設定変更",w=>{w.Name=name;w.Settings.AutosaveSeconds=seconds;foreach(var m in members){int i=w.Members.FindIndex(x=>x.Id==m.Id);if(i<0)w.Members.Add(m);else w.Members[i]=m;}});
 			if(s.densityCombo.SelectedValue is UiDensity density)ApplyUiDensity(density);
 			StartAutosave();s.baseline=s.Snapshot();Refresh("設定を保存しました");}
-		panel.Children.Add(ActionButton("設定を保存",()=>Run(Save),true));
+		panel.Children.Add(ActionButton("設定を適用",()=>Run(Save),true));
 		panel.Children.Add(Heading("表示設定",16));panel.Children.Add(ActionButton("表示設定を編集...",s.OpenViewEditor));
 		panel.Children.Add(Heading("ライセンス",16));
 		var state=_license.Features.State;
