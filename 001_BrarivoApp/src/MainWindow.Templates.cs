@@ -9,7 +9,6 @@ static class AppLinks{ /// <summary>No product URL is set, so the bundled guide 
 public partial class MainWindow
 {
 	void ManageTimeline(ComboBox timeline,ViewTemplate draft)=>new ViewEditorState{owner=this,draft=draft,timeline=timeline}.EditTimeline();
-	TimelineProfile? Timeline(string? name)=>W.TimelineProfiles.FirstOrDefault(p=>p.Name==name);
 	internal static void OpenExternal(string url)=>Process.Start(new ProcessStartInfo(url){UseShellExecute=true});
 	Window Dialog(string title,UIElement content,double width=720,double height=640){var d=new Window{Owner=this,Title=title+" — Brarivo",Width=width,Height=height,WindowStartupLocation=WindowStartupLocation.CenterOwner,Content=content};Dialogs.ApplyChrome(d);return d;}
 	/// <summary>Shows a document bundled next to the app.</summary>
