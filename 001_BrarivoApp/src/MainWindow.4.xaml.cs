@@ -143,8 +143,7 @@ public partial class MainWindow : Window
                 return;
             }
             if (!_testMode) RestoreSession();
-            var density = !_testMode && W.Settings.UiDensity == default(UiDensity) ? UiDensityService.LoadSavedDensity() : W.Settings.UiDensity;
-            ApplyUiDensity(density, false);
+            ApplyUiDensity(OpeningDensity, false);
             Refresh(_restoredRecovery != null ? StatusLabel.Text : "ワークスペースを開きました", null);
             StartAutosave();
             if (_args.Contains("--verify-reopen")) { RunWorkspaceReopenVerification(); return; }

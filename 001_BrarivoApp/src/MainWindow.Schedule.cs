@@ -133,6 +133,8 @@ public partial class MainWindow
         foreach (var file in new[] { _recoveryFile, _restoredRecovery }) if (file != null) File.Delete(file);
         _restoredRecovery = null;
     }
+    /// <summary>The density a start or a newly opened workspace shows: the workspace's own, or the app's saved one where it keeps the default (never in test modes).</summary>
+    UiDensity OpeningDensity => !_testMode && W.Settings.UiDensity == default(UiDensity) ? UiDensityService.LoadSavedDensity() : W.Settings.UiDensity;
     void NewWorkspace() => ReplaceWorkspace(new Workspace { Name = "未割り当て" }, null);
     /// <summary>Puts a workspace in place of the current one: history, caches, drafts and recovery files of the old one are dropped, and the UI takes its density.</summary>
     void ReplaceWorkspace(Workspace workspace, string? path)
@@ -145,7 +147,7 @@ public partial class MainWindow
         _page = "日程"; OtherPage.Visibility = Visibility.Collapsed; SchedulePage.Visibility = Visibility.Visible;
         _autosave.Interval = TimeSpan.FromSeconds(W.Settings.AutosaveSeconds);
         SaveSession();
-        ApplyUiDensity(!_testMode && W.Settings.UiDensity == default(UiDensity) ? UiDensityService.LoadSavedDensity() : W.Settings.UiDensity, false);
+        ApplyUiDensity(OpeningDensity, false);
         Refresh(path == null ? "新しいワークスペースを作成しました" : "ワークスペースを開きました");
     }
     string SessionFile => Path.Combine(_dataFolder, "session.json");
