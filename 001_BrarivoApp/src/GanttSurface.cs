@@ -32,7 +32,7 @@ public sealed class GanttSurface : FrameworkElement
 	{
 		Workspace=w;_rows=rows;_width=Math.Max(100,width);_view=TimelineProfileService.ResolveView(w,w.Settings.ActiveView,DateTime.Today);var profile=TimelineProfileService.Resolve(w,_view);
 		var axis=new TimelineAxis(_view.DisplayStart,_view.DisplayEnd,profile,_width);
-		string key=$"{w.Id}|{_view.DisplayStart:d}|{_view.DisplayEnd:d}|{_view.TimeScale}|{WorkspaceFile.Serialize(profile)}";CalendarReset=key!=_key;_key=key;
+		string key=$"{w.Id}|{_view.DisplayStart:d}|{_view.DisplayEnd:d}|{_view.TimeScale}|{WorkspaceFile.Serialize(profile.Segments)}";CalendarReset=key!=_key;_key=key;
 		if(EnableContinuousCalendar){if(CalendarReset||_to==default){_from=Clamp(axis.Start.AddDays(-Days(axis.Cells[0])));_to=Clamp(axis.EndExclusive.AddDays(Days(axis.Cells[^1])-1));}axis=TimelineAxis.Continue(axis,profile,_from<axis.Start?_from:axis.Start,_to>=axis.EndExclusive?_to:axis.EndExclusive.AddDays(-1));}
 		Axis=axis;InvalidateMeasure();InvalidateVisual();
 	}

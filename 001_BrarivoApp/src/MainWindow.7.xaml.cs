@@ -51,7 +51,7 @@ public partial class MainWindow : Window
         // The names are separated by an ideographic comma and are all new, so committing should
         // create two members.
         EditAssignee.Text = "直接入力担当、第二担当";
-        check(CommitDetail(), "QA-003 詳細の担当者欄に初出の名前を入力して適用");
+        check(CommitDetail(true), "QA-003 詳細の担当者欄に初出の名前を入力して適用");
         await Task.Delay(120);
         var itemId = W.ScheduleItems.Single().Id;
         check(W.Members.Count == 2 && W.ScheduleItems.Single().AssigneeIds.Count == 2 && EditAssignee.Items.Cast<string>().Contains("直接入力担当"), "QA-003 計画入力と設定共通名簿・プルダウン候補を同期");
