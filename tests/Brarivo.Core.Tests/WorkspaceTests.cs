@@ -120,12 +120,14 @@ public class WorkspaceTests
     [Fact]
     public void SnapshotDiffReportsChangesSinceCapture()
     {
-        var w = Sample.Create(); var s = ComparisonEngine.Capture(w, " 基準 ", "me", ""); w.Snapshots.Add(s);
-        var t = w.ScheduleItems.First(i => i.Type == ItemType.Task); t.EndDate = t.EndDate.AddDays(3); t.Name = "改名"; t.ChangeReason = "遅延";
+        var w = Sample.Create(); var t = w.ScheduleItems.First(i => i.Type == ItemType.Task); t.CustomFields["顧客"] = "A社";
+        var s = ComparisonEngine.Capture(w, " 基準 ", "me", ""); w.Snapshots.Add(s);
+        t.EndDate = t.EndDate.AddDays(3); t.Name = "改名"; t.ChangeReason = "遅延"; t.CustomFields["顧客"] = "B社";
         var removed = w.ScheduleItems[^1]; w.ScheduleItems.Remove(removed);
         var diff = ComparisonEngine.Diff(ComparisonEngine.At(w, s.Id), w);
         Assert.Equal("基準", s.Name);
-        Assert.Equal(["終了変更", "期間変更", "名称", "変更理由"], diff.Where(d => d.ItemId == t.Id).Select(d => d.Change));
+        Assert.Equal(["終了変更", "期間変更", "名称", "変更理由", "カスタム項目"], diff.Where(d => d.ItemId == t.Id).Select(d => d.Change));
+        Assert.Contains(diff, d => d.Change == "カスタム項目" && d.Old == "顧客=A社" && d.New == "顧客=B社");
         Assert.Contains(diff, d => d.Change == "終了変更" && d.Delta == "+3日" && d.New == t.EndDate.ToString("yyyy/MM/dd") && d.Reason == "遅延");
         Assert.Equal("削除", Assert.Single(diff, d => d.ItemId != t.Id).Change);
         Assert.Equal(WorkspaceFile.Serialize(w), WorkspaceFile.Serialize(ComparisonEngine.At(w, null)));

@@ -24,7 +24,7 @@ public static List<ScheduleDiff> Diff(Workspace old,Workspace current)
  // Dates and assignees are excluded here because they are reported above with day deltas;
  // timestamps are skipped as they change on every save.
  foreach(var property in typeof(ScheduleItem).GetProperties().Where(p=>p.Name is not("Id" or "StartDate" or "EndDate" or "AssigneeIds" or "CreatedAt" or "UpdatedAt")))
- {if(WorkspaceFile.Serialize(property.GetValue(b))==WorkspaceFile.Serialize(property.GetValue(a)))continue;var x=Display(old,b,property);var y=Display(current,a,property);if(x==y)y+="（ID変更）";Add(property.Name switch{"Name"=>"名称","Memo"=>"メモ","Team"=>"チーム","Tags"=>"タグ","Type"=>"種別","ParentId"=>"親グループ","ProjectId"=>"所属","Progress"=>"進捗","Category"=>"分類","SortOrder"=>"並び順","Priority"=>"優先度","IssueCategory"=>"課題","Status"=>"状態","Department"=>"部署","Process"=>"工程","StylePresetId"=>"スタイル","ChangeReason"=>"変更理由","IsImportant"=>"重要","IsReportVisible"=>"報告対象","IsExternalVisible"=>"外部公開","PredecessorIds"=>"前後関係",_=>property.Name},x,y);}
+ {if(WorkspaceFile.Serialize(property.GetValue(b))==WorkspaceFile.Serialize(property.GetValue(a)))continue;var x=Display(old,b,property);var y=Display(current,a,property);if(x==y)y+="（ID変更）";Add(property.Name switch{"Name"=>"名称","Memo"=>"メモ","Team"=>"チーム","Tags"=>"タグ","Type"=>"種別","ParentId"=>"親グループ","ProjectId"=>"所属","Progress"=>"進捗","Category"=>"分類","SortOrder"=>"並び順","Priority"=>"優先度","IssueCategory"=>"課題","Status"=>"状態","Department"=>"部署","Process"=>"工程","StylePresetId"=>"スタイル","ChangeReason"=>"変更理由","IsImportant"=>"重要","IsReportVisible"=>"報告対象","IsExternalVisible"=>"外部公開","PredecessorIds"=>"前後関係","CustomFields"=>"カスタム項目",_=>property.Name},x,y);}
  }
  // プロジェクト自体の追加・変更・削除はスケジュールIDと別空間のため、個別に比較する。
  foreach(var p in current.Projects){var previous=old.Projects.FirstOrDefault(x=>x.Id==p.Id);if(previous is null)result.Add(new(p.Id,p.Name,"プロジェクト追加","—",p.Name,"",""));
@@ -40,6 +40,7 @@ public static List<ScheduleDiff> Diff(Workspace old,Workspace current)
  "ParentId"=>item.ParentId is Guid id?w.ScheduleItems.FirstOrDefault(i=>i.Id==id)?.Name??"削除済み":"プロジェクト直下",
  "PredecessorIds"=>string.Join("、",item.PredecessorIds.Select(id=>w.ScheduleItems.FirstOrDefault(i=>i.Id==id)?.Name??"削除済み")),
  "Tags"=>string.Join("、",item.Tags),
+ "CustomFields"=>string.Join("、",item.CustomFields.OrderBy(f=>f.Key,StringComparer.Ordinal).Select(f=>$"{f.Key}={f.Value}")),
  _=>property.GetValue(item)?.ToString()??"—"};}
 /// <summary>
 /// Duplicate rows from the view are collapsed by id so an item is counted once per member; an empty
