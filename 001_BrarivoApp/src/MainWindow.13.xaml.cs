@@ -412,13 +412,13 @@ internal void OnPreviewScrolled(object a, ScrollChangedEventArgs e){if (e.Horizo
         owner.DrawTemplateHeader(previewScroll.HorizontalOffset);
         }}
 /// <summary>
-/// Editors are cached per template Id so switching back keeps unsaved control state; new templates
-/// skip the cache and always get a fresh Id.
+/// Editors are cached per template Id so switching back keeps unsaved control state; a clean one is
+/// built again from the stored template, and new templates skip the cache and always get a fresh Id.
 /// </summary>
 internal void OpenEditor(ViewTemplate draft, bool create){TemplateEditorActions commands = new TemplateEditorActions();
         commands.page = this;
         commands.draft = draft;
-        if (!create && owner._templateEditorCache.TryGetValue(draft.Id, out UIElement cached))
+        if (!create && owner._templateEditorCache.TryGetValue(draft.Id, out UIElement cached) && owner._pageDrafts.TryGetValue("テンプレート/" + draft.Id, out var pending) && pending.Dirty())
         {
         owner._currentTemplateEditor = draft.Id;
         // A WPF element can have only one logical parent, so the cached page is detached from its

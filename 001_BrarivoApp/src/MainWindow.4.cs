@@ -21,7 +21,7 @@ public partial class MainWindow : Window
         // Change events raised while the form is being loaded must not rename anything.
         if (_detailLoading)
             return;
-        if (StructureTree.SelectedItem is not TreeNode node)
+        if (ShownNode is not TreeNode node)
         {
             ShowStatus("名前を変更する項目が見つかりません。一覧から選び直してください。");
             System.Windows.MessageBox.Show(this, "名前を変更する項目が見つかりません。一覧から選択してください。",

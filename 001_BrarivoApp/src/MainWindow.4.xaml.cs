@@ -91,10 +91,11 @@ public partial class MainWindow : Window
         };
         _timelineClock.Start();
         Closed += (_, _) => _timelineClock.Stop();
-        // Closing asks about unsaved work as 新規 and 開く do (test modes do not ask).
-        Closing += (_, e) => { if (_testMode) return; var answer = AskSave(); _closeDiscards = answer == MessageBoxResult.No; e.Cancel = answer == MessageBoxResult.Cancel || answer == MessageBoxResult.Yes && !Save(false, null); };
+        // Closing commits pending edits and asks about unsaved work as 新規 and 開く do (test modes do not ask);
+        // the session is saved while the window still has its bounds (RestoreBounds is empty once closed).
+        Closing += (_, e) => { if (!_testMode) { if (!CommitPending()) { e.Cancel = true; return; } var answer = AskSave(); _closeDiscards = answer == MessageBoxResult.No; e.Cancel = answer == MessageBoxResult.Cancel || answer == MessageBoxResult.Yes && !Save(false, null); } if (!e.Cancel) SaveSession(); };
         // Unsaved work stays in the recovery file for the next start; a clean or discarded close leaves none.
-        Closed += (_, _) => { _autosave.Stop(); SaveSession(); if (_store.IsDirty && !_closeDiscards) AutoSave(); else DropRecovery(); };
+        Closed += (_, _) => { _autosave.Stop(); if (_store.IsDirty && !_closeDiscards) AutoSave(); else DropRecovery(); };
         BindChoices(EditType, Types); BindChoices(EditStatus, Statuses); BindChoices(ScaleSelector, Scales); BindChoices(DensityQuickSelector, Densities);
         foreach (var column in TaskGrid.Columns)
             if (column is DataGridBoundColumn { Binding: Binding binding }) { binding.ValidatesOnExceptions = true; binding.NotifyOnValidationError = true; }
@@ -204,6 +205,8 @@ public partial class MainWindow : Window
     }
 
     IEnumerable<TreeNode> AllNodes() => Flatten(_roots);
+    /// <summary>The node of the item that the grid, the chart and the detail form show; with no item selected (a project), the tree's own selection.</summary>
+    TreeNode? ShownNode => _selected is Guid id ? AllNodes().FirstOrDefault(n => n.Id == id) : StructureTree.SelectedItem as TreeNode;
 
     void CaptureUiState()
     {

@@ -372,7 +372,7 @@ public partial class MainWindow
     private void AddGroupClick(object sender, RoutedEventArgs e) => AddItem(ItemType.Group);
     private void AddItem(ItemType type) => Run(() =>
     {
-        if (StructureTree.SelectedItem is not TreeNode node || !CommitPending())
+        if (ShownNode is not TreeNode node || !CommitPending())
         {
             return;
         }
