@@ -36,6 +36,16 @@ public class ReportTests
     }
 
     [Fact]
+    public void ImportantOnlyHoldsWhenTheBlockProfileChangesTheRange()
+    {
+        var w = Sample.Create(); var p = TimelineProfileService.Presets()[2]; p.AnchorMode = AnchorMode.ViewStartDate; w.TimelineProfiles.Add(p);
+        var slides = Build(w, Options(o => { o.Summary = o.Milestones = false; o.ImportantOnly = true; o.BlockPolicies[ReportOptions.BlockKey(w.ViewTemplates[0].Id, "日程")] = new() { UseViewTimelineProfile = false, TimelineProfileId = p.Id, PageMode = PageMode.FitToOne }; }));
+        var texts = slides.SelectMany(s => s.Shapes).Select(x => x.Text).ToList();
+        Assert.Contains(w.ScheduleItems.First(i => i.Type == ItemType.Task && i.IsImportant).Name, texts);
+        Assert.DoesNotContain(w.ScheduleItems.First(i => i.Type == ItemType.Task && !i.IsImportant).Name, texts);
+    }
+
+    [Fact]
     public void ChangesNeedABaselineAndListTheDiffs()
     {
         var w = Sample.Create(); var o = Options(o => { o.Summary = o.Schedule = o.Milestones = false; o.Changes = true; });

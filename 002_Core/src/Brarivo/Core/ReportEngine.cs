@@ -47,7 +47,7 @@ public static class ReportEngine{
         }
         void AddTimelineBlock(List<ScheduleRow> source,string title){
             var policy=BlockPolicy(title);PaginationPolicy.Validate(policy);var profile=BlockProfile(policy);
-            var profileView=WorkspaceFile.Clone(view);if(!policy.UseViewTimelineProfile)profileView.TimelineProfileId=policy.TimelineProfileId;
+            var profileView=WorkspaceFile.Clone(view);if(options.ImportantOnly)profileView.Filters.ImportantOnly=true;if(!policy.UseViewTimelineProfile)profileView.TimelineProfileId=policy.TimelineProfileId;
             profileView=TimelineProfileService.ResolveView(workspace,profileView,options.Date);
             if(profileView.DisplayStart!=v.DisplayStart||profileView.DisplayEnd!=v.DisplayEnd)source=title=="日程"?ViewEngine.Build(w,profileView,options.Date):ViewEngine.Build(w,profileView,options.Date).Where(r=>r.Item?.Type is ItemType.Milestone or ItemType.ManufacturingStart).ToList();
             int pages=policy.PageMode switch{PageMode.FitToOne=>1,PageMode.FixedPageCount=>policy.PageCount,_=>ReportLayoutEngine.RecommendedCount(source.Count,height,policy,1)};

@@ -50,14 +50,12 @@ public static class WorkspaceFile
         foreach(var m in w.Members){CheckName(m.Name);CheckColor(m.Color);}
         if(w.Members.Select(m=>m.Name).Distinct(StringComparer.OrdinalIgnoreCase).Count()!=w.Members.Count)throw new InvalidDataException("メンバー名が重複しています。");
         foreach(var preset in w.StylePresets)StyleEngine.Validate(preset);
+        if(w.TimelineProfiles==null)throw new InvalidDataException("時間軸プロファイルが不正です。");
         // A pagination policy may name a timeline profile, and that profile must exist in this
         // workspace.
         void checkPolicy(PaginationPolicy p){PaginationPolicy.Validate(p);if(p.TimelineProfileId is{} id&&w.TimelineProfiles.All(x=>x.Id!=id))throw new InvalidDataException("出力の時間軸プロファイルがありません。");}
         foreach(var template in w.ReportTemplates){StyleEngine.Validate(template);
             checkPolicy(template.PaginationPolicy);}
-        // This null check runs after checkPolicy has already enumerated TimelineProfiles for
-        // report templates.
-        if(w.TimelineProfiles==null)throw new InvalidDataException("時間軸プロファイルが不正です。");
         foreach(var profile in w.TimelineProfiles)TimelineProfileService.Validate(profile);
         var templateIds=w.TimelineProfiles.Select(p=>p.Id).Concat(w.StylePresets.Select(s=>s.Id)).Concat(w.ReportTemplates.Select(r=>r.Id)).Concat(w.ViewTemplates.Select(v=>v.Id)).Concat(w.Snapshots.Select(s=>s.Id)).ToList();
         if(templateIds.Any(id=>id==Guid.Empty)||templateIds.Distinct().Count()!=templateIds.Count)throw new InvalidDataException("テンプレート・SnapshotのIDが不正です。");
