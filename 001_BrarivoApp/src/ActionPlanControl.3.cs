@@ -51,6 +51,7 @@ public sealed partial class ActionPlanControl : UserControl
         var headerTitle = new TextBlock { Text = "予定の詳細", FontWeight = FontWeights.Bold, FontSize = 14, VerticalAlignment = VerticalAlignment.Center };
         // The close button is added first so it takes the right edge and the title fills the rest
         // of the row.
+        DockPanel.SetDock(closeBtn, Dock.Right);
         headerDock.Children.Add(closeBtn);
         headerDock.Children.Add(headerTitle);
         dp.Children.Add(headerDock);
@@ -72,6 +73,7 @@ public sealed partial class ActionPlanControl : UserControl
 
         // The save button is docked first, on the right, and the delete and copy buttons fill the
         // left.
+        DockPanel.SetDock(saveBtn, Dock.Right);
         footerDock.Children.Add(saveBtn);
         footerDock.Children.Add(deleteCopyPanel);
         dp.Children.Add(footerDock);
@@ -101,6 +103,7 @@ public sealed partial class ActionPlanControl : UserControl
         PopulateTimeChoices(_editStartTime);
         // The time box is added before the date picker so it docks right and the date fills the
         // left.
+        DockPanel.SetDock(_editStartTime, Dock.Right);
         startRow.Children.Add(_editStartTime);
         startRow.Children.Add(_editStartDate);
         content.Children.Add(startRow);
@@ -111,6 +114,7 @@ public sealed partial class ActionPlanControl : UserControl
         _editEndTime.Width = 100;
         _editEndTime.HorizontalAlignment = HorizontalAlignment.Right;
         PopulateTimeChoices(_editEndTime);
+        DockPanel.SetDock(_editEndTime, Dock.Right);
         endRow.Children.Add(_editEndTime);
         endRow.Children.Add(_editEndDate);
         content.Children.Add(endRow);
@@ -131,6 +135,7 @@ public sealed partial class ActionPlanControl : UserControl
         _memoCountText.FontSize = 10;
         _memoCountText.Foreground = Brush("#7E8B83");
         _memoCountText.HorizontalAlignment = HorizontalAlignment.Right;
+        DockPanel.SetDock(_memoCountText, Dock.Right);
         memoHeader.Children.Add(_memoCountText);
         memoHeader.Children.Add(new TextBlock { Text = "メモ", FontSize = 11, FontWeight = FontWeights.SemiBold });
         content.Children.Add(memoHeader);

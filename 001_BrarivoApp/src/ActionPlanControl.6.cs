@@ -76,7 +76,7 @@ public sealed partial class ActionPlanControl : UserControl
         var eventDate = _viewStartDate.AddDays(dayIndex);
 
         // レーンの取得
-        var lanes = _plan.LaneDefinitions;
+        var lanes = _plan.GetLanesForDate(eventDate);
         // With no lanes defined, one placeholder lane fills the column. The new event then gets
         // that placeholder's Id as its LaneId.
         if (lanes.Count == 0) lanes = new List<LaneDefinition> { new LaneDefinition { DisplayName = "通常" } };
@@ -253,6 +253,7 @@ public sealed partial class ActionPlanControl : UserControl
                         clone.ParticipantIds = new List<Guid> { newLane.MemberIds[0] };
                     }
                     _store.AddActionEvent(clone);
+                    CheckExceedsParentTask();
                     _mainWindow.UpdateStatus("予定「" + clone.Title + "」を複製しました");
                     SelectEvent(clone);
                 }

@@ -168,7 +168,7 @@ namespace Brarivo.App
             // on the plan's start date and keeps the copied times unchanged.
             if (_selectedEvent != null && _selectedEvent.EndTime.HasValue)
             {
-                pasted.StartDate = _selectedEvent.StartDate;
+                pasted.StartDate = _selectedEvent.EndDate;
                 pasted.EndDate = _selectedEvent.EndDate;
                 pasted.StartTime = _selectedEvent.EndTime.Value;
                 // The duration comes from the clipboard copy, not the selected event, so the

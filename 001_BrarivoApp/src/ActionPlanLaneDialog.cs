@@ -325,7 +325,7 @@ public sealed class ActionPlanLaneDialog : Window
                 LaneDefinition laneDef = new()
                 {
                     DisplayName = name,
-                    ShortName = name.Length <= 4 ? name : name.Substring(0, 3),
+                    ShortName = name.Length <= 4 ? name : name.Substring(0, 4),
                     MemberIds = memberId.HasValue ? new List<Guid> { memberId.Value } : new List<Guid>(),
                     Color = "#357C80"
                 };

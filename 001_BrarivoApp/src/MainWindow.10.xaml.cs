@@ -439,6 +439,10 @@ public partial class MainWindow : Window
         foreach (var control in new CheckBox[] { summary, schedule, projects, milestones, changes, risks, resources, notes, important, overlay })
             control.Click += (_, _) => RenderPreview();
         blockSelector.SelectionChanged += (_, _) => UpdateBlockPolicy();
+        // The handler is attached first, so the initial selection builds the policy editor; the
+        // first preview is rendered at once.
+        blockSelector.SelectedValue = ReportOptions.BlockKey(CurrentView().Id, "日程");
+        RenderPreview();
         panel.Children.Add(policyEditor);
 
         panel.Children.Add(Group("生成済みページ", new ScrollViewer { MaxHeight = 220, Content = thumbnailPanel }));

@@ -313,8 +313,8 @@ public partial class MainWindow : Window
         var options = new List<Choice<Guid>> { new(Guid.Empty, "Current（現在の計画）") }.Concat(W.Snapshots.Select(state.ToChoice)).ToList();
         // The old side falls back from the last user choice to the baseline, then to the last
         // option. That is the newest listed snapshot, or Current when none exist.
-        var oldChoice = state.OldChoice = new ComboBox(); BindChoices(oldChoice, options); oldChoice.SelectedValue = _comparisonOld ?? W.BaselineSnapshotId ?? options.Last().Value;
-        var newChoice = state.NewChoice = new ComboBox(); BindChoices(newChoice, options); newChoice.SelectedValue = _comparisonNew ?? Guid.Empty;
+        var oldChoice = state.OldChoice = new ComboBox(); BindChoices(oldChoice, options); oldChoice.SelectedValue = _comparisonOld ??= W.BaselineSnapshotId ?? options.Last().Value;
+        var newChoice = state.NewChoice = new ComboBox(); BindChoices(newChoice, options); newChoice.SelectedValue = _comparisonNew ??= Guid.Empty;
         Field(left, "比較元（旧）", oldChoice); Field(left, "比較先（新）", newChoice);
         var mode = state.Mode = Options(new[] { "重ね表示", "上下比較", "差分一覧" }, "差分一覧"); Field(left, "表示方法", mode);
         var title = state.Title = Heading("", 16); DockPanel.SetDock(title, Dock.Top); right.Children.Add(title);
@@ -331,9 +331,9 @@ public partial class MainWindow : Window
             // Current is captured fresh on every redraw, so unsaved edits are always included.
             Snapshot? old = _comparisonOld == Guid.Empty ? ComparisonEngine.Capture(W, "Current", null, null) : W.Snapshots.FirstOrDefault(s => s.Id == _comparisonOld);
             Snapshot? now = _comparisonNew == Guid.Empty ? ComparisonEngine.Capture(W, "Current", null, null) : W.Snapshots.FirstOrDefault(s => s.Id == _comparisonNew);
-            // old is dereferenced only when now is non-null. A stored Id that no longer matches a
-            // snapshot reaches the null check on the next line.
-            title.Text = now == null ? "比較している計画がありません" : $"{old!.Name} → {now.Name}";
+            // A stored Id that no longer matches a snapshot leaves that side null, and the page
+            // then asks for both sides.
+            title.Text = old == null || now == null ? "比較している計画がありません" : $"{old.Name} → {now.Name}";
             if (old == null || now == null) { result.Content = Note("比較元と比較先を選択してください。"); return; }
             if (Equals(mode.SelectedItem, "差分一覧"))
             {

@@ -55,7 +55,7 @@ void New(){SavedItem item=report?new ReportTemplate(){Name="新しいレポー�
 void Duplicate(){if(list.SelectedValue is not Guid sourceId)return;SavedItem item=report?(ReportTemplate)WorkspaceFile.Clone(W.ReportTemplates.Find(t=>t.Id==sourceId)!):(StylePreset)WorkspaceFile.Clone(W.StylePresets.Find(i=>i.Id==sourceId)!);item.Id=Guid.NewGuid();item.Name+=" 複製";if(item is ReportTemplate r){r.IsBuiltIn=false;ApplyAction("レポートテンプレートを複製",()=>{W.ReportTemplates.Add(r);ReflectPresetLibraries();Show(r.Id);Rebuild();});}else{StylePreset p=(StylePreset)item;p.IsBuiltIn=false;ApplyAction("スタイルプリセットを複製",()=>{W.StylePresets.Add(p);ReflectPresetLibraries();Show(p.Id);Rebuild();});}Show(item.Id);}
 // Because && binds tighter than ||, the calendar check applies only to report libraries; the slide
 // check and pagination-link check run for style presets too.
-bool Has(Guid id)=>report&&W.CalendarTemplates.Any(t=>t.ReportTemplateId==id)||W.Slides.Any(s=>s.ReportTemplateId==id)||W.ReportTemplates.Exists(t=>t.Id==id&&t.PaginationLinkedPresetId!=null);
+bool Has(Guid id)=>report&&W.CalendarTemplates.Any(t=>t.ReportTemplateId==id)||W.Slides.Any(s=>s.ReportTemplateId==id)||W.ReportTemplates.Exists(t=>t.PaginationLinkedPresetId==id);
 // The last report template cannot be removed, and items still in use are refused before the
 // confirmation dialog. Style deletion also clears preset references on schedule items, memos and
 // bar chart settings, and rebuilds only if one of them was styled.

@@ -30,7 +30,7 @@ public sealed class ActionPlan
     public LaneDefinition EnsureLaneForMember(Member member)
     {
         var lane = DayLanes.FirstOrDefault(l => l.MemberIds.Count == 1 && l.MemberIds[0] == member.Id);
-        if (lane == null) DayLanes.Add(lane = new LaneDefinition { DisplayName = member.Name, ShortName = member.Name.Length <= 4 ? member.Name : member.Name[..3], MemberIds = [member.Id], Color = member.Color });
+        if (lane == null) DayLanes.Add(lane = new LaneDefinition { DisplayName = member.Name, ShortName = member.Name.Length <= 4 ? member.Name : member.Name[..4], MemberIds = [member.Id], Color = member.Color });
         return lane;
     }
 
