@@ -13,7 +13,7 @@ using Brarivo.Core;
 namespace Brarivo.App;
 public partial class MainWindow : Window
 {
-private sealed partial class fi
+private sealed partial class UiVerificationScope
 {
 internal bool IsTypedRowItem(ScheduleItem i){Guid a = i.Id;
         Guid? b = typedRow.Id;
@@ -59,10 +59,10 @@ internal bool IsTypedRowItem4(ScheduleItem i){Guid a = i.Id;
         }
         return a == b.GetValueOrDefault();}
 internal void DelayChangedItem(Workspace w){List<ScheduleItem> c = w.ScheduleItems;
-        Func<ScheduleItem, bool> d = ave;
+        Func<ScheduleItem, bool> d = changedItemFilter;
         if (d == null)
         {
-          d = ave = new Func<ScheduleItem, bool>(IsChangedItem);
+          d = changedItemFilter = new Func<ScheduleItem, bool>(IsChangedItem);
         }
         // Single throws unless exactly one item has the changed Id.
         ScheduleItem g = System.Linq.Enumerable.Single(c, d);
@@ -497,7 +497,7 @@ private sealed class TemplateChoiceMatch
 public Choice<Guid> choice;
 internal bool Matches(ViewTemplate v){return v.Id == choice.Value;}
 }
-private sealed partial class fz
+private sealed partial class SettingsPageState
 {
 public MainWindow owner;
 public DataGrid grid;

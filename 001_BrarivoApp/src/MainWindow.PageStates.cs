@@ -13,21 +13,21 @@ namespace Brarivo.App;
 
 public partial class MainWindow : Window
 {
-    private sealed partial class eh
+    private sealed partial class OutputPageState
     {
-        public MainWindow apk = null!;
+        public MainWindow owner = null!;
         public HashSet<string> editedPolicies = null!;
         public TextBlock status = null!, previewInfo = null!;
         public Action render = null!, refresh = null!;
-        internal void aqa(int index) { apk._outputSlideIndex = index; render(); }
-        internal void aqb() => refresh();
-        internal void RefreshPreview_Click(object sender, RoutedEventArgs e) => aqb();
+        internal void ShowSlide(int index) { owner._outputSlideIndex = index; render(); }
+        internal void RefreshStatus() => refresh();
+        internal void RefreshPreview_Click(object sender, RoutedEventArgs e) => RefreshStatus();
     }
 
     private sealed class PolicyKeyScope
     {
         public string Key = "";
-        public eh Page = null!;
+        public OutputPageState Page = null!;
 
         /// <summary>
         /// Policy keys are prefixed with the template id and a slash. This matches every key that
@@ -48,8 +48,8 @@ public partial class MainWindow : Window
             Scope.Page.editedPolicies.Add(Scope.Key);
             try
             {
-                Scope.Page.apk._outputOptions.BlockPolicies[Scope.Key] = LocalEditor.Read();
-                Scope.Page.aqb();
+                Scope.Page.owner._outputOptions.BlockPolicies[Scope.Key] = LocalEditor.Read();
+                Scope.Page.RefreshStatus();
             }
             catch (Exception ex)
             {
@@ -62,9 +62,9 @@ public partial class MainWindow : Window
     private sealed class PageIndexScope
     {
         public int Index;
-        public eh Page = null!;
+        public OutputPageState Page = null!;
 
-        internal void Select_Click(object sender, RoutedEventArgs e) => Page.aqa(Index);
+        internal void Select_Click(object sender, RoutedEventArgs e) => Page.ShowSlide(Index);
     }
 
     private sealed class TemplateIdMatch
@@ -357,12 +357,12 @@ public partial class MainWindow : Window
         internal void Content_SizeChanged(object sender, SizeChangedEventArgs e) => Owner.Run(Compare);
     }
 
-    private sealed partial class es
+    private sealed partial class CompareScope
     {
         public HashSet<Guid> visible = null!;
         public Workspace old = null!;
         public Workspace current = null!;
         public List<ScheduleRow> currentRows = null!;
-        public ComparisonState ath = null!;
+        public ComparisonState state = null!;
     }
 }

@@ -114,7 +114,7 @@ partial class MainWindow
         var edited = new HashSet<string>();
         var status = Note("");
         optionsPanel.Children.Add(status);
-        var page = new eh { apk = this, editedPolicies = edited, status = status, previewInfo = previewInfo };
+        var page = new OutputPageState { owner = this, editedPolicies = edited, status = status, previewInfo = previewInfo };
         page.render = RenderOutputPreview; page.refresh = Status;
         // The handler is attached before the initial selection is set, so StoreAndRefresh also
         // runs for the default "日程" block.

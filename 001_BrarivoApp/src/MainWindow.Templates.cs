@@ -70,7 +70,7 @@ public partial class MainWindow
 	{
 		OtherPage.Children.Clear();
 		if(_pageDrafts.TryGetValue("設定",out var draft)&&draft.Dirty()&&_pageCache.TryGetValue("設定",out var cached)){_syncSettingsMembers?.Invoke();OtherPage.Children.Add(cached);return;}
-		var s=new fz{owner=this};var panel=new StackPanel{Margin=new(18),MaxWidth=820,HorizontalAlignment=HorizontalAlignment.Left};
+		var s=new SettingsPageState{owner=this};var panel=new StackPanel{Margin=new(18),MaxWidth=820,HorizontalAlignment=HorizontalAlignment.Left};
 		var page=new ScrollViewer{Content=panel,VerticalScrollBarVisibility=ScrollBarVisibility.Auto};OtherPage.Children.Add(page);_pageCache["設定"]=page;
 		panel.Children.Add(Heading("設定"));
 		s.name=new TextBox{Text=W.Name};Field(panel,"ワークスペース名",s.name);

@@ -348,7 +348,7 @@ namespace Brarivo.App
                 var task = slide.Shapes.First(s => s.Kind == "roundRect");
                 int sampleWidth = Math.Min(180, (int)task.Width), sampleHeight = (int)task.Height; var pixels = new byte[sampleWidth * sampleHeight * 4];
                 render.CopyPixels(new Int32Rect((int)task.X, (int)task.Y, sampleWidth, sampleHeight), pixels, sampleWidth * 4, 0);
-                Audit(Enumerable.Range(0, pixels.Length / 4).Count(new fi { pixels = pixels }.IsDarkPixel) > 5, "大きいスタイル文字もレポートのバー上へ実描画");
+                Audit(Enumerable.Range(0, pixels.Length / 4).Count(new UiVerificationScope { pixels = pixels }.IsDarkPixel) > 5, "大きいスタイル文字もレポートのバー上へ実描画");
                 PowerPointWriter.Write(Path.Combine(output, "phase4-7-report.pptx"), _outputSlides);
                 Audit(File.Exists(Path.Combine(output, "phase4-7-report.pptx")), "プレビューと同じ描画データからPPTXを生成");
                 VisualChildren<ComboBox>(OtherPage).First(c => c.Items.Contains("A4横")).SelectedItem = "A4横"; await WaitForRenderAsync();

@@ -11,13 +11,13 @@ public partial class MainWindow
     /// <summary>A validation message, reported like any other failed operation.</summary>
     void Error(string message) => Error(new InvalidDataException(message));
 
-    private sealed partial class fi
+    private sealed partial class UiVerificationScope
     {
         public GridRow typedRow = null!;
         public Guid changed;
         public ReportSlide slide = null!;
         public byte[] pixels = null!;
         public Guid customId;
-        public Func<ScheduleItem, bool>? ave;
+        public Func<ScheduleItem, bool>? changedItemFilter;
     }
 }
