@@ -11,7 +11,7 @@ public static Workspace At(Workspace w,Guid?snapshotId)
  foreach(var id in result.ScheduleItems.SelectMany(i=>i.AssigneeIds).Distinct().Where(id=>result.Members.All(m=>m.Id!=id)).ToList())result.Members.Add(WorkspaceFile.Clone(w.Members.FirstOrDefault(m=>m.Id==id)??new(){Id=id,Name="過去の担当者 "+id.ToString()[..8]}));return result;}
 public static List<ScheduleDiff> Diff(Workspace old,Workspace current)
 {var result=new List<ScheduleDiff>();var before=old.ScheduleItems.ToDictionary(i=>i.Id);var after=current.ScheduleItems.ToDictionary(i=>i.Id);
- string MemberNames(Workspace on,IEnumerable<Guid>ids)=>string.Join("、",ids.Order().Select(or=>on.Members.FirstOrDefault(to=>to.Id==or)?.Name??or.ToString()));
+ string MemberNames(Workspace workspace,IEnumerable<Guid>ids)=>string.Join("、",ids.Order().Select(memberId=>workspace.Members.FirstOrDefault(m=>m.Id==memberId)?.Name??memberId.ToString()));
  string Days(double days)=>$"{days:+0;-0;0}日";
  // The union of both id sets covers items present on only one side, which are reported once as new
  // or deleted with no field rows.

@@ -88,15 +88,15 @@ public static class ReportEngine{
                     slide.Shapes.Add(new("text",margin+taskWidth,y+pad,tableWidth-taskWidth-3,Math.Max(.1,rowH-2*pad),"","",$"{row.Assignees} {row.Start:MM/dd}–{row.End:MM/dd} {row.Progress}%","#233444",fs,template.Font));
                     if(!style.PowerPointVisible&&!row.IsHeading)continue;
                     if(row.End<axis.Start||row.Start>=axis.EndExclusive)continue;
-                    double l=col(row.Start),r2=col(row.End.AddDays(1)),h=layout.BarHeight;
+                    double l=col(row.Start),right=col(row.End.AddDays(1)),h=layout.BarHeight;
                     // Baselineを背面に描き、Actualを前面にする。
                     if(options.Overlay&&baseline!=null&&row.Item is ScheduleItem liveItem){var before=baseline.ScheduleItems.FirstOrDefault(i=>i.Id==liveItem.Id);if(before!=null)slide.Shapes.Add(new("rect",col(before.StartDate),y+rowH*.8,Math.Max(2,col(before.EndDate.AddDays(1))-col(before.StartDate)),rowH*.15,"#BBC0BA","","","#233444",12,"Yu Gothic UI",false,1));}
-                    string fill=style.UseProjectColor?row.Color:style.Fill;if(v.ShowLateTask&&row.Item is ScheduleItem item&&ViewEngine.IsLate(item,options.Date))fill="#C9786D";var shape=StyleEngine.Shape(style,row.Item?.Type??ItemType.Group);double barWidth=Math.Max(2,Math.Min(gx+gw-l,r2-l));if(shape is "Diamond" or "Ellipse" or "ManufacturingStart"){barWidth=layout.SymbolSize;l=Math.Clamp(l-h/2,gx,gx+gw-h);}
+                    string fill=style.UseProjectColor?row.Color:style.Fill;if(v.ShowLateTask&&row.Item is ScheduleItem item&&ViewEngine.IsLate(item,options.Date))fill="#C9786D";var shape=StyleEngine.Shape(style,row.Item?.Type??ItemType.Group);double barWidth=Math.Max(2,Math.Min(gx+gw-l,right-l));if(shape is "Diamond" or "Ellipse" or "ManufacturingStart"){barWidth=layout.SymbolSize;l=Math.Clamp(l-h/2,gx,gx+gw-h);}
                     // 差分はシェイプ本体を赤枠にする。
                     StylePreset pptStyle=WorkspaceFile.Clone(style);
                     if(options.Overlay&&baseline!=null&&row.Item is ScheduleItem liveChanged){var before=baseline.ScheduleItems.FirstOrDefault(i=>i.Id==liveChanged.Id);if(before is not null&&(before.StartDate!=row.Start||before.EndDate!=row.End)){(pptStyle.Border,pptStyle.BorderWidth)=("#C9786D",2);}}
                     AddSymbol(slide.Shapes,shape,l,y+pad,barWidth,h,fill,pptStyle,layout.SymbolSize*.45);
-                    if(style.LabelPosition!="None"){bool inside=style.LabelPosition=="Outside"||shape is "Diamond" or "Ellipse" or "ManufacturingStart";double x2=inside?l+barWidth+3:l+3,x3=inside?gx+gw-x2:barWidth-6;if(x3>8)slide.Shapes.Add(new("text",x2,style.LabelPosition=="Above"?y:y+pad,x3,Math.Max(.1,rowH-2*pad),"","",style.Icon+row.Label,style.TextColor,Math.Min(style.FontSize,layout.FontSize),style.Font,style.Bold));}
+                    if(style.LabelPosition!="None"){bool outside=style.LabelPosition=="Outside"||shape is "Diamond" or "Ellipse" or "ManufacturingStart";double labelX=outside?l+barWidth+3:l+3,labelWidth=outside?gx+gw-labelX:barWidth-6;if(labelWidth>8)slide.Shapes.Add(new("text",labelX,style.LabelPosition=="Above"?y:y+pad,labelWidth,Math.Max(.1,rowH-2*pad),"","",style.Icon+row.Label,style.TextColor,Math.Min(style.FontSize,layout.FontSize),style.Font,style.Bold));}
                     if(style.DatePosition!="None"){double dx=style.DatePosition=="Inside"?l+2:l+barWidth+2,dw=style.DatePosition=="Inside"?barWidth-4:gx+gw-dx;if(dw>8)slide.Shapes.Add(new("text",dx,y+rowH-Math.Min(11,rowH*.4),dw,Math.Min(10,rowH*.4),"","",$"{row.Start:MM/dd}–{row.End:MM/dd}",style.TextColor,Math.Min(7,layout.FontSize),style.Font));}
                     if(row.Item != null) positions[row.Item.Id]=(l,l+barWidth,y+pad+h/2);
                 }

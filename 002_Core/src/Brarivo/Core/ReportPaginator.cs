@@ -1,4 +1,4 @@
-using System.Runtime.CompilerServices; namespace Brarivo.Core;
+namespace Brarivo.Core;
 public static class ReportPaginator{
  /// <summary>
  /// Always returns exactly count pages, with count clamped to 1–100, and returns empty pages when

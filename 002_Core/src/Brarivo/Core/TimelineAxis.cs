@@ -1,5 +1,3 @@
-using System.Runtime.InteropServices;
-
 namespace Brarivo.Core;
 
 public sealed class TimelineAxis
@@ -15,7 +13,7 @@ public sealed class TimelineAxis
     public TimelineAxis(DateTime start, DateTime end, TimelineProfile profile, double availableWidth = 600, DateTime? today = null, DateTime? anchorDate = null)
     {
         // The end date is inclusive, so EndExclusive is one day past it.
-        Brarivo.Core.WorkspaceFile.CheckDates(start,end); Start=start.Date; EndExclusive=end.Date.AddDays(1); double x=0;
+        WorkspaceFile.CheckDates(start,end); Start=start.Date; EndExclusive=end.Date.AddDays(1); double x=0;
         foreach(var seg in TimelineRangeCalculator.Calculate(profile,Start,EndExclusive,today ?? DateTime.Today,anchorDate))
         {
             // A boundary is recorded only between segments, at the x where the next segment
@@ -45,7 +43,7 @@ public sealed class TimelineAxis
         // Prefix cells are built at the width of the first saved cell, clamped to 8–500, and the
         // same scale, with a year column mapped through TimeScale.Mixed, so the extension keeps
         // the same column pitch.
-        if(start<source.Start){var before=new TimelineAxis(start,source.Start.AddDays(-1),new TimelineProfile{Name=profile.Name,WeekStart=profile.WeekStart,AnchorMode=AnchorMode.ViewStartDate,Segments=[new(){ScaleType=(TimelineScaleType)(source.Cells[0].Scale==TimeScale.Year?TimeScale.Mixed:source.Cells[0].Scale),IsUntilEnd=true,ColumnWidth=System.Math.Clamp(source.Cells[0].Width,8,500)}]},availableWidth:600);
+        if(start<source.Start){var before=new TimelineAxis(start,source.Start.AddDays(-1),new TimelineProfile{Name=profile.Name,WeekStart=profile.WeekStart,AnchorMode=AnchorMode.ViewStartDate,Segments=[new(){ScaleType=(TimelineScaleType)(source.Cells[0].Scale==TimeScale.Year?TimeScale.Mixed:source.Cells[0].Scale),IsUntilEnd=true,ColumnWidth=Math.Clamp(source.Cells[0].Width,8,500)}]},availableWidth:600);
          // Rescaling by the first source cell's width against the first new cell's width makes the
          // joined columns match even after the clamp, and the prefix width then shifts every saved
          // cell right.
@@ -53,7 +51,7 @@ public sealed class TimelineAxis
         cells.AddRange(source.Cells.Select(c=>c with{X=c.X+prefix}));double width=prefix+source.Width;
         // The suffix starts at source.EndExclusive, which the constructor already treats as
         // inclusive end plus one day, so it begins on the first day after the saved range.
-        if(end>=source.EndExclusive){var after=new TimelineAxis(source.EndExclusive,end,new TimelineProfile{Name=profile.Name,WeekStart=profile.WeekStart,AnchorMode=AnchorMode.ViewStartDate,Segments=[new(){ScaleType=(TimelineScaleType)(source.Cells[^1].Scale==TimeScale.Year?TimeScale.Mixed:source.Cells[^1].Scale),IsUntilEnd=true,ColumnWidth=System.Math.Clamp(source.Cells[^1].Width,8,500)}]},availableWidth:600);
+        if(end>=source.EndExclusive){var after=new TimelineAxis(source.EndExclusive,end,new TimelineProfile{Name=profile.Name,WeekStart=profile.WeekStart,AnchorMode=AnchorMode.ViewStartDate,Segments=[new(){ScaleType=(TimelineScaleType)(source.Cells[^1].Scale==TimeScale.Year?TimeScale.Mixed:source.Cells[^1].Scale),IsUntilEnd=true,ColumnWidth=Math.Clamp(source.Cells[^1].Width,8,500)}]},availableWidth:600);
             double factor=source.Cells[^1].Width/after.Cells[0].Width;cells.AddRange(after.Cells.Select(c=>c with{X=width+c.X*factor,Width=c.Width*factor}));width+=after.Width*factor;}
         return new TimelineAxis(cells,source.Boundaries.Select(x=>x+prefix),width);
     }
