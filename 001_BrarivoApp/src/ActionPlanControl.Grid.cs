@@ -57,10 +57,10 @@ public sealed partial class ActionPlanControl : UserControl
         int periodDaysInclusive = Math.Max(1, (_plan.EndDate.Date - _plan.StartDate.Date).Days + 1);
         
         // Fixed 1-week (7 days) preceding window before designated start date
-        _viewStartDate = _plan.StartDate.Date.AddDays(-7);
+        _viewStartDate = _plan.StartDate.Date.AddDays(-BufferBeforeDays);
         // The view is the seven lead-in days, the period itself, and BufferAfterDays trailing
         // days.
-        _totalViewDays = 7 + periodDaysInclusive + BufferAfterDays;
+        _totalViewDays = BufferBeforeDays + periodDaysInclusive + BufferAfterDays;
 
         // Each lane gets about 95 wide, with at least 180 per day. For example, one lane is 180
         // wide and three lanes are 285.
@@ -405,7 +405,7 @@ public sealed partial class ActionPlanControl : UserControl
                 if (_gridScroll.ExtentWidth > 0)
                 {
                     // Scrolls to the plan start, with 80 of the lead-in left visible on the left.
-                    double targetOffset = Math.Max(0, 7 * _colWidth - 80);
+                    double targetOffset = Math.Max(0, BufferBeforeDays * _colWidth - 80);
                     _gridScroll.ScrollToHorizontalOffset(targetOffset);
                 }
             }), System.Windows.Threading.DispatcherPriority.Loaded);
@@ -418,7 +418,7 @@ public sealed partial class ActionPlanControl : UserControl
         {
             // The plan start sits after the fixed seven-day lead-in, so its X is seven column
             // widths. For example, with a 190-wide column it sits at 1330.
-            double offsetStart = 7 * _colWidth;
+            double offsetStart = BufferBeforeDays * _colWidth;
 
             // A. START DATE BOUNDARY: Teal interactive draggable line + handle
             var startLineHeader = new Line { X1 = offsetStart, Y1 = 0, X2 = offsetStart, Y2 = topHeadersHeight, Stroke = Brush("#1E585B"), StrokeThickness = 3.0 };
@@ -475,7 +475,7 @@ public sealed partial class ActionPlanControl : UserControl
             _headerCanvas.Children.Add(startHandle);
 
             // B. END DATE BOUNDARY: Teal interactive draggable line + handle
-            double offsetEnd = (7 + periodDaysInclusive) * _colWidth;
+            double offsetEnd = (BufferBeforeDays + periodDaysInclusive) * _colWidth;
             var endLineHeader = new Line { X1 = offsetEnd, Y1 = 0, X2 = offsetEnd, Y2 = topHeadersHeight, Stroke = Brush("#1E585B"), StrokeThickness = 3.0 };
             var endLineGrid = new Line { X1 = offsetEnd, Y1 = 0, X2 = offsetEnd, Y2 = totalGridHeight, Stroke = Brush("#1E585B"), StrokeThickness = 3.0 };
             _headerCanvas.Children.Add(endLineHeader);
@@ -539,7 +539,7 @@ public sealed partial class ActionPlanControl : UserControl
                 if (pb <= _plan.StartDate.Date || pb > _plan.EndDate.Date.AddDays(1)) continue;
 
                 int pbOffsetDays = (pb.Date - _plan.StartDate.Date).Days;
-                double pbOffsetX = (7 + pbOffsetDays) * _colWidth;
+                double pbOffsetX = (BufferBeforeDays + pbOffsetDays) * _colWidth;
 
                 var pbLineHeader = new Line { X1 = pbOffsetX, Y1 = 0, X2 = pbOffsetX, Y2 = topHeadersHeight, Stroke = Brush("#B56A5F"), StrokeThickness = 2.5, StrokeDashArray = new DoubleCollection { 4, 3 } };
                 var pbLineGrid = new Line { X1 = pbOffsetX, Y1 = 0, X2 = pbOffsetX, Y2 = totalGridHeight, Stroke = Brush("#B56A5F"), StrokeThickness = 2.5, StrokeDashArray = new DoubleCollection { 4, 3 } };
