@@ -141,7 +141,7 @@ public sealed partial class ActionPlanControl : UserControl
             bool isSaturday = date.DayOfWeek == DayOfWeek.Saturday;
             bool isSunday = date.DayOfWeek == DayOfWeek.Sunday;
 
-            string holidayColor = isSunday ? "#C53030" : isSaturday ? "#2B6CB0" : (isInCurrentPeriod ? "#233444" : "#8A948E");
+            string headerTextColor = isSunday ? "#C53030" : isSaturday ? "#2B6CB0" : (isInCurrentPeriod ? "#233444" : "#8A948E");
             string headerBrushHex = isInCurrentPeriod ? (isSunday ? "#FBECEB" : isSaturday ? "#EBF2F8" : "#F4F0E6") : (isSunday ? "#F5E6E6" : isSaturday ? "#E6EDF5" : "#EBE7DD");
 
             // === Top Date Header Block (Right-Clickable) ===
@@ -162,7 +162,7 @@ public sealed partial class ActionPlanControl : UserControl
                 Text = $"{date:M/d (ddd)}" + (isInCurrentPeriod ? "" : " [外]"),
                 FontWeight = isInCurrentPeriod ? FontWeights.Bold : FontWeights.Normal,
                 FontSize = 11,
-                Foreground = Brush(holidayColor),
+                Foreground = Brush(headerTextColor),
                 HorizontalAlignment = HorizontalAlignment.Center
             };
             headerDateBorder.Child = headerText;

@@ -78,10 +78,10 @@ public sealed partial class ActionPlanControl : UserControl
         // offset of 200, the new offset is max(0, 200 − 280) = 0.
         scrollPrevBtn.Click += (_, _) => _gridScroll.ScrollToHorizontalOffset(Math.Max(0, _gridScroll.HorizontalOffset - _colWidth * 2));
 
-        var todayScrollBtn = new Button { Content = "計画開始日", Height = 28, Padding = new Thickness(8, 0, 8, 0), Margin = new Thickness(0, 0, 4, 0), ToolTip = "計画の開始日位置へスクロール" };
+        var planStartScrollBtn = new Button { Content = "計画開始日", Height = 28, Padding = new Thickness(8, 0, 8, 0), Margin = new Thickness(0, 0, 4, 0), ToolTip = "計画の開始日位置へスクロール" };
         // Jumps to a fixed offset of seven columns. This assumes the timeline draws one week of
         // columns before the plan start date. With _colWidth = 140 the target offset is 980.
-        todayScrollBtn.Click += (_, _) => _gridScroll.ScrollToHorizontalOffset(BufferBeforeDays * _colWidth);
+        planStartScrollBtn.Click += (_, _) => _gridScroll.ScrollToHorizontalOffset(BufferBeforeDays * _colWidth);
 
         var scrollNextBtn = new Button { Content = "次の日程 ▶", Height = 28, Padding = new Thickness(8, 0, 8, 0), Margin = new Thickness(0, 0, 10, 0), ToolTip = "日程表を次へ横スクロール（翌週・未来日程）" };
         // There is no upper clamp here because ScrollViewer itself limits the offset to the
@@ -89,7 +89,7 @@ public sealed partial class ActionPlanControl : UserControl
         scrollNextBtn.Click += (_, _) => _gridScroll.ScrollToHorizontalOffset(_gridScroll.HorizontalOffset + _colWidth * 2);
 
         periodPanel.Children.Add(scrollPrevBtn);
-        periodPanel.Children.Add(todayScrollBtn);
+        periodPanel.Children.Add(planStartScrollBtn);
         periodPanel.Children.Add(scrollNextBtn);
         periodPanel.Children.Add(prevBtn);
         periodPanel.Children.Add(nextBtn);
