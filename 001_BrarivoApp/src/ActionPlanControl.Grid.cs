@@ -445,7 +445,7 @@ public sealed partial class ActionPlanControl : UserControl
                 if (isDraggingStart)
                 {
                     var pos = ev.GetPosition(_gridCanvas);
-                    double droppedX = Math.Max(0, Math.Min(pos.X, _viewStartDate.AddDays(_totalViewDays).Subtract(_viewStartDate).TotalDays * _colWidth));
+                    double droppedX = Math.Max(0, Math.Min(pos.X, _totalViewDays * _colWidth));
                     // Snaps the pointer to the nearest day boundary, counted from the view start.
                     // Half a column is the rounding threshold, so a pointer at X=1420 with
                     // 190-wide columns gives round(7.47)=7, the plan start itself.
@@ -500,7 +500,7 @@ public sealed partial class ActionPlanControl : UserControl
                 if (isDraggingEnd)
                 {
                     var pos = ev.GetPosition(_gridCanvas);
-                    double droppedX = Math.Max(0, Math.Min(pos.X, _viewStartDate.AddDays(_totalViewDays).Subtract(_viewStartDate).TotalDays * _colWidth));
+                    double droppedX = Math.Max(0, Math.Min(pos.X, _totalViewDays * _colWidth));
                     // The end handle sits on the right edge of the last day, so that day is one before the boundary.
                     int droppedOffsetDays = (int)Math.Round(droppedX / _colWidth) - 1;
                     var candidateEndDate = _viewStartDate.Date.AddDays(droppedOffsetDays);
@@ -569,7 +569,7 @@ public sealed partial class ActionPlanControl : UserControl
                     if (isDraggingPb)
                     {
                         var pos = ev.GetPosition(_gridCanvas);
-                        double droppedX = Math.Max(0, Math.Min(pos.X, _viewStartDate.AddDays(_totalViewDays).Subtract(_viewStartDate).TotalDays * _colWidth));
+                        double droppedX = Math.Max(0, Math.Min(pos.X, _totalViewDays * _colWidth));
                         int droppedOffsetDays = (int)Math.Round(droppedX / _colWidth);
                         var candidatePb = _viewStartDate.Date.AddDays(droppedOffsetDays);
 
@@ -588,8 +588,7 @@ public sealed partial class ActionPlanControl : UserControl
                             else
                             {
                                 // Auto-add default 7 days legacy breaks first, then switch new coordinate
-                                var defaultBreaks = pageBreakList.ToList();
-                                var newBreaks = defaultBreaks.Where(b => b.Date != localTargetPb.Date).ToList();
+                                var newBreaks = pageBreakList.Where(b => b.Date != localTargetPb.Date).ToList();
                                 newBreaks.Add(candidatePb);
                                 _plan.PageBreaks = newBreaks.OrderBy(b => b).ToList();
                                 localTargetPb = candidatePb;
