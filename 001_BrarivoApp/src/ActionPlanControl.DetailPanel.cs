@@ -228,10 +228,8 @@ public sealed partial class ActionPlanControl : UserControl
         _viewMode = mode;
         // Saved on every switch so the next LoadPlan restores the same mode.
         W.Settings.ActionPlanViewMode = mode;
-        // The toggles are assigned elsewhere; the null-forgiving operator assumes they exist
-        // before any view mode is set.
-        _individualViewToggle!.IsChecked = mode == "Individual";
-        _mergeViewToggle!.IsChecked = mode == "Merged";
+        _individualViewToggle.IsChecked = mode == "Individual";
+        _mergeViewToggle.IsChecked = mode == "Merged";
 
         _individualViewToggle.Background = mode == "Individual" ? Brush("#4E8D91") : Brushes.Transparent;
         _individualViewToggle.Foreground = mode == "Individual" ? Brushes.White : Brush("#233444");
@@ -256,16 +254,16 @@ public sealed partial class ActionPlanControl : UserControl
                 // project still shows its name with no project prefix and "未設定".
                 var project = W.Projects.FirstOrDefault(p => p.Id == _plan.ParentProjectId);
                 _breadcrumbText.Text = "← " + (project != null ? project.Name + " / " : "") + task.Name;
-                _parentProjectText!.Text = "関連プロジェクト: " + (project?.Name ?? "未設定");
+                _parentProjectText.Text = "関連プロジェクト: " + (project?.Name ?? "未設定");
                 _breadcrumbButton.Visibility = Visibility.Visible;
-                _openParentProjectButton!.Visibility = Visibility.Visible;
+                _openParentProjectButton.Visibility = Visibility.Visible;
                 return;
             }
         }
         _breadcrumbText.Text = "独立した行動計画（上位タスクなし）";
-        _parentProjectText!.Text = "上位プロジェクト連携なし";
+        _parentProjectText.Text = "上位プロジェクト連携なし";
         _breadcrumbButton.Visibility = Visibility.Collapsed;
-        _openParentProjectButton!.Visibility = Visibility.Collapsed;
+        _openParentProjectButton.Visibility = Visibility.Collapsed;
     }
 
     private void PlanSelector_SelectionChanged(object sender, SelectionChangedEventArgs e)
