@@ -27,8 +27,8 @@ namespace Brarivo.App
         private readonly TextBlock _periodLabel = new();
         private readonly ComboBox _participantFilterCombo = new();
         private readonly ComboBox _activityFilterCombo = new();
-        private readonly System.Windows.Controls.Primitives.ToggleButton _mergeViewToggle = new();
-        private readonly System.Windows.Controls.Primitives.ToggleButton _individualViewToggle = new();
+        private readonly ToggleButton _mergeViewToggle = new();
+        private readonly ToggleButton _individualViewToggle = new();
         private readonly CheckBox _pageBreakCheck = new();
 
         private readonly Border _cornerBorder = new();
