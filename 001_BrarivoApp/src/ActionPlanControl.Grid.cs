@@ -269,10 +269,10 @@ public sealed partial class ActionPlanControl : UserControl
             var dayNormalEvents = normalEvents.Where(e => e.StartDate.Date == date.Date && e.StartTime != null).ToList();
             foreach (var evt in dayNormalEvents)
             {
-                // Events are clipped to the visible hour range. The null-forgiving operators
-                // assume every grid event has both times set.
-                double startH = Math.Max(startHour, evt.StartTime!.Value.TotalHours);
-                double endH = Math.Min(endHour, evt.EndTime!.Value.TotalHours);
+                // Events are clipped to the visible hour range. Every grid event is assumed to
+                // have both times set.
+                double startH = Math.Max(startHour, evt.StartTime.Value.TotalHours);
+                double endH = Math.Min(endHour, evt.EndTime.Value.TotalHours);
                 // Zero-length or fully out-of-range events still get half an hour so they remain
                 // visible.
                 if (endH <= startH) endH = startH + 0.5; // Ensure minimum visuals
