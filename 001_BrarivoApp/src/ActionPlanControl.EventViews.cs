@@ -489,8 +489,8 @@ public sealed partial class ActionPlanControl : UserControl
         // but stay in the list.
         foreach (var memberId in _selectedParticipantIds.ToList())
         {
-            var name = W.Members.FirstOrDefault(x => x.Id == memberId);
-            if (name == null) continue;
+            var member = W.Members.FirstOrDefault(x => x.Id == memberId);
+            if (member == null) continue;
 
             var chip = new Border
             {
@@ -502,7 +502,7 @@ public sealed partial class ActionPlanControl : UserControl
                 Margin = new Thickness(2)
             };
             var innerSp = new StackPanel { Orientation = Orientation.Horizontal };
-            innerSp.Children.Add(new TextBlock { Text = name.Name, FontSize = 10, VerticalAlignment = VerticalAlignment.Center });
+            innerSp.Children.Add(new TextBlock { Text = member.Name, FontSize = 10, VerticalAlignment = VerticalAlignment.Center });
             var delBtn = new Button
             {
                 Content = "✕",
