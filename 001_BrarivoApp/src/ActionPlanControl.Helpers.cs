@@ -36,8 +36,7 @@ public sealed partial class ActionPlanControl : UserControl
         var targetMembers = W.Members.Where(m => !m.IsArchived || currentLane.MemberIds.Contains(m.Id));
         foreach (var m in targetMembers)
         {
-            var visualLane = currentLane;
-            var isAssigned = visualLane.MemberIds.Contains(m.Id);
+            var isAssigned = currentLane.MemberIds.Contains(m.Id);
 
             var memberItem = new MenuItem
             {
