@@ -215,7 +215,7 @@ public sealed partial class ActionPlanControl : UserControl
     {
         // Assumes the grid begins seven columns before the plan's first day, so the offset is
         // seven column widths; with a 40-pixel column this scrolls 280 pixels right.
-        _gridScroll.ScrollToHorizontalOffset(7.0 * _colWidth);
+        _gridScroll.ScrollToHorizontalOffset(BufferBeforeDays * _colWidth);
     }
 
     private void OnStartHandleLostMouseCapture(object s, MouseEventArgs e)
