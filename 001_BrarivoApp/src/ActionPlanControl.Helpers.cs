@@ -168,7 +168,7 @@ public sealed partial class ActionPlanControl : UserControl
     /// Parses a "#RRGGBB" string; a malformed string makes the converter throw rather than return
     /// null.
     /// </summary>
-    private static System.Windows.Media.Brush Brush(string hex) => (System.Windows.Media.Brush)new System.Windows.Media.BrushConverter().ConvertFromString(hex)!;
+    private static Brush Brush(string hex) => (Brush)new BrushConverter().ConvertFromString(hex)!;
 
     /// <summary>
     /// These helpers require a loaded plan; with _plan null they throw.
