@@ -69,7 +69,7 @@ public sealed partial class ActionPlanControl : UserControl
     {
         if (_plan == null) return;
         double hourHeight = HourHeight;
-        int dhStart = _plan.DisplayStartTime.Hours;
+        int displayStartHour = _plan.DisplayStartTime.Hours;
 
         // 日付の算出
         int dayIndex = Math.Clamp((int)(pos.X / _colWidth), 0, _totalViewDays - 1);
@@ -87,7 +87,7 @@ public sealed partial class ActionPlanControl : UserControl
 
         // クリック位置から時刻を算出（クリック開始時刻に最も近いスナップ刻みへ四捨五入）
         int totalMinutesFromStart = (int)Math.Round(Math.Max(0, pos.Y / hourHeight) * 60 / _plan.SnapMinutes) * _plan.SnapMinutes;
-        var startTime = TimeSpan.FromHours(dhStart) + TimeSpan.FromMinutes(totalMinutesFromStart);
+        var startTime = TimeSpan.FromHours(displayStartHour) + TimeSpan.FromMinutes(totalMinutesFromStart);
 
         // 表示範囲内に丸める（範囲外でも下にはみ出さないように）
         if (startTime < _plan.DisplayStartTime) startTime = _plan.DisplayStartTime;
@@ -136,7 +136,7 @@ public sealed partial class ActionPlanControl : UserControl
 
             double hourHeight = HourHeight;
 
-            int dhStart = _plan.DisplayStartTime.Hours;
+            int displayStartHour = _plan.DisplayStartTime.Hours;
             double colWidth = _colWidth;
 
             // 1. 上下端のドラッグによるリサイズ（リサイズ中はドロップの有無に関わらず日付・レーンを引き継ぐ）
@@ -147,7 +147,7 @@ public sealed partial class ActionPlanControl : UserControl
                 // display-start hour. Example: top 90 px at 60 px per hour with 15-minute snap is
                 // 90 minutes, which becomes 6 steps, so the start is 1:30 after that hour.
                 int totalMinutesFromStart = (int)Math.Round(Math.Max(0, newTop) / hourHeight * 60 / _plan.SnapMinutes) * _plan.SnapMinutes;
-                var newStart = TimeSpan.FromHours(dhStart) + TimeSpan.FromMinutes(totalMinutesFromStart);
+                var newStart = TimeSpan.FromHours(displayStartHour) + TimeSpan.FromMinutes(totalMinutesFromStart);
 
                 if (newStart < _plan.DisplayStartTime) newStart = _plan.DisplayStartTime;
 
@@ -217,7 +217,7 @@ public sealed partial class ActionPlanControl : UserControl
 
                 // 時刻の計算
                 int totalMinutesFromStart = (int)Math.Round(Math.Max(0, newTop) / hourHeight * 60 / _plan.SnapMinutes) * _plan.SnapMinutes;
-                var newStart = TimeSpan.FromHours(dhStart) + TimeSpan.FromMinutes(totalMinutesFromStart);
+                var newStart = TimeSpan.FromHours(displayStartHour) + TimeSpan.FromMinutes(totalMinutesFromStart);
                 // The duration comes from the values saved when the drag began, not from the
                 // event. An all-day or zero-length event moves as a one-hour block.
                 var activeDuration = _originalEndTime - _originalStartTime;
