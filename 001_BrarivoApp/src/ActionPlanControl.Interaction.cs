@@ -23,7 +23,7 @@ public sealed partial class ActionPlanControl : UserControl
                 e.Title,
                 Participants = string.Join("・", e.ParticipantIds.Select(id => W.Members.FirstOrDefault(m => m.Id == id)?.Name ?? "")),
                 e.Location,
-                ActivityType = e.ActivityType
+                e.ActivityType
             })
             .ToList();
 
