@@ -452,7 +452,7 @@ public sealed partial class ActionPlanControl : UserControl
     private void OnExportClicked()
     {
         if (_plan == null) return;
-        _mainWindow.ShowOutputForActionPlan(_plan!);
+        _mainWindow.ShowOutputForActionPlan(_plan);
     }
 
     private void OpenSettingsDialog()
