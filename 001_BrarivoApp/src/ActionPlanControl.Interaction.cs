@@ -137,7 +137,6 @@ public sealed partial class ActionPlanControl : UserControl
             double hourHeight = HourHeight;
 
             int displayStartHour = _plan.DisplayStartTime.Hours;
-            double colWidth = _colWidth;
 
             // 1. 上下端のドラッグによるリサイズ（リサイズ中はドロップの有無に関わらず日付・レーンを引き継ぐ）
             if (_dragMode == "ResizeTop")
@@ -199,7 +198,7 @@ public sealed partial class ActionPlanControl : UserControl
                 // The drop point is the block's centre, but at least 10 px in from the left edge.
                 // This way a narrow block still lands in the column and lane it visually covers.
                 double dropX = newLeft + Math.Max(10, container.Width / 2);
-                int newDayIndex = Math.Clamp((int)(dropX / colWidth), 0, _totalViewDays - 1);
+                int newDayIndex = Math.Clamp((int)(dropX / _colWidth), 0, _totalViewDays - 1);
                 var newDate = _viewStartDate.AddDays(newDayIndex);
 
                 // 新しい日付の適用レーンを取得
@@ -211,8 +210,8 @@ public sealed partial class ActionPlanControl : UserControl
                 if (lanes.Count == 0) lanes = new List<LaneDefinition> { new LaneDefinition { DisplayName = "通常" } };
 
                 int laneCount = Math.Max(1, lanes.Count);
-                double laneWidth = colWidth / laneCount;
-                int newLaneIndex = Math.Clamp((int)((dropX - newDayIndex * colWidth) / laneWidth), 0, laneCount - 1);
+                double laneWidth = _colWidth / laneCount;
+                int newLaneIndex = Math.Clamp((int)((dropX - newDayIndex * _colWidth) / laneWidth), 0, laneCount - 1);
                 var newLane = lanes[newLaneIndex];
 
                 // 時刻の計算
