@@ -138,7 +138,7 @@ public sealed partial class ActionPlanControl : UserControl
 
             int displayStartHour = _plan.DisplayStartTime.Hours;
 
-            // 1. 上下端のドラッグによるリサイズ（リサイズ中はドロップの有無に関わらず日付・レーンを引き継ぐ）
+            // 上下端のドラッグによるリサイズ（リサイズ中はドロップの有無に関わらず日付・レーンを引き継ぐ）
             if (_dragMode == "ResizeTop")
             {
                 double newTop = Canvas.GetTop(container);
