@@ -175,8 +175,7 @@ public sealed class ActionPlanLaneDialog : Window
             memberCombo.ItemsSource = memberChoices;
             // An Id not present in the choices (e.g. an archived member outside the plan) falls
             // back to the "unselected" entry rather than leaving the combo empty.
-            Choice<Guid?>? initialSelected = memberChoices.FirstOrDefault(c => c.Value == initialMemberId) ?? memberChoices[0];
-            memberCombo.SelectedItem = initialSelected;
+            memberCombo.SelectedItem = memberChoices.FirstOrDefault(c => c.Value == initialMemberId) ?? memberChoices[0];
             Grid.SetColumn(memberCombo, 1);
 
             TextBox nameBox = new() { Text = initialName, Height = 28, VerticalContentAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 8, 0) };
