@@ -236,12 +236,12 @@ public sealed class ActionPlanLaneDialog : Window
             ? plan.LaneDefinitions
             : new List<LaneDefinition> { new LaneDefinition { DisplayName = "通常", ShortName = "1" } };
 
-        foreach (LaneDefinition l in srcLanes)
+        foreach (LaneDefinition lane in srcLanes)
         {
             // Only the first member of a lane is editable here; any further MemberIds are dropped
             // on save.
-            Guid? starterMemberId = l.MemberIds.Count > 0 ? l.MemberIds[0] : null;
-            Border row = createLaneRow(l.DisplayName, starterMemberId);
+            Guid? starterMemberId = lane.MemberIds.Count > 0 ? lane.MemberIds[0] : null;
+            Border row = createLaneRow(lane.DisplayName, starterMemberId);
             // These casts depend on child order lbl, combo, name, button from createLaneRow: index
             // 1 is the combo, index 2 the name box.
             Grid gr = (Grid)row.Child;
