@@ -336,7 +336,7 @@ public partial class MainWindow : Window
         NavigateClick(new Button { Tag = "日程" }, new RoutedEventArgs());
         Refresh();
         await Task.Delay(80);
-        ((UIElement)this).UpdateLayout();
+        UpdateLayout();
         // The cells are copied so they can be compared after the view switch. Switching to the
         // member view must keep both the profile and the exact axis cells.
         var schedule = Gantt.Axis.Cells.ToList();
@@ -354,7 +354,7 @@ public partial class MainWindow : Window
         _pageCache.Remove("出力");
         NavigateClick(new Button { Tag = "出力" }, new RoutedEventArgs());
         await Task.Delay(80);
-        ((UIElement)this).UpdateLayout();
+        UpdateLayout();
         // Both pages must share one layout object, not copies of equal layouts.
         check(_outputSlides.Count == 2 && ReferenceEquals(_outputSlides[0].Layout, _outputSlides[1].Layout),
             "出力UIで2ページが同じLayoutSpecを参照");
@@ -364,7 +364,7 @@ public partial class MainWindow : Window
         // size.
         VisualChildren<TextBox>(editor).First().Text = "3";
         await Task.Delay(80);
-        ((UIElement)this).UpdateLayout();
+        UpdateLayout();
         check(_outputSlides.Count == 3 && _outputSlides.Select(p => p.Layout.FontSize).Distinct().Count() == 1,
             "ページ設定UIの変更を全ページの共通サイズへ反映");
         CaptureWindow(Path.Combine(output, "23-block-preview.png"));
@@ -395,7 +395,7 @@ public partial class MainWindow : Window
         Width = 1050;
         Height = 650;
         await Task.Delay(80);
-        ((UIElement)this).UpdateLayout();
+        UpdateLayout();
         CaptureWindow(Path.Combine(output, "24-block-small-window.png"));
         check(VisualChildren<ScrollViewer>(OtherPage).Any(s => s.ScrollableHeight > 0),
             "小さい出力画面で設定欄を縦スクロール可能");
