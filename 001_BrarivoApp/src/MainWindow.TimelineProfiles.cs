@@ -57,8 +57,8 @@ public partial class MainWindow : Window
         Grid.SetColumn(previewScroll, 1);
         root.Children.Add(previewScroll);
         preview.Children.Add(Heading("ライブプレビュー"));
-        var preview_shape = new Canvas { Height = 110 };
-        preview.Children.Add(preview_shape);
+        var previewCanvas = new Canvas { Height = 110 };
+        preview.Children.Add(previewCanvas);
         var feedback = Note("");
         preview.Children.Add(feedback);
         editor.Children.Add(Heading("可変時間軸"));
@@ -231,10 +231,10 @@ public partial class MainWindow : Window
                     WidthMode = (ScaleWidthMode)(mode.SelectedValue ?? ScaleWidthMode.AutoFit),
                     Segments = [.. segments]
                 };
-                preview_shape.Children.Clear();
+                previewCanvas.Children.Clear();
                 const double y = 34, width = 900;
-                preview_shape.Width = width;
-                preview_shape.Children.Add(new System.Windows.Shapes.Line { X1 = 0, Y1 = y, X2 = width, Y2 = y, Stroke = System.Windows.Media.Brushes.Gray, StrokeThickness = 2 });
+                previewCanvas.Width = width;
+                previewCanvas.Children.Add(new System.Windows.Shapes.Line { X1 = 0, Y1 = y, X2 = width, Y2 = y, Stroke = System.Windows.Media.Brushes.Gray, StrokeThickness = 2 });
                 // Segments share the 900px width equally, whatever their length or width settings.
                 // For example, 3 segments get 300px each. Max(1, …) avoids dividing by zero when
                 // the list is empty.
@@ -257,7 +257,7 @@ public partial class MainWindow : Window
                         DurationUnit.Month => "か月",
                         _ => "年間"
                     };
-                    preview_shape.Children.Add(new System.Windows.Shapes.Line { X1 = x, Y1 = y - 7, X2 = x, Y2 = y + 7, Stroke = System.Windows.Media.Brushes.Black, StrokeThickness = 1 });
+                    previewCanvas.Children.Add(new System.Windows.Shapes.Line { X1 = x, Y1 = y - 7, X2 = x, Y2 = y + 7, Stroke = System.Windows.Media.Brushes.Black, StrokeThickness = 1 });
                     var label = new TextBlock
                     {
                         Text = segment.IsUntilEnd == true ? $"{scale} 終了まで" : $"{scale} {segment.DurationValue}{unit}",
@@ -265,7 +265,7 @@ public partial class MainWindow : Window
                     };
                     Canvas.SetLeft(label, x + 4);
                     Canvas.SetTop(label, y + 12);
-                    preview_shape.Children.Add(label);
+                    previewCanvas.Children.Add(label);
                     index++;
                 }
                 feedback.Text = $"{probe.Name}: {segments.Count} 区間";
