@@ -167,7 +167,7 @@ public partial class MainWindow : Window
         customDate.SelectedDateChanged += (_, _) => Preview();
         // CellEditEnding fires before the edited value is written to the segment. Deferring
         // through the dispatcher lets the commit finish, so the preview shows the new value.
-        rows.CellEditEnding += (_, _) => Dispatcher.BeginInvoke(new Action(Preview));
+        rows.CellEditEnding += (_, _) => Dispatcher.BeginInvoke(Preview);
         dialog.Content = root;
         Dialogs.ApplyChrome(dialog);
         Preview();
