@@ -173,14 +173,14 @@ public partial class MainWindow : Window
         var lowerHeight = rowHeight - upperHeight;
         // The font shrinks with density: 9 up to 32, 9.5 up to 38, and 10 above that.
         var fontSize = rowHeight <= 32 ? 9.0 : rowHeight <= 38 ? 9.5 : 10.0;
-        foreach (var (startText, endText, text) in TimelineHeaderGenerator.UpperSpans(axis))
+        foreach (var (x, width, text) in TimelineHeaderGenerator.UpperSpans(axis))
         {
-            var startAbsolute = fixedCanvas ? Math.Max(startText, offset) : startText;
+            var startAbsolute = fixedCanvas ? Math.Max(x, offset) : x;
             // In the fixed header, each upper span is clipped to the visible viewport [offset,
             // offset + ViewportWidth], so the label stays readable while its span is partly
             // scrolled away. The second tuple value is a width, not an end position, so the end is
             // start plus that width.
-            var endAbsolute = fixedCanvas ? Math.Min(startText + endText, offset + GanttScroll.ViewportWidth) : startText + endText;
+            var endAbsolute = fixedCanvas ? Math.Min(x + width, offset + GanttScroll.ViewportWidth) : x + width;
             // A span entirely outside the viewport clips to zero or negative width and is skipped,
             // never added as an empty label.
             if (endAbsolute <= startAbsolute) continue;
