@@ -161,7 +161,7 @@ public partial class MainWindow : Window
         public void Input_SelectionChanged(object sender, SelectionChangedEventArgs e) => UpdatePreview();
         public void Input_Click(object sender, RoutedEventArgs e) => UpdatePreview();
         public void Option_SelectionChanged(object sender, SelectionChangedEventArgs e) => UpdatePreview();
-        public void Rows_CellEditEnding(object sender, DataGridCellEditEndingEventArgs e) => owner.Dispatcher.BeginInvoke(new Action(UpdatePreview));
+        public void Rows_CellEditEnding(object sender, DataGridCellEditEndingEventArgs e) => owner.Dispatcher.BeginInvoke(UpdatePreview);
         public void Verify_Click(object sender, RoutedEventArgs e) => verify(dialog);
     }
 
