@@ -173,7 +173,7 @@ public partial class MainWindow : Window
         var styles = new ComboBox
         {
             DisplayMemberPath = nameof(StylePreset.Name),
-            SelectedValuePath = nameof(ViewTemplate.Id), ItemsSource = EditableStyles(), SelectedValue = _outputStyle,
+            SelectedValuePath = nameof(StylePreset.Id), ItemsSource = EditableStyles(), SelectedValue = _outputStyle,
         };
         var templates = new ComboBox
         {
