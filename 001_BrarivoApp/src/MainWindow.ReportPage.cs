@@ -412,7 +412,7 @@ public partial class MainWindow : Window
             }
             // Switching views jumps the block editor to that view's schedule block, since policy
             // keys are scoped per view.
-            blockSelector.SelectedValue = Brarivo.Core.ReportOptions.BlockKey(CurrentView().Id, "日程");
+            blockSelector.SelectedValue = ReportOptions.BlockKey(CurrentView().Id, "日程");
             RenderPreview();
         }
 
