@@ -265,11 +265,11 @@ public partial class MainWindow : Window
             _outputStyle = styles.SelectedValue as Guid?;
             // Guid.Empty or no selection means the default view V. Single throws if the id is
             // absent from ViewTemplates.
-            ViewTemplate v = _outputView is { } id && id != Guid.Empty
+            ViewTemplate view = _outputView is { } id && id != Guid.Empty
                 ? W.ViewTemplates.Single(v => v.Id == id) : V;
             // The view is cloned so that applying the chosen style never changes the stored
             // template.
-            var copy = WorkspaceFile.Clone(v);
+            var copy = WorkspaceFile.Clone(view);
             copy.StylePresetId = _outputStyle;
             return copy;
         }
