@@ -118,8 +118,8 @@ public partial class MainWindow : Window
                     Label("状態（子を持つタスクは子から集約）"), status, Label("担当者"), assignee, Label("成果物"), deliverable,
                     new StackPanel
                     {
-                        Orientation = System.Windows.Controls.Orientation.Horizontal,
-                        HorizontalAlignment = System.Windows.HorizontalAlignment.Right, Margin = new Thickness(0, 16, 0, 0),
+                        Orientation = Orientation.Horizontal,
+                        HorizontalAlignment = HorizontalAlignment.Right, Margin = new Thickness(0, 16, 0, 0),
                         Children =
                         {
                             new Button { Content = "更新", MinWidth = 82, IsDefault = true, Margin = new Thickness(0, 0, 8, 0) },
@@ -211,8 +211,8 @@ public partial class MainWindow : Window
         var policyEditor = Group("ページ割り",
             StackPanel("横", LabeledCombo("ブロック", blockSelector)),
             policyHost);
-        var status = new TextBlock { Foreground = MutedBrush, TextWrapping = System.Windows.TextWrapping.Wrap };
-        var previewInfo = new TextBlock { Foreground = MutedBrush, TextWrapping = System.Windows.TextWrapping.Wrap, Margin = new Thickness(0, 8, 0, 0) };
+        var status = new TextBlock { Foreground = MutedBrush, TextWrapping = TextWrapping.Wrap };
+        var previewInfo = new TextBlock { Foreground = MutedBrush, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 8, 0, 0) };
         void UpdateBlockPolicy()
         {
             if (blockSelector.SelectedValue is not string key) return;
@@ -327,7 +327,7 @@ public partial class MainWindow : Window
                     // The index is copied per iteration so that each thumbnail button's closure
                     // keeps its own page number.
                     var index = i;
-                    var viewbox = new Viewbox { Child = new ReportCanvas(_outputSlides[i]), Width = 150, Height = 86, Stretch = System.Windows.Media.Stretch.Uniform };
+                    var viewbox = new Viewbox { Child = new ReportCanvas(_outputSlides[i]), Width = 150, Height = 86, Stretch = Stretch.Uniform };
                     var button = new Button { Content = viewbox };
                     button.ToolTip = $"{_outputSlides[i].BlockName} {_outputSlides[i].BlockPageNumber} / {_outputSlides[i].BlockPageCount}";
                     button.Padding = new Thickness(3);
@@ -446,15 +446,15 @@ public partial class MainWindow : Window
         panel.Children.Add(policyEditor);
 
         panel.Children.Add(Group("生成済みページ", new ScrollViewer { MaxHeight = 220, Content = thumbnailPanel }));
-        var generateButton = new Button { Content = "スライドを生成", HorizontalAlignment = System.Windows.HorizontalAlignment.Left, Width = 160, Margin = new Thickness(0, 10, 0, 0) };
+        var generateButton = new Button { Content = "スライドを生成", HorizontalAlignment = HorizontalAlignment.Left, Width = 160, Margin = new Thickness(0, 10, 0, 0) };
         generateButton.Click += (_, _) => Run(Export);
-        var pdfButton = new Button { Content = "PDFを保存", HorizontalAlignment = System.Windows.HorizontalAlignment.Left, Width = 160, Margin = new Thickness(0, 6, 0, 0) };
+        var pdfButton = new Button { Content = "PDFを保存", HorizontalAlignment = HorizontalAlignment.Left, Width = 160, Margin = new Thickness(0, 6, 0, 0) };
         pdfButton.Click += (_, _) => Run(ExportPdf);
-        var pngButton = new Button { Content = "PNGを保存", HorizontalAlignment = System.Windows.HorizontalAlignment.Left, Width = 160, Margin = new Thickness(0, 6, 0, 0) };
+        var pngButton = new Button { Content = "PNGを保存", HorizontalAlignment = HorizontalAlignment.Left, Width = 160, Margin = new Thickness(0, 6, 0, 0) };
         pngButton.Click += (_, _) => Run(ExportPng);
-        var batchPdfButton = new Button { Content = "複数ビューをPDF保存", HorizontalAlignment = System.Windows.HorizontalAlignment.Left, Width = 180, Margin = new Thickness(0, 6, 0, 0) };
+        var batchPdfButton = new Button { Content = "複数ビューをPDF保存", HorizontalAlignment = HorizontalAlignment.Left, Width = 180, Margin = new Thickness(0, 6, 0, 0) };
         batchPdfButton.Click += (_, _) => Run(() => ExportBatch("pdf"));
-        var batchPptxButton = new Button { Content = "複数ビューをPPTX保存", HorizontalAlignment = System.Windows.HorizontalAlignment.Left, Width = 180, Margin = new Thickness(0, 6, 0, 0) };
+        var batchPptxButton = new Button { Content = "複数ビューをPPTX保存", HorizontalAlignment = HorizontalAlignment.Left, Width = 180, Margin = new Thickness(0, 6, 0, 0) };
         batchPptxButton.Click += (_, _) => Run(() => ExportBatch("pptx"));
         Add(Group("設計ファイルと報告書",
             LabeledCombo("見やすくするビュー（見やすさ・背景を含む）", views),
