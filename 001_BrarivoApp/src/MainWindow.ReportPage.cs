@@ -161,7 +161,7 @@ public partial class MainWindow : Window
     private void RenderReport()
     {
         var panel = new StackPanel { Margin = new Thickness(20) };
-        void Add(UIElement o) => panel.Children.Add(o);
+        void Add(UIElement element) => panel.Children.Add(element);
         Add(Heading("定型フォーマット反復出力"));
         var title = new TextBox { Text = _outputOptions.Title };
         var date = new DatePicker { SelectedDate = _outputOptions.Date };
