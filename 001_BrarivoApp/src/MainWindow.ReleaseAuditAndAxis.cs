@@ -32,7 +32,7 @@ public partial class MainWindow : Window
         NewWorkspace();
         await Task.Delay(80);
         check(W.Projects.Count == 0 && W.ActionEvents.Count == 0 && W.ActionPlans.Count == 0 && W.Members.Count == 0, "QA-001 通常の新規作成コマンドで空データを生成");
-        var path = System.IO.Path.Combine(output, "audit-first-save.brarivo");
+        var path = Path.Combine(output, "audit-first-save.brarivo");
         // Saving to an explicit path sets the current path, so the later Save(false, null)
         // overwrites this same file.
         check(Save(false, path) && WorkspaceFile.Read(path).Id == W.Id, "QA-001 通常保存処理で新規初回保存（保存先のみ隔離指定）");
@@ -57,7 +57,7 @@ public partial class MainWindow : Window
         check(W.Members.Count == 2 && W.ScheduleItems.Single().AssigneeIds.Count == 2 && EditAssignee.Items.Cast<string>().Contains("直接入力担当"), "QA-003 計画入力と設定共通名簿・プルダウン候補を同期");
         EditAssignee.BringIntoView();
         await Task.Delay(80);
-        CaptureWindow(System.IO.Path.Combine(output, "audit-assignee-detail.png"));
+        CaptureWindow(Path.Combine(output, "audit-assignee-detail.png"));
 
         AddItem(ItemType.Task);
         await Task.Delay(80);
@@ -76,18 +76,18 @@ public partial class MainWindow : Window
         var excluded = W.Members.First().Id;
         NavigateClick(Navigation.Children.OfType<Button>().Single(b => b.Tag?.ToString() == "設定"), new RoutedEventArgs());
         await Task.Delay(80);
-        var grid = VisualChildren<DataGrid>(OtherPage).Single(g => g.ItemsSource is ObservableCollection<Brarivo.Core.Member>);
-        check(grid.Items.Cast<object>().OfType<Brarivo.Core.Member>().Count() == 2, "QA-003 設定の途中入力と計画内登録後の新規候補を両方保持");
-        grid.SelectedItem = grid.Items.Cast<object>().OfType<Brarivo.Core.Member>().Single(m => m.Id == excluded);
+        var grid = VisualChildren<DataGrid>(OtherPage).Single(g => g.ItemsSource is ObservableCollection<Member>);
+        check(grid.Items.Cast<object>().OfType<Member>().Count() == 2, "QA-003 設定の途中入力と計画内登録後の新規候補を両方保持");
+        grid.SelectedItem = grid.Items.Cast<object>().OfType<Member>().Single(m => m.Id == excluded);
         VisualChildren<Button>(OtherPage).Single(b => b.Content?.ToString() == "選択メンバーを候補から除外").RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
         VisualChildren<Button>(OtherPage).Single(b => b.Content?.ToString() == "設定を適用").RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
         // Excluding a member only archives it; assignments that already refer to it are kept.
         check(W.Members.Single(m => m.Id == excluded).IsArchived && W.ScheduleItems.Single(i => i.Id == itemId).AssigneeIds.Contains(excluded), "QA-003 設定の除外ボタンで既存割り当てを保持");
         await Task.Delay(80);
-        VisualChildren<DataGrid>(OtherPage).Single(g => g.ItemsSource is ObservableCollection<Brarivo.Core.Member>).BringIntoView();
+        VisualChildren<DataGrid>(OtherPage).Single(g => g.ItemsSource is ObservableCollection<Member>).BringIntoView();
         await Task.Delay(80);
         check(W.Name == "設定の途中入力を保持", "QA-003 共通名簿更新で設定ドラフトの名前を失わない");
-        CaptureWindow(System.IO.Path.Combine(output, "audit-member-settings.png"));
+        CaptureWindow(Path.Combine(output, "audit-member-settings.png"));
         _page = "日程";
         OtherPage.Visibility = Visibility.Collapsed;
         SchedulePage.Visibility = Visibility.Visible;
@@ -100,7 +100,7 @@ public partial class MainWindow : Window
         ReplaceWorkspace(reloaded, path);
         await Task.Delay(80);
         check(W.ScheduleItems.Single(i => i.Id == itemId).Name == "初見ユーザーのタスク" && W.Members.Single(m => m.Id == excluded).IsArchived, "QA-001/003 アプリ再読込で編集・担当記録・除外状態を保持");
-        var savedAs = System.IO.Path.Combine(output, "audit-save-as.brarivo");
+        var savedAs = Path.Combine(output, "audit-save-as.brarivo");
         // Save-as to a new file must leave a .bak of the original path.
         check(Save(false, savedAs) && WorkspaceFile.Read(savedAs).ScheduleItems.Count == 2 && File.Exists(path + ".bak"), "QA-001 別ファイル保存と元ファイルバックアップ");
 
@@ -133,7 +133,7 @@ public partial class MainWindow : Window
     /// </summary>
     private void RunWorkspaceReopenVerification()
     {
-        var output = System.IO.Path.GetFullPath(GetArg("--output"));
+        var output = Path.GetFullPath(GetArg("--output"));
         var log = new List<string>();
         void Check(bool value, string message)
         {
@@ -153,10 +153,10 @@ public partial class MainWindow : Window
             Check(WorkspaceFile.Read(_path!).ScheduleItems.Any(i => i.Memo == "再起動後の編集を保存"), "QA-001 再起動後の編集内容をファイルから再確認");
             // The result file holds only PASS plus the version, or only FAIL, so the caller can
             // read the outcome without parsing the log.
-            System.IO.File.WriteAllText(System.IO.Path.Combine(output, "reopen-result.txt"), "PASS " + AppVersion);
+            File.WriteAllText(Path.Combine(output, "reopen-result.txt"), "PASS " + AppVersion);
         }
-        catch (Exception ex) { log.Add("FAIL " + ex); System.IO.File.WriteAllText(System.IO.Path.Combine(output, "reopen-result.txt"), "FAIL"); }
-        finally { System.IO.File.WriteAllLines(System.IO.Path.Combine(output, "reopen-verification.txt"), log); Close(); Application.Current.Shutdown(); }
+        catch (Exception ex) { log.Add("FAIL " + ex); File.WriteAllText(Path.Combine(output, "reopen-result.txt"), "FAIL"); }
+        finally { File.WriteAllLines(Path.Combine(output, "reopen-verification.txt"), log); Close(); Application.Current.Shutdown(); }
     }
 
     private void PopulateAxisHeader(Canvas canvas, TimelineAxis axis, double offset)
