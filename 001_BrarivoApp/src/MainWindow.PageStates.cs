@@ -220,8 +220,8 @@ public partial class MainWindow : Window
 
         internal void ShowSnapshotInfo()
         {
-            Info.Text = Snapshots.SelectedItem is Snapshot a
-                ? $"{a.CreatedAt.ToLocalTime():yyyy/MM/dd HH:mm} / {a.CreatedBy}\n{a.Memo}"
+            Info.Text = Snapshots.SelectedItem is Snapshot snapshot
+                ? $"{snapshot.CreatedAt.ToLocalTime():yyyy/MM/dd HH:mm} / {snapshot.CreatedBy}\n{snapshot.Memo}"
                 : "Snapshotがありません。";
         }
 
