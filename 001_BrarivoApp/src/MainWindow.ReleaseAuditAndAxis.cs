@@ -222,12 +222,12 @@ public partial class MainWindow : Window
 
     private ComboBox TimelineChoices(Guid? selected)
     {
-        var c = new ComboBox();
+        var combo = new ComboBox();
         // Guid.Empty is the first choice and means "use the existing axis". A null selection maps
         // to it, so the combo always has a selected value.
-        BindChoices(c, new[] { new Choice<Guid>(Guid.Empty, "既存の時間軸を使用") }
+        BindChoices(combo, new[] { new Choice<Guid>(Guid.Empty, "既存の時間軸を使用") }
             .Concat(W.TimelineProfiles.Select(p => new Choice<Guid>(p.Id, p.Name))));
-        c.SelectedValue = selected ?? Guid.Empty;
-        return c;
+        combo.SelectedValue = selected ?? Guid.Empty;
+        return combo;
     }
 }
