@@ -234,7 +234,7 @@ public partial class MainWindow : Window
                 previewCanvas.Children.Clear();
                 const double y = 34, width = 900;
                 previewCanvas.Width = width;
-                previewCanvas.Children.Add(new System.Windows.Shapes.Line { X1 = 0, Y1 = y, X2 = width, Y2 = y, Stroke = System.Windows.Media.Brushes.Gray, StrokeThickness = 2 });
+                previewCanvas.Children.Add(new System.Windows.Shapes.Line { X1 = 0, Y1 = y, X2 = width, Y2 = y, Stroke = Brushes.Gray, StrokeThickness = 2 });
                 // Segments share the 900px width equally, whatever their length or width settings.
                 // For example, 3 segments get 300px each. Max(1, …) avoids dividing by zero when
                 // the list is empty.
@@ -257,7 +257,7 @@ public partial class MainWindow : Window
                         DurationUnit.Month => "か月",
                         _ => "年間"
                     };
-                    previewCanvas.Children.Add(new System.Windows.Shapes.Line { X1 = x, Y1 = y - 7, X2 = x, Y2 = y + 7, Stroke = System.Windows.Media.Brushes.Black, StrokeThickness = 1 });
+                    previewCanvas.Children.Add(new System.Windows.Shapes.Line { X1 = x, Y1 = y - 7, X2 = x, Y2 = y + 7, Stroke = Brushes.Black, StrokeThickness = 1 });
                     var label = new TextBlock
                     {
                         Text = segment.IsUntilEnd == true ? $"{scale} 終了まで" : $"{scale} {segment.DurationValue}{unit}",
@@ -312,7 +312,7 @@ public partial class MainWindow : Window
                       scroll.ActualWidth > 300, "時間軸設定とプレビューは重ならない別ペイン");
                 var panel = (FrameworkElement)dialog.Content;
                 var snapshot = new RenderTargetBitmap((int)panel.ActualWidth, (int)panel.ActualHeight,
-                    96, 96, System.Windows.Media.PixelFormats.Pbgra32);
+                    96, 96, PixelFormats.Pbgra32);
                 snapshot.Render(panel);
                 var encoder = new PngBitmapEncoder();
                 encoder.Frames.Add(BitmapFrame.Create(snapshot));
