@@ -126,7 +126,7 @@ public sealed partial class ActionPlanControl : UserControl
         }
 
         // 3. Prepare Filtered Events
-        var allEvents = _vw.ActionEvents.Where(e => e.IsVisible).ToList();
+        var allEvents = _filteredWorkspace.ActionEvents.Where(e => e.IsVisible).ToList();
         // Events outside the plan period are left out of the grid but still passed to the summary
         // refresh below.
         var normalEvents = allEvents.Where(e => e.StartDate.Date >= _plan.StartDate.Date && e.StartDate.Date <= _plan.EndDate.Date).ToList();

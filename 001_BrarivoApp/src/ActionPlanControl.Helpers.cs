@@ -180,7 +180,7 @@ public sealed partial class ActionPlanControl : UserControl
     private bool BelongsToPlan(ActionEvent e) => e.ActionPlanId == _plan!.Id;
 
     /// <summary>The workspace as the calendar shows it: the plan's events that pass both filters.</summary>
-    private Workspace _vw => new() { ActionEvents = W.ActionEvents.Where(e => BelongsToPlan(e) && MatchesFilter(e)).ToList() };
+    private Workspace _filteredWorkspace => new() { ActionEvents = W.ActionEvents.Where(e => BelongsToPlan(e) && MatchesFilter(e)).ToList() };
 
     /// <summary>
     /// Records a period or page-break drag, made on the live plan, as one undo step. Errors stay in
