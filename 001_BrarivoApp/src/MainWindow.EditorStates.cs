@@ -15,20 +15,7 @@ public partial class MainWindow : Window
 {
 private sealed partial class UiVerificationScope
 {
-internal bool IsTypedRowItem(ScheduleItem i){Guid a = i.Id;
-        Guid? b = typedRow.Id;
-        if (!b.HasValue)
-        {
-        return false;
-        }
-        return a == b.GetValueOrDefault();}
-internal bool IsTypedRowItem2(ScheduleItem i){Guid a = i.Id;
-        Guid? b = typedRow.Id;
-        if (!b.HasValue)
-        {
-        return false;
-        }
-        return a == b.GetValueOrDefault();}
+internal bool IsTypedRowItem(ScheduleItem i){return i.Id == typedRow.Id;}
 /// <summary>
 /// Unlike the item checks, two rows that both have no Id count as a match.
 /// </summary>
@@ -44,20 +31,6 @@ internal bool IsTypedRow(GridRow r){Guid? a =
         return true;
         }
         return a.GetValueOrDefault() == b.GetValueOrDefault();}
-internal bool IsTypedRowItem3(ScheduleItem i){Guid a = i.Id;
-        Guid? b = typedRow.Id;
-        if (!b.HasValue)
-        {
-        return false;
-        }
-        return a == b.GetValueOrDefault();}
-internal bool IsTypedRowItem4(ScheduleItem i){Guid a = i.Id;
-        Guid? b = typedRow.Id;
-        if (!b.HasValue)
-        {
-        return false;
-        }
-        return a == b.GetValueOrDefault();}
 internal void DelayChangedItem(Workspace w){List<ScheduleItem> c = w.ScheduleItems;
         Func<ScheduleItem, bool> d = changedItemFilter;
         if (d == null)
@@ -84,7 +57,6 @@ internal bool IsDarkPixel(int n){return pixels[n * 4] < 100 && pixels[n * 4
             + 1] < 80 && pixels[n * 4 + 2] < 80
             && pixels[n * 4 + 3] > 200;}
 internal bool IsCustomItem(ScheduleItem i){return i.Id == customId;}
-internal bool IsCustomItem2(ScheduleItem i){return i.Id == customId;}
 }
 private sealed class ItemIdMatch
 {
