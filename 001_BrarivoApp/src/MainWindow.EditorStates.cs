@@ -19,26 +19,10 @@ internal bool IsTypedRowItem(ScheduleItem i){return i.Id == typedRow.Id;}
 /// <summary>
 /// Unlike the item checks, two rows that both have no Id count as a match.
 /// </summary>
-internal bool IsTypedRow(GridRow r){Guid? a =
-            r.Id;
-        Guid? b = typedRow.Id;
-        if (a.HasValue != b.HasValue)
-        {
-        return false;
-        }
-        if (!a.HasValue)
-        {
-        return true;
-        }
-        return a.GetValueOrDefault() == b.GetValueOrDefault();}
-internal void DelayChangedItem(Workspace w){List<ScheduleItem> c = w.ScheduleItems;
-        Func<ScheduleItem, bool> d = changedItemFilter;
-        if (d == null)
-        {
-          d = changedItemFilter = new Func<ScheduleItem, bool>(IsChangedItem);
-        }
+internal bool IsTypedRow(GridRow r){return r.Id == typedRow.Id;}
+internal void DelayChangedItem(Workspace w){
         // Single throws unless exactly one item has the changed Id.
-        ScheduleItem g = System.Linq.Enumerable.Single(c, d);
+        ScheduleItem g = w.ScheduleItems.Single(IsChangedItem);
         g.EndDate = g.EndDate.AddDays(5.0);
         g.ChangeReason = "部品納入遅延";}
 internal bool IsChangedItem(ScheduleItem i){return i.Id == changed;}

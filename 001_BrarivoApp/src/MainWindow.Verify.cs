@@ -18,6 +18,5 @@ public partial class MainWindow
         public ReportSlide slide = null!;
         public byte[] pixels = null!;
         public Guid customId;
-        public Func<ScheduleItem, bool>? changedItemFilter;
     }
 }
