@@ -91,7 +91,6 @@ public Func<Project, bool> selectedProjectFilter;
 public Func<Member, bool> selectedMemberFilter;
 public Action applyAction;
 public Action saveAction;
-public Action previewAction;
 internal bool IsAxisOffered(Choice<GroupAxis> a){GroupAxis b = a.Value;
           bool c;
           if (b == GroupAxis.None || b == GroupAxis.Project || b == GroupAxis.Member)
@@ -278,7 +277,7 @@ internal void Save(){owner.Run(new Action(SaveNow));}
 internal void SaveNow(){SaveTemplate();
         owner.Refresh("表示テンプレートを保存しました");
         done();}
-internal void Preview(){owner.Run(previewAction ?? (previewAction = new Action(PreviewNow)));}
+internal void Preview(){owner.Run(PreviewNow);}
 internal void PreviewNow(){ShowPreview(ReadTemplate());}
 /// <summary>
 /// Cached editors share one preview surface, so a stale editor must not draw over another
@@ -420,8 +419,6 @@ private sealed class TemplateEditorActions
 {
 public ViewTemplate draft;
 public TemplatePageState page;
-public Predicate<ViewTemplate> isDraftTemplate;
-public Action<Workspace> removeTemplate;
 public Action deleteAction;
 /// <summary>
 /// The copy opens with create set, so it gets a new Id and is stored as a separate template on
@@ -437,7 +434,7 @@ internal void DeleteNow(){if (!page.owner.Confirm("表示テンプレート「" 
         }
         // The page draft and cached editor are removed after the store update so reopening the Id
         // cannot restore a deleted editor.
-        page.owner._store.Execute("表示テンプレート削除", removeTemplate ?? (removeTemplate = new Action<Workspace>(RemoveFrom)));
+        page.owner._store.Execute("表示テンプレート削除", RemoveFrom);
         page.owner._pageDrafts.Remove("テンプレート/" + draft.Id);
         page.owner._templateEditorCache.Remove(draft.Id);
         page.owner.Refresh("テンプレートを削除しました");
@@ -445,7 +442,7 @@ internal void DeleteNow(){if (!page.owner.Confirm("表示テンプレート「" 
 /// <summary>
 /// Removes every template with the draft's Id, so a missing Id leaves the workspace unchanged.
 /// </summary>
-internal void RemoveFrom(Workspace w){w.ViewTemplates.RemoveAll(isDraftTemplate ?? (isDraftTemplate = new Predicate<ViewTemplate>(IsDraft)));}
+internal void RemoveFrom(Workspace w){w.ViewTemplates.RemoveAll(IsDraft);}
 internal bool IsDraft(ViewTemplate v){return v.Id == draft.Id;}
 }
 private sealed class TemplateChoiceMatch
@@ -466,7 +463,6 @@ public HashSet<Guid> initialMemberIds;
 public Action productAction;
 public Action termsAction;
 public Action privacyAction;
-public Func<Member, bool> missingMemberFilter;
 public Func<Member, bool> memberFilter;
 public Action viewEditorAction;
 internal void ShowProduct(){owner.Run(new Action(ShowProductNow));}
@@ -517,7 +513,7 @@ internal string Snapshot(){return WorkspaceFile.Serialize(new
 /// so that adding members alone does not mark it changed.
 /// </summary>
 internal void AddNewMembers(){bool a = Snapshot() != baseline;
-        foreach (Member d in System.Linq.Enumerable.Where(owner.W.Members, missingMemberFilter ?? (missingMemberFilter = new Func<Member, bool>(IsNotListed))))
+        foreach (Member d in owner.W.Members.Where(IsNotListed))
         {
         // Members are cloned so grid edits stay off the workspace until saved.
         members.Add(WorkspaceFile.Clone(d));
