@@ -343,13 +343,8 @@ internal void OnTick(object a, EventArgs b)
 internal void Restart(){debounce.Stop();
         debounce.Start();}
 internal void OnTextChanged(object a, TextChangedEventArgs b){Restart();}
-internal void OnSelectionChanged1(object a, SelectionChangedEventArgs b){Restart();}
-internal void OnSelectionChanged2(object a, SelectionChangedEventArgs b){Restart();}
+internal void OnSelectionChanged(object a, SelectionChangedEventArgs b){Restart();}
 internal void OnToggled(object a, RoutedEventArgs b){Restart();}
-internal void OnSelectionChanged3(object a, SelectionChangedEventArgs b){Restart();}
-internal void OnSelectionChanged4(object a, SelectionChangedEventArgs b){Restart();}
-internal void OnSelectionChanged5(object a, SelectionChangedEventArgs b){Restart();}
-internal void OnSelectionChanged6(object a, SelectionChangedEventArgs b){Restart();}
 }
 private sealed class TemplatePageState
 {
