@@ -145,25 +145,9 @@ internal ViewTemplate ReadTemplate(){ViewTemplate a =
         a.GroupBy2 = (GroupAxis) axis2.SelectedValue;
         a.Sort =
             sort.SelectedItem?.ToString() ?? "構造順";
-        int b;
-        // d ends true when the text is not an integer or the number is outside 1 to 20; for
+        // A text that is not an integer or a number outside 1 to 20 is rejected; for
         // example "0", "21" and "abc" all reject.
-        bool d =
-            !int.TryParse(depth.Text, out b);
-        bool e;
-        if (!d)
-        {
-          if (b < 1 || b > 20)
-          {
-            e = true;
-          }
-          else
-          {
-            e = false;
-          }
-          d = e;
-        }
-        if (d)
+        if (!int.TryParse(depth.Text, out int b) || b < 1 || b > 20)
         {
           throw new InvalidDataException("表示深さは1〜20で指定してください。");
         }
