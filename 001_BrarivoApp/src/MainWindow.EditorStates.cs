@@ -92,18 +92,9 @@ public Func<Member, bool> selectedMemberFilter;
 public Action applyAction;
 public Action saveAction;
 internal bool IsAxisOffered(Choice<GroupAxis> a){GroupAxis b = a.Value;
-          bool c;
-          if (b == GroupAxis.None || b == GroupAxis.Project || b == GroupAxis.Member)
-          {
-            c = true;
-          }
-          else
-          {
-            c = false;
-          }
           // Only none, project and member are offered, except that an axis already set on the
           // draft stays listed so existing templates still show their choice.
-          return c || a.Value == draft.GroupBy1 || a.Value == draft.GroupBy2;}
+          return b == GroupAxis.None || b == GroupAxis.Project || b == GroupAxis.Member || b == draft.GroupBy1 || b == draft.GroupBy2;}
 internal bool IsMissingProject(Guid id){return !System.Linq.Enumerable.Any(owner.W.Projects, (Project p) =>
         {
         return p.Id == id;
