@@ -262,10 +262,7 @@ internal void ShowPreview(ViewTemplate v){if (preview == null)
         {
         return;
         }
-        Guid? a = owner._currentTemplateEditor;
-        Guid b =
-            draft.Id;
-        if (a.HasValue ? a.GetValueOrDefault() != b : true)
+        if (owner._currentTemplateEditor != draft.Id)
         {
         return;
         }
