@@ -349,8 +349,8 @@ namespace Brarivo.App
                 int sampleWidth = Math.Min(180, (int)task.Width), sampleHeight = (int)task.Height; var pixels = new byte[sampleWidth * sampleHeight * 4];
                 render.CopyPixels(new Int32Rect((int)task.X, (int)task.Y, sampleWidth, sampleHeight), pixels, sampleWidth * 4, 0);
                 Audit(Enumerable.Range(0, pixels.Length / 4).Count(new UiVerificationScope { pixels = pixels }.IsDarkPixel) > 5, "大きいスタイル文字もレポートのバー上へ実描画");
-                PowerPointWriter.Write(Path.Combine(output, "phase4-7-report.pptx"), _outputSlides);
-                Audit(File.Exists(Path.Combine(output, "phase4-7-report.pptx")), "プレビューと同じ描画データからPPTXを生成");
+                PowerPointWriter.Write(Path.Combine(output, "verify-report.pptx"), _outputSlides);
+                Audit(File.Exists(Path.Combine(output, "verify-report.pptx")), "プレビューと同じ描画データからPPTXを生成");
                 VisualChildren<ComboBox>(OtherPage).First(c => c.Items.Contains("A4横")).SelectedItem = "A4横"; await WaitForRenderAsync();
                 NavigateClick(new Button { Tag = "日程" }, new RoutedEventArgs()); NavigateClick(new Button { Tag = "出力" }, new RoutedEventArgs()); await WaitForRenderAsync();
                 Audit(VisualChildren<ComboBox>(OtherPage).First(c => c.Items.Contains("A4横")).SelectedItem?.ToString() == "A4横" && Math.Abs(_outputSlides[0].Width - 841.89) < .001, "出力サイズを画面往復で保持し描画へ反映");
@@ -362,10 +362,10 @@ namespace Brarivo.App
                 var customId = W.ScheduleItems.First(i => i.Type == ItemType.Task).Id;
                 Select(customId); _customFields.Add(new CustomFieldRow { Name = "顧客コード", Value = "A-123" });
                 Audit(CommitDetail(silent: true) && W.ScheduleItems.Single(i => i.Id == customId).CustomFields["顧客コード"] == "A-123", "Proカスタム項目を詳細編集から保存");
-                var phase4ProjectPath = Path.Combine(output, "phase4-7.brarivo");
-                WorkspaceFile.Write(phase4ProjectPath, W);
-                var phase4Round = WorkspaceFile.Read(phase4ProjectPath);
-                Audit(phase4Round.Snapshots.Count == 1 && phase4Round.BaselineSnapshotId == W.BaselineSnapshotId && phase4Round.StylePresets.Any(s => s.Name == "UI保存スタイル") && phase4Round.ScheduleItems.Single(i => i.Id == customId).CustomFields["顧客コード"] == "A-123", "サンプルのSnapshot・Baseline・検証フィールドを.planvy保存");
+                var roundTripPath = Path.Combine(output, "verify-round-trip.brarivo");
+                WorkspaceFile.Write(roundTripPath, W);
+                var roundTrip = WorkspaceFile.Read(roundTripPath);
+                Audit(roundTrip.Snapshots.Count == 1 && roundTrip.BaselineSnapshotId == W.BaselineSnapshotId && roundTrip.StylePresets.Any(s => s.Name == "UI保存スタイル") && roundTrip.ScheduleItems.Single(i => i.Id == customId).CustomFields["顧客コード"] == "A-123", "サンプルのSnapshot・Baseline・検証フィールドを.planvy保存");
                 await VerifyTimelineReports(output, Audit);
                 // 表示密度の実描画確認: クイック切替で一覧とガントの行高を同時に変更する。
                 DensityQuickSelector.SelectedValue = UiDensity.Compact; await WaitForRenderAsync();
