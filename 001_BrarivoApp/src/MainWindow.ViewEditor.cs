@@ -21,8 +21,8 @@ public partial class MainWindow : Window
         var allowedAxes = _license.Features.IsPro ? Axes : Axes.Where(new ViewEditorState{draft=draft}.IsAxisOffered).ToArray();
         var axis1 = new ComboBox(); BindChoices(axis1, allowedAxes); axis1.SelectedValue = draft.GroupBy1;
         var axis2 = new ComboBox(); BindChoices(axis2, allowedAxes); axis2.SelectedValue = draft.GroupBy2;
-        var grid = new UniformGrid { Columns = 2 }; var a=new StackPanel(); var b=new StackPanel();
-        Field(a,"グループ化 第1",axis1);Field(b,"グループ化 第2（任意）",axis2);grid.Children.Add(a);grid.Children.Add(b);panel.Children.Add(grid);
+        var grid = new UniformGrid { Columns = 2 }; var axis1Panel=new StackPanel(); var axis2Panel=new StackPanel();
+        Field(axis1Panel,"グループ化 第1",axis1);Field(axis2Panel,"グループ化 第2（任意）",axis2);grid.Children.Add(axis1Panel);grid.Children.Add(axis2Panel);panel.Children.Add(grid);
         var sort = new ComboBox { ItemsSource=new[]{"構造順","開始日順","名前順"},SelectedItem=draft.Sort}; Field(panel,"並び順",sort);
         var depth=new TextBox{Text=draft.HierarchyDepth.ToString()};Field(panel,"グループ見出しの表示深さ（1〜20）",depth);
         // Saved project IDs that no longer exist in the workspace are appended with a placeholder
@@ -46,7 +46,7 @@ public partial class MainWindow : Window
         // The "all" entry with a null value comes first. A null SelectedValue does not select it,
         // so index 0 is set explicitly when the status filter is null.
         var status=new ComboBox();BindChoices(status,(new Choice<ItemStatus?>[]{new(null,"すべて")}).Concat(Statuses.Select(s=>new Choice<ItemStatus?>(s.Value,s.Name))));status.SelectedValue=draft.Filters.Status;if(draft.Filters.Status is null)status.SelectedIndex=0;Field(filters,"状態",status);
-        CheckBox Check(Panel all,string label,bool enabled){var c=new CheckBox{Content=label,IsChecked=enabled};all.Children.Add(c);return c;}
+        CheckBox Check(Panel parent,string label,bool isChecked){var box=new CheckBox{Content=label,IsChecked=isChecked};parent.Children.Add(box);return box;}
         // The report, external and late checkboxes are built here but only added to the panel in
         // the Pro edition.
         var important=Check(filters,"重要のみ",draft.Filters.ImportantOnly);var milestones=Check(filters,"マイルストーンのみ",draft.Filters.MilestoneOnly);var report=new CheckBox{Content="報告対象のみ",IsChecked=draft.Filters.ReportOnly};var external=new CheckBox{Content="外部公開可能のみ",IsChecked=draft.Filters.ExternalOnly};var late=new CheckBox{Content="遅延のみ",IsChecked=draft.Filters.LateOnly};
@@ -88,11 +88,11 @@ public partial class MainWindow : Window
         }
         var favorite = new CheckBox { Content = "お気に入り", IsChecked = draft.IsFavorite };
         if (_license.Features.IsPro) panel.Children.Add(favorite);
-        var st=new ViewEditorState{draft=draft,owner=this,timeline=timeline,name=name,description=description,axis1=axis1,axis2=axis2,sort=sort,depth=depth,projectList=projectList,memberList=memberList,start=start,end=end,scale=scale,pagination=pagination,search=search,category=category,tag=tag,department=department,issue=issue,status=status,important=important,milestones=milestones,report=report,external=external,late=late,checks=checks,today=today,showMilestone=showMilestone,showLate=showLate,styles=styles,reports=reports,favorite=favorite,snapshot=snapshot,saveAs=saveAs,done=done,preview=preview};
-        ViewTemplate ReadDraft()=>st.ReadTemplate(); bool IsDirty()=>st.IsDirty(); void SaveTemplate(bool asNew){st.saveAs=asNew;st.SaveTemplate();}
+        var editorState=new ViewEditorState{draft=draft,owner=this,timeline=timeline,name=name,description=description,axis1=axis1,axis2=axis2,sort=sort,depth=depth,projectList=projectList,memberList=memberList,start=start,end=end,scale=scale,pagination=pagination,search=search,category=category,tag=tag,department=department,issue=issue,status=status,important=important,milestones=milestones,report=report,external=external,late=late,checks=checks,today=today,showMilestone=showMilestone,showLate=showLate,styles=styles,reports=reports,favorite=favorite,snapshot=snapshot,saveAs=saveAs,done=done,preview=preview};
+        ViewTemplate ReadDraft()=>editorState.ReadTemplate(); bool IsDirty()=>editorState.IsDirty(); void SaveTemplate(bool asNew){editorState.saveAs=asNew;editorState.SaveTemplate();}
         // This snapshot is taken after every control is filled from the draft, so it records the
         // unedited state.
-        st.baseline = WorkspaceFile.Serialize(ReadDraft());
+        editorState.baseline = WorkspaceFile.Serialize(ReadDraft());
 
         if (preview is not null)
         {
@@ -123,13 +123,13 @@ public partial class MainWindow : Window
         var actions=new WrapPanel{Margin=new Thickness(8)};
         actions.Children.Add(ActionButton("この表示を適用", () => Run(() =>
         {
-            st.ApplyNow();
+            editorState.ApplyNow();
             // Moving the baseline to the applied state makes later edits count against what was
             // just applied.
-            st.baseline=WorkspaceFile.Serialize(V); done();
+            editorState.baseline=WorkspaceFile.Serialize(V); done();
         }), true));
         if (_license.Features.IsPro)
-            actions.Children.Add(ActionButton(saveAs ? "新しいテンプレートとして保存" : "テンプレートを保存", st.Save, true));
+            actions.Children.Add(ActionButton(saveAs ? "新しいテンプレートとして保存" : "テンプレートを保存", editorState.Save, true));
         if(preview is not null)actions.Children.Add(ActionButton("プレビュー更新", Preview));
         // Stores this editor's preview refresh under the template ID so it can be triggered from
         // outside the editor.
@@ -143,7 +143,7 @@ public partial class MainWindow : Window
             // The draft (with its timeline profile) is drawn over a clone of the current workspace,
             // so the surface has one from the first preview on. Half-typed input keeps the last
             // good preview.
-            try { st.ShowPreview(ReadDraft()); } catch { }
+            try { editorState.ShowPreview(ReadDraft()); } catch { }
         }
         // Draws the first preview right away instead of waiting for an edit.
         Preview();
