@@ -32,7 +32,7 @@ public partial class MainWindow
         if (preview.Parent is ScrollViewer oldPreviewScroll) oldPreviewScroll.Content = null;
         if (_templateHeader.Parent is Border oldHeaderHost) oldHeaderHost.Child = null;
 
-        var st = new TemplatePageState { owner = this, editorHost = editorHost, preview = preview };
+        var pageState = new TemplatePageState { owner = this, editorHost = editorHost, preview = preview };
         var left = new DockPanel { Margin = new Thickness(8) };
         page.Children.Add(Card(left));
         Grid.SetColumn(page.Children[^1] as Border, 0);
@@ -42,7 +42,7 @@ public partial class MainWindow
         {
             if (!CommitPending()) return;
             if (!LicenseStatus.Evaluate(_license.Features, W).AllowEdit) { ShowPaywall(); return; }
-            st.CreateTemplate();
+            pageState.CreateTemplate();
         }, false));
         // The older create action: it stores a default template at once instead of opening a draft.
         void CreateDefaultTemplate()
@@ -67,7 +67,7 @@ public partial class MainWindow
             BorderThickness = new Thickness(0),
             Background = Brushes.Transparent,
         };
-        left.Children.Add(list); st.list = list;
+        left.Children.Add(list); pageState.list = list;
         Grid.SetColumn(editorHost, 1); page.Children.Add(editorHost);
         var right = new DockPanel { Margin = new Thickness(10) };
         var previewTitle = Heading("ライブプレビュー", 16);
@@ -81,10 +81,10 @@ public partial class MainWindow
             VerticalScrollBarVisibility = ScrollBarVisibility.Auto,
         };
         previewScroll.ScrollChanged += (_, e) => DrawTemplateHeader(e.HorizontalOffset);
-        right.Children.Add(previewScroll); st.previewScroll = previewScroll;
+        right.Children.Add(previewScroll); pageState.previewScroll = previewScroll;
         page.Children.Add(Card(right));
         Grid.SetColumn(page.Children[^1] as Border, 2);
-        list.SelectionChanged += st.OnTemplateSelected;
+        list.SelectionChanged += pageState.OnTemplateSelected;
         // The older editor: the list holds Choice items, so SelectedValue is never a Guid here and
         // TemplatePageState above opens the editor.
         list.SelectionChanged += (_, _) =>
