@@ -104,7 +104,7 @@ public partial class MainWindow
 
     private void StopTimelineClock(object? sender, EventArgs e) => _timelineClock.Stop();
 
-    private void GanttMouseWheel(object s,MouseWheelEventArgs e)
+    private void GanttMouseWheel(object sender,MouseWheelEventArgs e)
     {
         if(Keyboard.Modifiers.HasFlag(ModifierKeys.Shift)||Keyboard.IsKeyDown(Key.LeftShift)||Keyboard.IsKeyDown(Key.RightShift))
         {
@@ -123,10 +123,10 @@ public partial class MainWindow
             if(!CommitPending())return;
             // Edits a clone rather than the live item so the store receives the change through
             // UpdateItem; Single throws if the id is absent or duplicated.
-            var it=WorkspaceFile.Clone(W.ScheduleItems.Single(i=>i.Id==id));
-            it.StartDate=start;
-            it.EndDate=end;
-            _store.UpdateItem(it);
+            var item=WorkspaceFile.Clone(W.ScheduleItems.Single(i=>i.Id==id));
+            item.StartDate=start;
+            item.EndDate=end;
+            _store.UpdateItem(item);
             Refresh("ガントの日程を更新しました",id);
         });
     }

@@ -67,10 +67,10 @@ public partial class MainWindow : Window
             ScaleSelector.ToolTip = V.TimelineProfileId == null
                 ? "日・週・月・年の区間と期間を設定"
                 : "使用中: " + W.TimelineProfiles.Single(p => p.Id == V.TimelineProfileId!.Value).Name;
-            foreach (var b in Navigation.Children.OfType<Button>())
+            foreach (var button in Navigation.Children.OfType<Button>())
             {
-                b.Background = Brush(b.Tag?.ToString() == _page ? "#DDE4D8" : "#F6F2E8");
-                b.BorderThickness = new(0);
+                button.Background = Brush(button.Tag?.ToString() == _page ? "#DDE4D8" : "#F6F2E8");
+                button.BorderThickness = new(0);
             }
             PageTitle.Text = _page == "日程" ? "ワークスペース / " + V.Name : $"{_page} / Brarivo";
             RefreshRows();

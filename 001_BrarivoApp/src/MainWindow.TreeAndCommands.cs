@@ -376,12 +376,12 @@ public partial class MainWindow
         {
             return;
         }
-        var owner = node.ProjectId;
+        var projectId = node.ProjectId;
         // Only groups hold items, so a selected task gets a sibling under its own parent.
         var parent = node.IsProject ? (Guid?)null : node.IsGroup ? node.Id : W.ScheduleItems.Single(i => i.Id == node.Id).ParentId;
         // New items go after every sibling group and task under the same parent. With no siblings,
         // the order is 0.
-        var order = W.ScheduleItems.Where(i => i.ProjectId == owner && i.ParentId == parent).Select(i => i.SortOrder)
+        var order = W.ScheduleItems.Where(i => i.ProjectId == projectId && i.ParentId == parent).Select(i => i.SortOrder)
             .DefaultIfEmpty(-1).Max() + 1;
         ScheduleItem? item = null;
         ScheduleItem? group = null;
@@ -389,12 +389,12 @@ public partial class MainWindow
         {
             if (type == ItemType.Group)
             {
-                group = new ScheduleItem { Type = ItemType.Group, ProjectId = owner, ParentId = parent, Name = "新しいグループ", StartDate = V.DisplayStart, EndDate = V.DisplayStart, SortOrder = order };
+                group = new ScheduleItem { Type = ItemType.Group, ProjectId = projectId, ParentId = parent, Name = "新しいグループ", StartDate = V.DisplayStart, EndDate = V.DisplayStart, SortOrder = order };
                 w.ScheduleItems.Add(group);
             }
             else
             {
-                item = new ScheduleItem { ProjectId = owner, ParentId = parent, Name = "新しいタスク", StartDate = V.DisplayStart, EndDate = V.DisplayStart, SortOrder = order };
+                item = new ScheduleItem { ProjectId = projectId, ParentId = parent, Name = "新しいタスク", StartDate = V.DisplayStart, EndDate = V.DisplayStart, SortOrder = order };
                 w.ScheduleItems.Add(item);
             }
         });
