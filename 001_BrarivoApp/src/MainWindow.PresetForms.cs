@@ -75,7 +75,7 @@ public partial class MainWindow : Window
         var parent = node is { IsGroup: true }
             ? node.Id
             : node?.IsProject != false
-                ? (Guid?)null
+                ? null
                 : W.ScheduleItems.First(i => i.Id == node!.Id).ParentId;
         // A selected group takes the new item as its child, a selected project or no selection
         // puts it at top level, and a selected ordinary item gets a sibling under the same parent.

@@ -35,7 +35,7 @@ public partial class MainWindow
         var pageState = new TemplatePageState { owner = this, editorHost = editorHost, preview = preview };
         var left = new DockPanel { Margin = new Thickness(8) };
         page.Children.Add(Card(left));
-        Grid.SetColumn(page.Children[^1] as Border, 0);
+        Grid.SetColumn(page.Children[^1], 0);
         var top = new StackPanel();
         top.Children.Add(Heading("表示テンプレート", 16));
         top.Children.Add(ActionButton("＋ 新規作成", () =>
@@ -48,7 +48,7 @@ public partial class MainWindow
         void CreateDefaultTemplate()
         {
             var template = ViewTemplate.DefaultA4();
-            CommitMutation("表示テンプレートを作成", (Workspace w) =>
+            CommitMutation("表示テンプレートを作成", w =>
             {
                 // DisplayOrder is read inside the mutation, so a new template always goes after
                 // every existing one, e.g. 3 templates give order 3.
@@ -83,7 +83,7 @@ public partial class MainWindow
         previewScroll.ScrollChanged += (_, e) => DrawTemplateHeader(e.HorizontalOffset);
         right.Children.Add(previewScroll); pageState.previewScroll = previewScroll;
         page.Children.Add(Card(right));
-        Grid.SetColumn(page.Children[^1] as Border, 2);
+        Grid.SetColumn(page.Children[^1], 2);
         list.SelectionChanged += pageState.OnTemplateSelected;
         // The older editor: the list holds Choice items, so SelectedValue is never a Guid here and
         // TemplatePageState above opens the editor.
@@ -267,7 +267,7 @@ public partial class MainWindow
         panel.Children.Add(externalRow);
         panel.Children.Add(ActionButton("選択タスクに適用", () => Run(() =>
         {
-            _store.Execute("属性の一括変更", (Workspace w) =>
+            _store.Execute("属性の一括変更", w =>
             {
                 // Assignee names are resolved once against the workspace being changed, and each
                 // item gets its own list copy.

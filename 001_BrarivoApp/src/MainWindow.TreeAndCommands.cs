@@ -125,7 +125,7 @@ public partial class MainWindow
             // The axis header is rebuilt for the new offset and shifted left by the same amount,
             // so it stays aligned with the scrolled chart.
             PopulateAxisHeader(AxisHeader, Gantt.Axis, GanttScroll.HorizontalOffset);
-            AxisHeader.RenderTransform = new System.Windows.Media.TranslateTransform(-GanttScroll.HorizontalOffset, 0);
+            AxisHeader.RenderTransform = new TranslateTransform(-GanttScroll.HorizontalOffset, 0);
             // Within half a viewport of either edge, the calendar extends in that direction. The
             // 1900 and 2200 limits stop it growing without bound.
             if (GanttScroll.HorizontalOffset < GanttScroll.ViewportWidth / 2 && Gantt.Axis.Start > new DateTime(1900,1,1))
@@ -378,7 +378,7 @@ public partial class MainWindow
         }
         var projectId = node.ProjectId;
         // Only groups hold items, so a selected task gets a sibling under its own parent.
-        var parent = node.IsProject ? (Guid?)null : node.IsGroup ? node.Id : W.ScheduleItems.Single(i => i.Id == node.Id).ParentId;
+        var parent = node.IsProject ? null : node.IsGroup ? node.Id : W.ScheduleItems.Single(i => i.Id == node.Id).ParentId;
         // New items go after every sibling group and task under the same parent. With no siblings,
         // the order is 0.
         var order = W.ScheduleItems.Where(i => i.ProjectId == projectId && i.ParentId == parent).Select(i => i.SortOrder)
