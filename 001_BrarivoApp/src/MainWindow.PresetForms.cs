@@ -10,7 +10,6 @@ using System.Windows.Controls;
 using System.Windows.Interop;
 using Microsoft.Win32;
 using Brarivo.Core;
-using CoreTask = Brarivo.Core.ScheduleItem;
 
 namespace Brarivo.App;
 
