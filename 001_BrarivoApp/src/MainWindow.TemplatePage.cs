@@ -131,7 +131,7 @@ public partial class MainWindow
                         // The index is looked up inside the mutation so it matches the workspace
                         // being changed; if the template vanished meanwhile, the updated copy is
                         // appended instead.
-                        var i = w.ViewTemplates.ToList().FindIndex(v => v.Id == selected.Id);
+                        var i = w.ViewTemplates.FindIndex(v => v.Id == selected.Id);
                         if (i >= 0) w.ViewTemplates[i] = updated; else w.ViewTemplates.Add(updated);
                     });
                     Refresh("表示テンプレートを保存しました。", selected.Id);
@@ -176,7 +176,7 @@ public partial class MainWindow
                         // Reset replaces the template in place but keeps its id and favourite
                         // flag, so the list selection and favourite ordering survive; a template
                         // no longer present is left alone.
-                        var i = w.ViewTemplates.ToList().FindIndex(v => v.Id == selected.Id);
+                        var i = w.ViewTemplates.FindIndex(v => v.Id == selected.Id);
                         if (i >= 0)
                         {
                             fresh.Id = selected.Id;
@@ -195,7 +195,6 @@ public partial class MainWindow
             // Without edit rights the preview shows no style preset; otherwise the template's own
             // Gantt preset wins over its default style preset.
             preview.SetPreset(canEditTemplate ? selected.GanttPreset ?? preset : null);
-            preview.SetCols(selected.VisibleColumns);
             preview.SetVisuals(IconVisual.Resolve(selected.Icons, V.TimeScale), selected.Gantt ?? GanttVisualSettings.LegacyDefaults);
             preview.DisplayAssignmentTable = selected.Sections.GanttAssignmentTable;
             // Lane list width is stored in millimetres and converted to device-independent pixels
