@@ -46,7 +46,7 @@ public partial class MainWindow
                 var id = targets[rowOffset].Id!.Value;
                 // Each item is cloned before it is edited. If SetCell throws partway through,
                 // nothing has been written back into the workspace yet.
-                var item = changes.GetValueOrDefault(id) ?? WorkspaceFile.Clone(W.ScheduleItems.Single(item => item.Id == id));
+                var item = changes.GetValueOrDefault(id) ?? WorkspaceFile.Clone(W.ScheduleItems.Single(i => i.Id == id));
                 var values = lines[rowOffset].Split('\t');
                 var visible = TaskGrid.Columns.Where(column => column.Visibility == Visibility.Visible)
                     .OrderBy(column => column.DisplayIndex).ToList();
