@@ -244,11 +244,11 @@ internal bool IsDirty(){try
         {
         return true;
         }}
-internal void Apply(){owner.Run(new Action(ApplyNow));}
+internal void Apply(){owner.Run(ApplyNow);}
 internal void ApplyNow(){owner.W.Settings.ActiveView = ReadTemplate();
         owner.Refresh("表示設定を適用しました");
         ShowPreview(ReadTemplate());}
-internal void Save(){owner.Run(new Action(SaveNow));}
+internal void Save(){owner.Run(SaveNow);}
 internal void SaveNow(){SaveTemplate();
         owner.Refresh("表示テンプレートを保存しました");
         done();}
@@ -365,9 +365,9 @@ internal void OpenEditor(ViewTemplate draft, bool create){TemplateEditorActions 
         WrapPanel actions = new WrapPanel();
         DockPanel.SetDock(actions, Dock.Top);
         page.Children.Add(actions);
-        actions.Children.Add(MainWindow.ActionButton("複製", new Action(commands.Duplicate)));
-        actions.Children.Add(MainWindow.ActionButton("削除", new Action(commands.Delete)));
-        page.Children.Add(owner.BuildViewEditor(draft, new Action(owner.ShowTemplatePage), create, preview));
+        actions.Children.Add(MainWindow.ActionButton("複製", commands.Duplicate));
+        actions.Children.Add(MainWindow.ActionButton("削除", commands.Delete));
+        page.Children.Add(owner.BuildViewEditor(draft, owner.ShowTemplatePage, create, preview));
         editorHost.Child = page;
         owner._templateEditorCache[draft.Id] = page;}
 internal void OnTemplateSelected(object a, SelectionChangedEventArgs b){object d = list.SelectedItem;
@@ -394,7 +394,7 @@ public Action deleteAction;
 internal void Duplicate(){ViewTemplate a = WorkspaceFile.Clone(draft);
         a.Name = a.Name + "（コピー）";
         page.OpenEditor(a, true);}
-internal void Delete(){page.owner.Run(new Action(DeleteNow));}
+internal void Delete(){page.owner.Run(DeleteNow);}
 internal void DeleteNow(){if (!page.owner.Confirm("表示テンプレート「" + draft.Name + "」を削除しますか？日程データは残ります。"))
         {
         return;
@@ -432,7 +432,7 @@ public Action termsAction;
 public Action privacyAction;
 public Func<Member, bool> memberFilter;
 public Action viewEditorAction;
-internal void ShowProduct(){owner.Run(new Action(ShowProductNow));}
+internal void ShowProduct(){owner.Run(ShowProductNow);}
 internal void ShowProductNow(){string a = AppLinks.ProductPage;
             if (a != null)
             {
@@ -442,17 +442,11 @@ internal void ShowProductNow(){string a = AppLinks.ProductPage;
             {
             owner.OpenDocument("Brarivo Proについて.md");
             }}
-internal void OpenHomePage(){owner.Run(new Action(() =>
-        {
-        MainWindow.OpenExternal("https://planner-vendor.example");
-        }));}
-internal void OpenSupportPage(){owner.Run(new Action(() =>
-        {
-        MainWindow.OpenExternal("https://planner-vendor.example/support");
-        }));}
-internal void ShowTerms(){owner.Run(new Action(ShowTermsNow));}
+internal void OpenHomePage(){owner.Run(() => MainWindow.OpenExternal("https://planner-vendor.example"));}
+internal void OpenSupportPage(){owner.Run(() => MainWindow.OpenExternal("https://planner-vendor.example/support"));}
+internal void ShowTerms(){owner.Run(ShowTermsNow);}
 internal void ShowTermsNow(){owner.OpenDocument("利用規約.md");}
-internal void ShowPrivacy(){owner.Run(new Action(ShowPrivacyNow));}
+internal void ShowPrivacy(){owner.Run(ShowPrivacyNow);}
 internal void ShowPrivacyNow(){owner.OpenDocument("プライバシー.md");}
 internal void OpenViewEditor(){owner.OpenViewEditor(false);}
 /// <summary>
