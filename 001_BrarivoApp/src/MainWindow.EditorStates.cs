@@ -87,10 +87,6 @@ public bool saveAs;
 public string baseline;
 public Action done;
 public GanttSurface preview;
-public Func<Project, bool> selectedProjectFilter;
-public Func<Member, bool> selectedMemberFilter;
-public Action applyAction;
-public Action saveAction;
 internal bool IsAxisOffered(Choice<GroupAxis> a){GroupAxis b = a.Value;
           // Only none, project and member are offered, except that an axis already set on the
           // draft stays listed so existing templates still show their choice.
@@ -291,9 +287,6 @@ private sealed class PreviewDebounce
 {
 public DispatcherTimer debounce;
 public ViewEditorState editor;
-public TextChangedEventHandler textChangedHandler;
-public SelectionChangedEventHandler selectionChangedHandler;
-public RoutedEventHandler toggledHandler;
 /// <summary>
 /// Fires once per burst of edits: stopping first keeps one pause from producing repeated previews.
 /// Read failures are swallowed because half-typed input (empty name, bad depth, missing date) is
@@ -386,7 +379,6 @@ private sealed class TemplateEditorActions
 {
 public ViewTemplate draft;
 public TemplatePageState page;
-public Action deleteAction;
 /// <summary>
 /// The copy opens with create set, so it gets a new Id and is stored as a separate template on
 /// save.
@@ -427,11 +419,6 @@ public ComboBox densityCombo;
 public System.Collections.ObjectModel.ObservableCollection<Member> members;
 public string baseline;
 public HashSet<Guid> initialMemberIds;
-public Action productAction;
-public Action termsAction;
-public Action privacyAction;
-public Func<Member, bool> memberFilter;
-public Action viewEditorAction;
 internal void ShowProduct(){owner.Run(ShowProductNow);}
 internal void ShowProductNow(){string a = AppLinks.ProductPage;
             if (a != null)
