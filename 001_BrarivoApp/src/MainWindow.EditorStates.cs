@@ -91,15 +91,9 @@ internal bool IsAxisOffered(Choice<GroupAxis> a){GroupAxis b = a.Value;
           // Only none, project and member are offered, except that an axis already set on the
           // draft stays listed so existing templates still show their choice.
           return b == GroupAxis.None || b == GroupAxis.Project || b == GroupAxis.Member || b == draft.GroupBy1 || b == draft.GroupBy2;}
-internal bool IsMissingProject(Guid id){return !System.Linq.Enumerable.Any(owner.W.Projects, (Project p) =>
-        {
-        return p.Id == id;
-        });}
+internal bool IsMissingProject(Guid id){return !owner.W.Projects.Any(p => p.Id == id);}
 internal bool IsSelectedProject(Project p){return draft.TargetProjects.Contains(p.Id);}
-internal bool IsMissingMember(Guid id){return !System.Linq.Enumerable.Any(owner.W.Members, (Member m) =>
-        {
-        return m.Id == id;
-        });}
+internal bool IsMissingMember(Guid id){return !owner.W.Members.Any(m => m.Id == id);}
 internal bool IsSelectedMember(Member m){return draft.TargetMembers.Contains(m.Id);}
 /// <summary>
 /// A Guid.Empty selection means the existing timeline and is passed as null; after an edit the
@@ -111,10 +105,7 @@ internal void EditTimeline(){object d = timeline.SelectedValue;
             owner.ShowTimelineProfileEditor(a);
         if (c.HasValue)
         {
-        MainWindow.BindChoices(timeline, System.Linq.Enumerable.Concat(new Choice<Guid> [] { new Choice<Guid>(Guid.Empty, "既存の時間軸を使用") }, System.Linq.Enumerable.Select(owner.W.TimelineProfiles, (TimelineProfile p) =>
-          {
-            return new Choice<Guid>(p.Id, p.Name);
-          })));
+        MainWindow.BindChoices(timeline, new Choice<Guid> [] { new Choice<Guid>(Guid.Empty, "既存の時間軸を使用") }.Concat(owner.W.TimelineProfiles.Select(p => new Choice<Guid>(p.Id, p.Name))));
         timeline.SelectedValue = c.Value;
         }}
 /// <summary>
@@ -140,14 +131,8 @@ internal ViewTemplate ReadTemplate(){ViewTemplate a =
         }
         a.HierarchyDepth
             = b;
-        a.TargetProjects = System.Linq.Enumerable.ToList(System.Linq.Enumerable.Select(System.Linq.Enumerable.OfType<Project>(projectList.SelectedItems), (Project p) =>
-        {
-        return p.Id;
-        }));
-        a.TargetMembers = System.Linq.Enumerable.ToList(System.Linq.Enumerable.Select(System.Linq.Enumerable.OfType<Member>(memberList.SelectedItems), (Member m) =>
-        {
-        return m.Id;
-        }));
+        a.TargetProjects = projectList.SelectedItems.OfType<Project>().Select(p => p.Id).ToList();
+        a.TargetMembers = memberList.SelectedItems.OfType<Member>().Select(m => m.Id).ToList();
         a.DisplayStart = start.SelectedDate.HasValue ? start.SelectedDate.Value : throw new InvalidDataException("開始日を指定してください。");
         a.DisplayEnd = end.SelectedDate.HasValue ? end.SelectedDate.Value : throw new InvalidDataException("終了日を指定してください。");
         WorkspaceFile.CheckDates(a.DisplayStart,
@@ -179,14 +164,7 @@ internal ViewTemplate ReadTemplate(){ViewTemplate a =
                 
         // Column order follows the dictionary's enumeration order, not the order in which boxes
         // were ticked.
-        a.VisibleColumns = System.Linq.Enumerable.ToList(System.Linq.Enumerable.Select(System.Linq.Enumerable.Where(checks, (KeyValuePair<string, CheckBox> x) =>
-        {
-        return
-                    x.Value.IsChecked.GetValueOrDefault();
-        }), (KeyValuePair<string, CheckBox> x) =>
-        {
-        return x.Key;
-        }));
+        a.VisibleColumns = checks.Where(x => x.Value.IsChecked.GetValueOrDefault()).Select(x => x.Key).ToList();
         a.ShowToday = today.IsChecked.GetValueOrDefault();
         a.ShowMilestone = showMilestone.IsChecked.GetValueOrDefault();
         a.ShowLateTask = showLate.IsChecked.GetValueOrDefault();
@@ -201,14 +179,11 @@ internal ViewTemplate ReadTemplate(){ViewTemplate a =
 /// Reads before entering the store command so validation errors throw before anything is written.
 /// </summary>
 internal void SaveTemplate(){ViewTemplate v = ReadTemplate();
-        owner._store.Execute("表示テンプレート保存", (Workspace w) =>
+        owner._store.Execute("表示テンプレート保存", w =>
         {
         // Save-as forces index -1, so a new Id is issued and the original template is kept;
         // otherwise a template Id missing from the workspace is also added as new.
-        int b = !saveAs ? w.ViewTemplates.FindIndex((ViewTemplate x) =>
-            {
-            return x.Id == v.Id;
-            }) : -1;
+        int b = !saveAs ? w.ViewTemplates.FindIndex(x => x.Id == v.Id) : -1;
         if (b < 0)
         {
         v.Id = Guid.NewGuid();
@@ -369,10 +344,7 @@ internal void OnTemplateSelected(object a, SelectionChangedEventArgs b){object d
         {
         // Single throws if the selected Id is not exactly once in the workspace. The editor gets a
         // clone so edits do not touch the stored template until saved.
-        OpenEditor(WorkspaceFile.Clone(System.Linq.Enumerable.Single(owner.W.ViewTemplates, (ViewTemplate v) =>
-        {
-        return v.Id == choice.Value;
-        })), false);
+        OpenEditor(WorkspaceFile.Clone(owner.W.ViewTemplates.Single(v => v.Id == choice.Value)), false);
         }}
 }
 private sealed class TemplateEditorActions
@@ -453,7 +425,7 @@ internal string Snapshot(){return WorkspaceFile.Serialize(new
             AutoSave =
                 autosave.SelectedItem,
             Density = densityCombo.SelectedIndex,
-            Members = System.Linq.Enumerable.ToList(members)
+            Members = members.ToList()
             }
             );}
 /// <summary>
@@ -470,9 +442,6 @@ internal void AddNewMembers(){bool a = Snapshot() != baseline;
         {
         baseline = Snapshot();
         }}
-internal bool IsNotListed(Member m){return !System.Linq.Enumerable.Any(members, (Member x) =>
-          {
-          return x.Id == m.Id;
-          });}
+internal bool IsNotListed(Member m){return !members.Any(x => x.Id == m.Id);}
 }
 }
