@@ -22,9 +22,9 @@ internal bool IsTypedRowItem(ScheduleItem i){return i.Id == typedRow.Id;}
 internal bool IsTypedRow(GridRow r){return r.Id == typedRow.Id;}
 internal void DelayChangedItem(Workspace w){
         // Single throws unless exactly one item has the changed Id.
-        ScheduleItem g = w.ScheduleItems.Single(IsChangedItem);
-        g.EndDate = g.EndDate.AddDays(5.0);
-        g.ChangeReason = "部品納入遅延";}
+        ScheduleItem item = w.ScheduleItems.Single(IsChangedItem);
+        item.EndDate = item.EndDate.AddDays(5.0);
+        item.ChangeReason = "部品納入遅延";}
 internal bool IsChangedItem(ScheduleItem i){return i.Id == changed;}
 /// <summary>
 /// Matches only an end-date change of exactly plus five days on the changed item, which is the
@@ -87,10 +87,10 @@ public bool saveAs;
 public string baseline;
 public Action done;
 public GanttSurface preview;
-internal bool IsAxisOffered(Choice<GroupAxis> a){GroupAxis b = a.Value;
+internal bool IsAxisOffered(Choice<GroupAxis> choice){GroupAxis axis = choice.Value;
           // Only none, project and member are offered, except that an axis already set on the
           // draft stays listed so existing templates still show their choice.
-          return b == GroupAxis.None || b == GroupAxis.Project || b == GroupAxis.Member || b == draft.GroupBy1 || b == draft.GroupBy2;}
+          return axis == GroupAxis.None || axis == GroupAxis.Project || axis == GroupAxis.Member || axis == draft.GroupBy1 || axis == draft.GroupBy2;}
 internal bool IsMissingProject(Guid id){return !owner.W.Projects.Any(p => p.Id == id);}
 internal bool IsSelectedProject(Project p){return draft.TargetProjects.Contains(p.Id);}
 internal bool IsMissingMember(Guid id){return !owner.W.Members.Any(m => m.Id == id);}
@@ -99,14 +99,13 @@ internal bool IsSelectedMember(Member m){return draft.TargetMembers.Contains(m.I
 /// A Guid.Empty selection means the existing timeline and is passed as null; after an edit the
 /// choices are rebuilt so a new or renamed profile appears before it is selected.
 /// </summary>
-internal void EditTimeline(){object d = timeline.SelectedValue;
-        Guid? a = d is Guid b && b != Guid.Empty ? b : null;
-        Guid? c =
-            owner.ShowTimelineProfileEditor(a);
-        if (c.HasValue)
+internal void EditTimeline(){Guid? current = timeline.SelectedValue is Guid id && id != Guid.Empty ? id : null;
+        Guid? edited =
+            owner.ShowTimelineProfileEditor(current);
+        if (edited.HasValue)
         {
         MainWindow.BindChoices(timeline, new Choice<Guid> [] { new Choice<Guid>(Guid.Empty, "既存の時間軸を使用") }.Concat(owner.W.TimelineProfiles.Select(p => new Choice<Guid>(p.Id, p.Name))));
-        timeline.SelectedValue = c.Value;
+        timeline.SelectedValue = edited.Value;
         }}
 /// <summary>
 /// Builds a new template from the draft plus the control values; throws InvalidDataException on a
@@ -125,12 +124,12 @@ internal ViewTemplate ReadTemplate(){ViewTemplate a =
             sort.SelectedItem?.ToString() ?? "構造順";
         // A text that is not an integer or a number outside 1 to 20 is rejected; for
         // example "0", "21" and "abc" all reject.
-        if (!int.TryParse(depth.Text, out int b) || b < 1 || b > 20)
+        if (!int.TryParse(depth.Text, out int hierarchyDepth) || hierarchyDepth < 1 || hierarchyDepth > 20)
         {
           throw new InvalidDataException("表示深さは1〜20で指定してください。");
         }
         a.HierarchyDepth
-            = b;
+            = hierarchyDepth;
         a.TargetProjects = projectList.SelectedItems.OfType<Project>().Select(p => p.Id).ToList();
         a.TargetMembers = memberList.SelectedItems.OfType<Member>().Select(m => m.Id).ToList();
         a.DisplayStart = start.SelectedDate.HasValue ? start.SelectedDate.Value : throw new InvalidDataException("開始日を指定してください。");
@@ -138,10 +137,8 @@ internal ViewTemplate ReadTemplate(){ViewTemplate a =
         WorkspaceFile.CheckDates(a.DisplayStart,
             a.DisplayEnd);
         a.TimeScale = (TimeScale) scale.SelectedValue;
-        object h =
-            timeline.SelectedValue;
         a.TimelineProfileId
-            = h is Guid c && c != Guid.Empty ? c : null;
+            = timeline.SelectedValue is Guid profileId && profileId != Guid.Empty ? profileId : null;
         // Without the Pro feature the draft's pagination policy is kept unchanged from the clone
         // rather than read from the editor.
         if (owner._license.Features.IsPro)	{ a.PaginationPolicy = pagination.Read(); }
@@ -153,8 +150,8 @@ internal ViewTemplate ReadTemplate(){ViewTemplate a =
         a.Filters.Tag = tag.Text;
         a.Filters.Department = department.Text;
         a.Filters.IssueCategory = issue.Text;
-        Choice<ItemStatus?> f = status.SelectedItem as Choice<ItemStatus?>;
-        a.Filters.Status = (f == null ? null : f.Value);
+        Choice<ItemStatus?> statusChoice = status.SelectedItem as Choice<ItemStatus?>;
+        a.Filters.Status = (statusChoice == null ? null : statusChoice.Value);
         a.Filters.ImportantOnly = important.IsChecked.GetValueOrDefault();
         a.Filters.MilestoneOnly = milestones.IsChecked.GetValueOrDefault();
         a.Filters.ReportOnly
@@ -183,15 +180,15 @@ internal void SaveTemplate(){ViewTemplate v = ReadTemplate();
         {
         // Save-as forces index -1, so a new Id is issued and the original template is kept;
         // otherwise a template Id missing from the workspace is also added as new.
-        int b = !saveAs ? w.ViewTemplates.FindIndex(x => x.Id == v.Id) : -1;
-        if (b < 0)
+        int index = !saveAs ? w.ViewTemplates.FindIndex(x => x.Id == v.Id) : -1;
+        if (index < 0)
         {
         v.Id = Guid.NewGuid();
         w.ViewTemplates.Add(v);
         }
         else
         {
-        w.ViewTemplates[b] = v;
+        w.ViewTemplates[index] = v;
         }
         // ActiveView gets its own clone so later edits to the stored template and the active view
         // do not alias.
@@ -239,11 +236,11 @@ internal void ShowPreview(ViewTemplate v){if (preview == null)
         }
         // Renders against a cloned workspace so the unsaved draft becomes ActiveView only in the
         // copy, leaving the live workspace untouched.
-        Workspace c = WorkspaceFile.Clone(owner.W);
-        c.Settings.ActiveView = v;
+        Workspace copy = WorkspaceFile.Clone(owner.W);
+        copy.Settings.ActiveView = v;
         // Width is clamped to at least 420 because ActualWidth is 0 before layout, which would
         // give an empty chart.
-        preview.SetData(c, ViewEngine.Build(c,
+        preview.SetData(copy, ViewEngine.Build(copy,
             v, DateTime.Today), Math.Max(420.0, preview.ActualWidth));
         owner.DrawTemplateHeader(0.0);}
 internal void RefreshPreview(){ShowPreview(ReadTemplate());}
