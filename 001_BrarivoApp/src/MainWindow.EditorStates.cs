@@ -290,10 +290,10 @@ public ScrollViewer previewScroll;
 public Border editorHost;
 public GanttSurface preview;
 public ListBox list;
-internal void CreateTemplate(){ViewTemplate a =
+internal void CreateTemplate(){ViewTemplate template =
             WorkspaceFile.Clone(owner.V);
-        a.Name = "新しい表示テンプレート";
-        OpenEditor(a, true);}
+        template.Name = "新しい表示テンプレート";
+        OpenEditor(template, true);}
 internal void OnPreviewScrolled(object a, ScrollChangedEventArgs e){if (e.HorizontalChange != 0.0)
         {
         owner.DrawTemplateHeader(previewScroll.HorizontalOffset);
@@ -335,8 +335,7 @@ internal void OpenEditor(ViewTemplate draft, bool create){TemplateEditorActions 
         page.Children.Add(owner.BuildViewEditor(draft, owner.ShowTemplatePage, create, preview));
         editorHost.Child = page;
         owner._templateEditorCache[draft.Id] = page;}
-internal void OnTemplateSelected(object a, SelectionChangedEventArgs b){object d = list.SelectedItem;
-        Choice<Guid> choice = d as Choice<Guid>;
+internal void OnTemplateSelected(object sender, SelectionChangedEventArgs e){Choice<Guid> choice = list.SelectedItem as Choice<Guid>;
         if (choice != null)
         {
         // Single throws if the selected Id is not exactly once in the workspace. The editor gets a
@@ -352,9 +351,9 @@ public TemplatePageState page;
 /// The copy opens with create set, so it gets a new Id and is stored as a separate template on
 /// save.
 /// </summary>
-internal void Duplicate(){ViewTemplate a = WorkspaceFile.Clone(draft);
-        a.Name = a.Name + "（コピー）";
-        page.OpenEditor(a, true);}
+internal void Duplicate(){ViewTemplate copy = WorkspaceFile.Clone(draft);
+        copy.Name = copy.Name + "（コピー）";
+        page.OpenEditor(copy, true);}
 internal void Delete(){page.owner.Run(DeleteNow);}
 internal void DeleteNow(){if (!page.owner.Confirm("表示テンプレート「" + draft.Name + "」を削除しますか？日程データは残ります。"))
         {
@@ -408,13 +407,13 @@ internal void OpenViewEditor(){owner.OpenViewEditor(false);}
 /// <summary>
 /// Archiving marks the member only; it stays in the list, and Items.Refresh redraws the grid.
 /// </summary>
-internal void ArchiveSelected(){Member a = grid.SelectedItem
+internal void ArchiveSelected(){Member member = grid.SelectedItem
             as Member;
-        if (a == null)
+        if (member == null)
         {
         return;
         }
-        a.IsArchived = true;
+        member.IsArchived = true;
         grid.Items.Refresh();}
 internal string Snapshot(){return WorkspaceFile.Serialize(new
             {
@@ -429,13 +428,13 @@ internal string Snapshot(){return WorkspaceFile.Serialize(new
 /// Dirtiness is checked before adding members: if the page was clean, the baseline is taken again
 /// so that adding members alone does not mark it changed.
 /// </summary>
-internal void AddNewMembers(){bool a = Snapshot() != baseline;
-        foreach (Member d in owner.W.Members.Where(IsNotListed))
+internal void AddNewMembers(){bool wasDirty = Snapshot() != baseline;
+        foreach (Member member in owner.W.Members.Where(IsNotListed))
         {
         // Members are cloned so grid edits stay off the workspace until saved.
-        members.Add(WorkspaceFile.Clone(d));
+        members.Add(WorkspaceFile.Clone(member));
         }
-        if (!a)
+        if (!wasDirty)
         {
         baseline = Snapshot();
         }}
