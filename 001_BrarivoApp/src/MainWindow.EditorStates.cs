@@ -264,7 +264,7 @@ public ViewEditorState editor;
 /// Read failures are swallowed because half-typed input (empty name, bad depth, missing date) is
 /// normal mid-edit; the last good preview stays on screen.
 /// </summary>
-internal void OnTick(object a, EventArgs b)
+internal void OnTick(object sender, EventArgs e)
 {debounce.Stop();
     try
     {
@@ -279,9 +279,9 @@ internal void OnTick(object a, EventArgs b)
 /// </summary>
 internal void Restart(){debounce.Stop();
         debounce.Start();}
-internal void OnTextChanged(object a, TextChangedEventArgs b){Restart();}
-internal void OnSelectionChanged(object a, SelectionChangedEventArgs b){Restart();}
-internal void OnToggled(object a, RoutedEventArgs b){Restart();}
+internal void OnTextChanged(object sender, TextChangedEventArgs e){Restart();}
+internal void OnSelectionChanged(object sender, SelectionChangedEventArgs e){Restart();}
+internal void OnToggled(object sender, RoutedEventArgs e){Restart();}
 }
 private sealed class TemplatePageState
 {
@@ -294,7 +294,7 @@ internal void CreateTemplate(){ViewTemplate template =
             WorkspaceFile.Clone(owner.V);
         template.Name = "新しい表示テンプレート";
         OpenEditor(template, true);}
-internal void OnPreviewScrolled(object a, ScrollChangedEventArgs e){if (e.HorizontalChange != 0.0)
+internal void OnPreviewScrolled(object sender, ScrollChangedEventArgs e){if (e.HorizontalChange != 0.0)
         {
         owner.DrawTemplateHeader(previewScroll.HorizontalOffset);
         }}
