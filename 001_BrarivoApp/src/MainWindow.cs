@@ -31,10 +31,10 @@ public partial class MainWindow : Window
         var root = doc.RootElement;
         var resultName = root.TryGetProperty("resultPath", out var rp) ? rp.GetString() ?? "result.json" : "result.json";
         var resultPath = System.IO.Path.IsPathRooted(resultName) ? resultName : System.IO.Path.Combine(baseDir, resultName);
-        if (root.TryGetProperty("window", out var widthProp))
+        if (root.TryGetProperty("window", out var windowProp))
         {
-            if (widthProp.TryGetProperty("width", out var w)) Width = w.GetDouble();
-            if (widthProp.TryGetProperty("height", out var h)) Height = h.GetDouble();
+            if (windowProp.TryGetProperty("width", out var w)) Width = w.GetDouble();
+            if (windowProp.TryGetProperty("height", out var h)) Height = h.GetDouble();
         }
         // Every shot renders under the evaluation license state, so edition-dependent UI looks the
         // same from run to run; a Free edition stays Free.
@@ -104,9 +104,9 @@ public partial class MainWindow : Window
                         if (W.BaselineSnapshotId is null)
                         {
                             W.Snapshots.Clear();
-                            var snPl6 = ComparisonEngine.Capture(W, "正式ベースライン計画", "プロジェクト管理者", "初期承認版");
-                            _store.Execute("Snapshot保存", w => w.Snapshots.Add(snPl6));
-                            _store.Execute("Baseline指定", w => w.BaselineSnapshotId = snPl6.Id);
+                            var baseline = ComparisonEngine.Capture(W, "正式ベースライン計画", "プロジェクト管理者", "初期承認版");
+                            _store.Execute("Snapshot保存", w => w.Snapshots.Add(baseline));
+                            _store.Execute("Baseline指定", w => w.BaselineSnapshotId = baseline.Id);
                         }
                         // Up to three tasks are taken, but only the first two are edited. The
                         // second edit is skipped when only one task exists.
@@ -136,16 +136,16 @@ public partial class MainWindow : Window
                         ShowComparisonPage();
                         await WaitForUi(200);
                         // 比較表示方法を「重ね表示」に切り替え（ラベルを使い、列挙子プロパティ名に依存しない）
-                        var comparisonModeBox = VisualChildren<ComboBox>(OtherPage).FirstOrDefault(c => ((CollectionView)c.Items).Contains("重ね表示"));
+                        var comparisonModeBox = VisualChildren<ComboBox>(OtherPage).FirstOrDefault(c => c.Items.Contains("重ね表示"));
                         if (comparisonModeBox != null) comparisonModeBox.SelectedItem = "重ね表示";
                         await WaitForUi(350);
                         break;
                     case "PL-07":
                         if (W.BaselineSnapshotId is null)
                         {
-                            var snapPl7 = ComparisonEngine.Capture(W, "正式ベースライン計画", "プロジェクト管理者", "初期承認版");
-                            _store.Execute("Snapshot保存", w => w.Snapshots.Add(snapPl7));
-                            _store.Execute("Baseline指定", w => w.BaselineSnapshotId = snapPl7.Id);
+                            var baseline = ComparisonEngine.Capture(W, "正式ベースライン計画", "プロジェクト管理者", "初期承認版");
+                            _store.Execute("Snapshot保存", w => w.Snapshots.Add(baseline));
+                            _store.Execute("Baseline指定", w => w.BaselineSnapshotId = baseline.Id);
                         }
                         _outputOptions = new()
                         {
@@ -190,8 +190,8 @@ public partial class MainWindow : Window
                         NavigateClick(new Button { Tag = "テンプレート" }, new RoutedEventArgs());
                         ShowTemplatePage();
                         await WaitForUi(200);
-                        var tc = FindVisual<TabControl>(OtherPage);
-                        if (tc != null) tc.SelectedIndex = 1;
+                        var tabs = FindVisual<TabControl>(OtherPage);
+                        if (tabs != null) tabs.SelectedIndex = 1;
                         await WaitForUi(350);
                         break;
                     case "PL-10":
@@ -205,10 +205,10 @@ public partial class MainWindow : Window
                 CaptureWindow(outPath);
                 // The size is read after the capture, so the result records the size of the
                 // captured layout.
-                var root0 = (FrameworkElement)Content;
-                var width1 = (int)Math.Ceiling(root0.ActualWidth);
-                var height1 = (int)Math.Ceiling(root0.ActualHeight);
-                shots.Add(new { id, path = outPath, width = width1, height = height1 });
+                var content = (FrameworkElement)Content;
+                var width = (int)Math.Ceiling(content.ActualWidth);
+                var height = (int)Math.Ceiling(content.ActualHeight);
+                shots.Add(new { id, path = outPath, width, height });
             }
         var result = new { ok = true, version = AppVersion, shots };
         await File.WriteAllTextAsync(resultPath, JsonSerializer.Serialize(result, new JsonSerializerOptions { WriteIndented = true }));
