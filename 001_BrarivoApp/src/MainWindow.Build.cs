@@ -13,7 +13,7 @@ public partial class MainWindow
  /// Skipped before load and during a refresh; the detail row height depends on both the density
  /// setting and the window height.
  /// </summary>
- private void OnWindowSizeChanged(object a,System.Windows.SizeChangedEventArgs b){if(IsLoaded&&!_refreshing){DetailRow.Height=new System.Windows.GridLength(UiDensityService.GetDetailRowHeight(W.Settings.UiDensity,ActualHeight));DrawGantt();}}
+ private void OnWindowSizeChanged(object sender,SizeChangedEventArgs e){if(IsLoaded&&!_refreshing){DetailRow.Height=new GridLength(UiDensityService.GetDetailRowHeight(W.Settings.UiDensity,ActualHeight));DrawGantt();}}
  private sealed class Session{public string LastPath{get;set;} public double Width{get;set;}=1500; public double Height{get;set;}=950; public double Left{get;set;} public double Top{get;set;} public bool Maximized{get;set;}}
  /// <summary>
  /// Blank trace messages are dropped, and WriteLine is recorded the same way as Write.
@@ -54,28 +54,27 @@ public partial class MainWindow
   internal void AddItems(System.Collections.ObjectModel.ObservableCollection<TreeNode> nodes,Guid project,Guid? parent)
   {
    // Recurses through ParentId; a cycle in the item parents would never end.
-   foreach(ScheduleItem d in owner.W.ScheduleItems.Where(i=>i.ProjectId==project&&i.ParentId==parent).OrderBy(i=>i.SortOrder))
+   foreach(ScheduleItem item in owner.W.ScheduleItems.Where(i=>i.ProjectId==project&&i.ParentId==parent).OrderBy(i=>i.SortOrder))
    {
-    TreeNode t=new(){Id=d.Id,ProjectId=project,Name=d.Name,EditName=d.Name,IsGroup=d.Type==ItemType.Group};
+    TreeNode node=new(){Id=item.Id,ProjectId=project,Name=item.Name,EditName=item.Name,IsGroup=item.Type==ItemType.Group};
     // Single() throws unless exactly one project has this id, so every item must point at an
     // existing project.
-    t.Color=owner.W.Projects.Single(p=>p.Id==project).Color;t.IsExpanded=expanded.Contains(d.Id);t.IsSelected=(d.Id==owner._selected);
-    t.HasDetailedPlan=relatedItems.Contains(d.Id);
-    TreeNode e=t;
-    AddItems(e.Children,project,d.Id);
-    nodes.Add(e);
+    node.Color=owner.W.Projects.Single(p=>p.Id==project).Color;node.IsExpanded=expanded.Contains(item.Id);node.IsSelected=item.Id==owner._selected;
+    node.HasDetailedPlan=relatedItems.Contains(item.Id);
+    AddItems(node.Children,project,item.Id);
+    nodes.Add(node);
    }
   }
   internal void AddProjects(System.Collections.ObjectModel.ObservableCollection<TreeNode> nodes,Guid? parent)
   {
-   foreach(Project d in owner.W.Projects.Where(p=>p.ParentId==parent).OrderBy(p=>p.SortOrder))
+   foreach(Project project in owner.W.Projects.Where(p=>p.ParentId==parent).OrderBy(p=>p.SortOrder))
    {
-    TreeNode e=new(){Id=d.Id,ProjectId=d.Id,IsProject=true,Name=d.Name,EditName=d.Name,Color=d.Color,IsExpanded=expanded.Contains(d.Id),HasDetailedPlan=relatedProjects.Contains(d.Id),IsSelected=owner.IsSelectedProject(d.Id)};
+    TreeNode node=new(){Id=project.Id,ProjectId=project.Id,IsProject=true,Name=project.Name,EditName=project.Name,Color=project.Color,IsExpanded=expanded.Contains(project.Id),HasDetailedPlan=relatedProjects.Contains(project.Id),IsSelected=owner.IsSelectedProject(project.Id)};
     // Subprojects are added before the project's own top-level items, so they are listed first
     // under it.
-    AddProjects(e.Children,d.Id);
-    AddItems(e.Children,d.Id,null);
-    nodes.Add(e);
+    AddProjects(node.Children,project.Id);
+    AddItems(node.Children,project.Id,null);
+    nodes.Add(node);
    }
   }
   internal bool IsCurrentProfile(TimelineProfile p)=>p.Id==profileId;
