@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Controls.Primitives;
 using Microsoft.Win32;
 using Brarivo.Core;
 namespace Brarivo.App;
@@ -94,12 +93,12 @@ public partial class MainWindow
 
  private sealed partial class PresetListContext
  {
-  public ListBox list;public bool report;public MainWindow owner;public Border editor;public Action onChanged;public Func<ReportTemplate,bool> reportMatch;public Func<StylePreset,bool> styleMatch;public Action onAdd;public Action onCopy;
+  public ListBox list;public bool report;public MainWindow owner;public Border editor;
   /// <summary>
   /// Reselects the given id after a reload; with no id it falls back to the first entry, or to no
   /// selection (-1) when the list is empty.
   /// </summary>
-  internal void Reload(Guid? selection=null){((ItemsControl)list).ItemsSource=report?owner.W.ReportTemplates.Cast<object>().ToList():owner.W.StylePresets.Cast<object>().ToList();if(selection is Guid id)((Selector)list).SelectedValue=id;else ((Selector)list).SelectedIndex=((ItemsControl)list).Items.Count>0?0:-1;}
+  internal void Reload(Guid? selection=null){list.ItemsSource=report?owner.W.ReportTemplates.Cast<object>().ToList():owner.W.StylePresets.Cast<object>().ToList();if(selection is Guid id)list.SelectedValue=id;else list.SelectedIndex=list.Items.Count>0?0:-1;}
   /// <summary>
   /// Editors are cached per kind and id, so a template keeps its unsaved edits when reselected. A
   /// cached editor may still sit in another Border; WPF allows one visual parent, so it is detached
@@ -115,10 +114,10 @@ public partial class MainWindow
   internal void Duplicate()=>owner.Run(DuplicateCore);
   /// <summary>
   /// Commits pending page drafts first so the clone carries them. The copy gets a fresh Guid;
-  /// keeping the source id would make Single() throw on the next lookup by id. The match delegate
-  /// is created once and reused, and it reads the current selection on every call.
+  /// keeping the source id would make Single() throw on the next lookup by id. The match reads the
+  /// current selection on every call.
   /// </summary>
-  internal void DuplicateCore(){if(list.SelectedItem==null)return;owner.CommitPageDrafts();Guid id;if(report){var c=WorkspaceFile.Clone(owner.W.ReportTemplates.Single(reportMatch??=IsSelectedReport));c.Id=Guid.NewGuid();c.Name+="（コピー）";id=c.Id;owner._store.Execute("レポート複製",w=>w.ReportTemplates.Add(c));}else{var c=WorkspaceFile.Clone(owner.W.StylePresets.Single(styleMatch??=IsSelectedStyle));c.Id=Guid.NewGuid();c.Name+="（コピー）";id=c.Id;owner._store.Execute("スタイル複製",w=>w.StylePresets.Add(c));}owner.Refresh();Reload(id);}
+  internal void DuplicateCore(){if(list.SelectedItem==null)return;owner.CommitPageDrafts();Guid id;if(report){var c=WorkspaceFile.Clone(owner.W.ReportTemplates.Single(IsSelectedReport));c.Id=Guid.NewGuid();c.Name+="（コピー）";id=c.Id;owner._store.Execute("レポート複製",w=>w.ReportTemplates.Add(c));}else{var c=WorkspaceFile.Clone(owner.W.StylePresets.Single(IsSelectedStyle));c.Id=Guid.NewGuid();c.Name+="（コピー）";id=c.Id;owner._store.Execute("スタイル複製",w=>w.StylePresets.Add(c));}owner.Refresh();Reload(id);}
   internal bool IsSelectedReport(ReportTemplate r)=>r.Id==((ReportTemplate)list.SelectedItem).Id;
   internal bool IsSelectedStyle(StylePreset r)=>r.Id==((StylePreset)list.SelectedItem).Id;
   internal void ApplySelected()=>owner.Run(ApplySelectedCore);
