@@ -29,8 +29,8 @@ partial class MainWindow
         workArea.RowDefinitions.Add(new RowDefinition { Height = new GridLength(125) });
         OtherPage.Children.Add(workArea);
         var optionsPanel = new StackPanel { Margin = new Thickness(14) };
-        var grid = Card(new ScrollViewer { Content = optionsPanel, VerticalScrollBarVisibility = ScrollBarVisibility.Auto }); Grid.SetRowSpan(grid, 2);
-        workArea.Children.Add(grid);
+        var optionsCard = Card(new ScrollViewer { Content = optionsPanel, VerticalScrollBarVisibility = ScrollBarVisibility.Auto }); Grid.SetRowSpan(optionsCard, 2);
+        workArea.Children.Add(optionsCard);
         var previewBox = new Viewbox
         {
             Stretch = Stretch.Uniform, Margin = new Thickness(20)
@@ -99,7 +99,7 @@ partial class MainWindow
         var important = Toggle(optionsPanel, "重要タスクに限定", _outputOptions.ImportantOnly);
         var overlay = Toggle(optionsPanel, "Baselineの旧日程を重ねる", _outputOptions.Overlay);
         optionsPanel.Children.Add(Heading("ブロックごとのページ設定", 15));
-        var letters = new[] { "全体サマリー", "日程", "プロジェクト別進捗", "主要マイルストーン", "変更点", "リスク・課題", "担当者・簡易稼働", "メモ" };
+        var blockNames = new[] { "全体サマリー", "日程", "プロジェクト別進捗", "主要マイルストーン", "変更点", "リスク・課題", "担当者・簡易稼働", "メモ" };
         var blockSelector = new ComboBox();
         Field(optionsPanel, "出力構成（ビュー / 内容）", blockSelector);
         var policyHost = new Border(); optionsPanel.Children.Add(policyHost);
@@ -107,8 +107,8 @@ partial class MainWindow
         // DistinctBy drops V when it also appears among the saved templates, so each block key is
         // listed once. Each view adds 8 entries; for example, 3 distinct views give 24 choices.
         foreach (var view in new[] { V }.Concat(W.ViewTemplates).DistinctBy(v => v.Id))
-            for (var index = 0; index < letters.Length; index++)
-                blockChoices.Add(new Choice<string>(ReportOptions.BlockKey(view.Id, letters[index]), view.Name + " / " + letters[index]));
+            for (var index = 0; index < blockNames.Length; index++)
+                blockChoices.Add(new Choice<string>(ReportOptions.BlockKey(view.Id, blockNames[index]), view.Name + " / " + blockNames[index]));
         BindChoices(blockSelector, blockChoices);
         var policies = new Dictionary<string, PaginationEditor>();
         var edited = new HashSet<string>();
@@ -116,9 +116,9 @@ partial class MainWindow
         optionsPanel.Children.Add(status);
         var page = new OutputPageState { owner = this, editedPolicies = edited, status = status, previewInfo = previewInfo };
         page.render = RenderOutputPreview; page.refresh = Status;
-        // The handler is attached before the initial selection is set, so StoreAndRefresh also
+        // The handler is attached before the initial selection is set, so ShowPolicyEditor also
         // runs for the default "日程" block.
-        blockSelector.SelectionChanged += (_, _) => StoreAndRefresh();
+        blockSelector.SelectionChanged += (_, _) => ShowPolicyEditor();
         blockSelector.SelectedValue = ReportOptions.BlockKey(SelectedView().Id, "日程");
         optionsPanel.Children.Add(ActionButton("PowerPointを生成", Generate, true));
         optionsPanel.Children.Add(ActionButton("PDFを保存", () => Run(() => ExportRaster("pdf", reportSlides())), false));
@@ -135,14 +135,14 @@ partial class MainWindow
         sources.SelectionChanged += (_, _) => { RefreshOutputThumbnails(); Status(); };
         title.TextChanged += (_, _) => Status(); date.SelectedDateChanged += (_, _) => Status();
         // Click fires only on user toggles, so the initial values set above do not trigger Status.
-        foreach (var box in new CheckBox?[] { summary, schedule, projects, milestones, changes, risks, resources, notes, important, overlay })
-            box!.Click += (_, _) => Status();
+        foreach (var box in new[] { summary, schedule, projects, milestones, changes, risks, resources, notes, important, overlay })
+            box.Click += (_, _) => Status();
         // The view handler has not fired yet, so the first thumbnails are built here.
         RefreshOutputThumbnails();
 
         // Shows the selected block's pagination editor; each block keeps one editor, whose changes
         // become that block's policy.
-        void StoreAndRefresh()
+        void ShowPolicyEditor()
         {
             if (blockSelector.SelectedValue is not string key) return;
             if (!policies.TryGetValue(key, out var editor))
