@@ -16,7 +16,7 @@ public partial class MainWindow
     List<ReportTemplate> EditableReports() => W.ReportTemplates;
     static void AddGrid(GridView view, string header, string path, double width) => view.Columns.Add(new GridViewColumn { Header = header, DisplayMemberBinding = new Binding(path), Width = width });
     /// <summary>A cell showing the change kind in bold.</summary>
-    static DataTemplate EditorTemplate { get { var text = new FrameworkElementFactory(typeof(TextBlock)); text.SetBinding(TextBlock.TextProperty, new Binding(nameof(ScheduleDiff.Change))); text.SetValue(TextBlock.FontWeightProperty, FontWeights.SemiBold); return new DataTemplate { VisualTree = text }; } }
+    static DataTemplate ChangeCellTemplate { get { var text = new FrameworkElementFactory(typeof(TextBlock)); text.SetBinding(TextBlock.TextProperty, new Binding(nameof(ScheduleDiff.Change))); text.SetValue(TextBlock.FontWeightProperty, FontWeights.SemiBold); return new DataTemplate { VisualTree = text }; } }
     static TextBlock Label(string text) => new() { Text = text, Margin = new Thickness(0, 8, 0, 3) };
     static UIElement LabeledCombo(string label, ComboBox combo) => StackPanel("縦", Label(label), combo);
     /// <summary>"横" lays the children out in a row, anything else in a column.</summary>

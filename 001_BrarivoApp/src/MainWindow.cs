@@ -339,7 +339,7 @@ public partial class MainWindow : Window
             {
                 var list = new ListView(); var view = new GridView(); list.View = view;
                 AddGrid(view, "種別", nameof(ScheduleDiff.Change), 135); AddGrid(view, "名称", nameof(ScheduleDiff.Task), 250); AddGrid(view, "項目", nameof(ScheduleDiff.ItemId), 160); AddGrid(view, "旧", nameof(ScheduleDiff.Old), 170); AddGrid(view, "新", nameof(ScheduleDiff.New), 170); AddGrid(view, "差分", nameof(ScheduleDiff.Delta), 160); AddGrid(view, "理由", nameof(ScheduleDiff.Reason), 220);
-                view.Columns[0].CellTemplate = EditorTemplate;
+                view.Columns[0].CellTemplate = ChangeCellTemplate;
                 // An empty diff shows a note instead of an empty table.
                 var rows = ComparisonEngine.Diff(ComparisonEngine.At(W, _comparisonOld), ComparisonEngine.At(W, _comparisonNew)); list.ItemsSource = rows; result.Content = list; if (rows.Count == 0) result.Content = Note("表示中の日程に差分はありません。");
                 return;
