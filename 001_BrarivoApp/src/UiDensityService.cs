@@ -67,12 +67,12 @@ public static class UiDensityService
     {
         // Windows shorter than 800 get the smaller detail row, for example 175 instead of 245 at
         // Comfortable.
-        bool short_window = windowHeight < 800;
+        bool shortWindow = windowHeight < 800;
         return density switch
         {
-            UiDensity.Compact => short_window ? 140 : 185,
-            UiDensity.Dense => short_window ? 115 : 155,
-            _ => short_window ? 175 : 245
+            UiDensity.Compact => shortWindow ? 140 : 185,
+            UiDensity.Dense => shortWindow ? 115 : 155,
+            _ => shortWindow ? 175 : 245
         };
     }
     public static double GetActionPlanHourHeight(UiDensity density) => density switch { UiDensity.Compact => 32, UiDensity.Dense => 24, _ => 44 };
