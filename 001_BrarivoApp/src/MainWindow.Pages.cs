@@ -250,9 +250,9 @@ partial class MainWindow
         var pagination = new PaginationEditor(V.PaginationPolicy ?? new PaginationPolicy(), W);
         Field(panel, "ページ設定", pagination);
         var status = Note(""); panel.Children.Add(status);
-        // pages and index are captured by the export buttons and RenderFreePages, so exports
+        // pages is captured by the export buttons and RenderFreePages, so exports
         // always use the most recently rendered pages.
-        var pages = new List<ReportSlide>(); var index = 0;
+        var pages = new List<ReportSlide>();
         // The status message is shown only when ExportRaster returns true; a cancelled dialog or
         // an unavailable feature stays silent.
         panel.Children.Add(ActionButton("PDFを保存", () => Run(() => { if (ExportRaster("pdf", pages)) UpdateStatus("PDFを保存しました"); }), true));
@@ -261,7 +261,7 @@ partial class MainWindow
         pagination.Changed += () => RenderFreePages();
         title.TextChanged += (_, _) => RenderFreePages();
         RenderFreePages();
-        void RenderFreePages() { free.Reload(); pages = free.Pages; index = free.Index; }
+        void RenderFreePages() { free.Reload(); pages = free.Pages; }
     }
 
     bool ExportRaster(string format, IReadOnlyList<ReportSlide> slides)
