@@ -121,8 +121,8 @@ partial class MainWindow
         blockSelector.SelectionChanged += (_, _) => ShowPolicyEditor();
         blockSelector.SelectedValue = ReportOptions.BlockKey(SelectedView().Id, "日程");
         optionsPanel.Children.Add(ActionButton("PowerPointを生成", Generate, true));
-        optionsPanel.Children.Add(ActionButton("PDFを保存", () => Run(() => ExportRaster("pdf", reportSlides())), false));
-        optionsPanel.Children.Add(ActionButton("PNGを保存", () => Run(() => ExportRaster("png", reportSlides())), false));
+        optionsPanel.Children.Add(ActionButton("PDFを保存", () => Run(() => ExportRaster("pdf", BuildSlides())), false));
+        optionsPanel.Children.Add(ActionButton("PNGを保存", () => Run(() => ExportRaster("png", BuildSlides())), false));
         optionsPanel.Children.Add(Heading("複数ビューを一括出力", 15));
         optionsPanel.Children.Add(Note("保存済みの表示テンプレートを順番に1つの資料へまとめます。"));
         optionsPanel.Children.Add(ActionButton("全ビューをPDFへ", () => ExportBatch("pdf"), false));
@@ -161,7 +161,7 @@ partial class MainWindow
         }
         // Reads the options from the page and builds the selected view, or every saved view for a
         // batch, with the chosen template, size and style.
-        List<ReportSlide> reportSlides(List<ViewTemplate>? batch = null)
+        List<ReportSlide> BuildSlides(List<ViewTemplate>? batch = null)
         {
             _outputOptions.Title = title.Text.Trim();
             _outputOptions.Date = date.SelectedDate ?? DateTime.Today;
@@ -180,7 +180,7 @@ partial class MainWindow
         {
             if (!_license.Features.IsAvailable(feature) || !CommitPending()) return;
             CommitPageDrafts();
-            var slides = reportSlides(batch);
+            var slides = BuildSlides(batch);
             var dialog = new SaveFileDialog { Filter = format == "pdf" ? "PDF 文書 (*.pdf)|*.pdf" : "PowerPoint プレゼンテーション (*.pptx)|*.pptx", DefaultExt = "." + format, FileName = ExportFileName(_outputOptions.Title + (batch == null ? "" : "-全ビュー"), format), OverwritePrompt = true };
             if (dialog.ShowDialog(this) != true) return;
             if (format == "pdf") RasterReportWriter.WritePdf(dialog.FileName, slides); else PowerPointWriter.Write(dialog.FileName, slides);
@@ -201,7 +201,7 @@ partial class MainWindow
         void RefreshOutputThumbnails()
         {
             thumbnailPanel.Children.Clear();
-            try { _outputSlides = reportSlides(); }
+            try { _outputSlides = BuildSlides(); }
             catch (Exception ex) { _outputSlides = []; previewBox.Child = Note(ex.Message); status.Text = previewInfo.Text = ex.Message; return; }
             for (var i = 0; i < _outputSlides.Count; i++)
             {
