@@ -153,10 +153,10 @@ public partial class MainWindow
     string SessionFile => Path.Combine(_dataFolder, "session.json");
     void SaveSession()
     {
-        var b = WindowState == WindowState.Maximized ? RestoreBounds : new Rect(Left, Top, Width, Height);
+        var bounds = WindowState == WindowState.Maximized ? RestoreBounds : new Rect(Left, Top, Width, Height);
         // A window that was never shown has no position (NaN); its bounds are left out (width 0).
-        if (!double.IsFinite(b.X + b.Y + b.Width + b.Height)) b = new Rect();
-        File.WriteAllText(SessionFile, JsonSerializer.Serialize(new Session { LastPath = _path, Width = b.Width, Height = b.Height, Left = b.Left, Top = b.Top, Maximized = WindowState == WindowState.Maximized }));
+        if (!double.IsFinite(bounds.X + bounds.Y + bounds.Width + bounds.Height)) bounds = new Rect();
+        File.WriteAllText(SessionFile, JsonSerializer.Serialize(new Session { LastPath = _path, Width = bounds.Width, Height = bounds.Height, Left = bounds.Left, Top = bounds.Top, Maximized = WindowState == WindowState.Maximized }));
     }
     /// <summary>Restores the window and the last file; unsaved work left in another recovery file is taken in its place.</summary>
     void RestoreSession()
