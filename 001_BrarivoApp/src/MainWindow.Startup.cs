@@ -57,10 +57,10 @@ public partial class MainWindow : Window
     public WorkspaceStore Store => _store;
     internal Workspace W => _store.Data;
     internal ViewTemplate V => W.Settings.ActiveView;
-    bool HasPageDrafts => _pageDrafts.Values.Any(d => d.Item1());
+    bool HasPageDrafts => _pageDrafts.Values.Any(d => d.Dirty());
     void CommitPageDrafts()
     {
-        foreach (var draft in _pageDrafts.Values.ToList()) if (draft.Item1()) draft.Item2();
+        foreach (var draft in _pageDrafts.Values.ToList()) if (draft.Dirty()) draft.Save();
     }
     public string AppVersion => typeof(MainWindow).Assembly.GetCustomAttribute<AssemblyInformationalVersionAttribute>()!.InformationalVersion.Split('+')[0];
 

@@ -61,7 +61,7 @@ bool Has(Guid id)=>report&&W.CalendarTemplates.Any(t=>t.ReportTemplateId==id)||W
 // bar chart settings, and rebuilds only if one of them was styled.
 void Delete(){if(list.SelectedValue is not Guid id)return;if(report&&W.ReportTemplates.Count<=1){ShowStatus("最後のレポートテンプレートは削除できません");return;}if(Has(id)){ShowStatus("使用中のレポート／ページ分割設定はまず確認してください");return;}string n=(list.SelectedItem as SavedItem)?.Name??"プリセット";if(MessageBox.Show(this,$"「{n}」を削除しますか？", "確認",MessageBoxButton.OKCancel)!=MessageBoxResult.OK)return;if(report){ReportTemplate item=W.ReportTemplates.FirstOrDefault(t=>t.Id==id)!,copy=WorkspaceFile.Clone(item);ApplyAction("レポートテンプレートを削除",()=>{W.ReportTemplates.RemoveAll(t=>t.Id==id);ReflectPresetLibraries();Show();Rebuild();});}else{StylePreset item=W.StylePresets.Find(s=>s.Id==id)!,copy=WorkspaceFile.Clone(item);bool styled=W.ScheduleItems.Any(i=>i.StylePresetId==id)||W.Memos.Any(m=>m.StyleId==id)||W.BarChartSettings.StylePresetId==id;ApplyAction("スタイルプリセットを削除",()=>{W.StylePresets.RemoveAll(s=>s.Id==id);foreach(ScheduleItem i in W.ScheduleItems.Where(i=>i.StylePresetId==id))i.StylePresetId=null;foreach(MemoDocument m in W.Memos.Where(m=>m.StyleId==id))m.StyleId=null;if(W.BarChartSettings.StylePresetId==id)W.BarChartSettings.StylePresetId=null;ReflectPresetLibraries();Show();if(styled)Rebuild();});}Show();ShowEditor(null);}}
 	readonly Dictionary<Guid,UIElement> _templateEditorCache=new();
-	readonly Dictionary<string,(Func<bool>Dirty,Action Cancel)> _pageDrafts=new();
+	readonly Dictionary<string,(Func<bool>Dirty,Action Save)> _pageDrafts=new();
 
 	bool _loadingRows,_uiInitialized;
 	double _columnScale;
