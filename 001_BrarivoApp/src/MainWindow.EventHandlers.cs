@@ -136,10 +136,10 @@ public partial class MainWindow
         _renameTimer.Stop();
         // Inline rename starts only if the node is still selected, the tree still has focus, and
         // no edit is already in progress when the delay expires.
-        if(_dragNode?.IsSelected==true&&StructureTree.IsKeyboardFocusWithin&&!_dragNode.IsEditing&&CommitPending())
+        if(_pressedNode?.IsSelected==true&&StructureTree.IsKeyboardFocusWithin&&!_pressedNode.IsEditing&&CommitPending())
         {
-            _dragNode.EditName=_dragNode.Name;
-            _dragNode.IsEditing=true;
+            _pressedNode.EditName=_pressedNode.Name;
+            _pressedNode.IsEditing=true;
         }
     }
     private void SearchTimerTick(object? sender,EventArgs e)

@@ -122,7 +122,7 @@ public partial class MainWindow : Window
         _renameTimer.Tick += (_, _) =>
         {
             _renameTimer.Stop();
-            if (_dragNode != null && _dragNode.IsSelected && StructureTree.IsKeyboardFocusWithin && !_dragNode.IsEditing && CommitPending()) { _dragNode.EditName = _dragNode.Name; _dragNode.IsEditing = true; }
+            if (_pressedNode != null && _pressedNode.IsSelected && StructureTree.IsKeyboardFocusWithin && !_pressedNode.IsEditing && CommitPending()) { _pressedNode.EditName = _pressedNode.Name; _pressedNode.IsEditing = true; }
         };
         _searchTimer.Tick += (_, _) =>
         {

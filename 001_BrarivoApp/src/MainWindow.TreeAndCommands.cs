@@ -164,15 +164,15 @@ public partial class MainWindow
     {
         _renameTimer.Stop();
         _treeDown = e.GetPosition(StructureTree);
-        _dragNode = NodeFrom(e.OriginalSource as DependencyObject);
+        _pressedNode = NodeFrom(e.OriginalSource as DependencyObject);
         // Rename-by-click is armed only when a single click lands on a node that was already
         // selected. TreeMouseUp then starts the rename timer.
-        _treeWasSelected = _dragNode?.IsSelected is true && e.ClickCount == 1;
+        _treeWasSelected = _pressedNode?.IsSelected is true && e.ClickCount == 1;
     }
     private void TreeMouseUp(object sender, MouseButtonEventArgs e)
     {
         // Clicks inside the rename TextBox do not restart the timer while a rename is in progress.
-        if (_treeWasSelected && _dragNode?.IsEditing == false && e.OriginalSource is not TextBox)
+        if (_treeWasSelected && _pressedNode?.IsEditing == false && e.OriginalSource is not TextBox)
         {
             _renameTimer.Start();
         }
@@ -219,7 +219,7 @@ public partial class MainWindow
     }
     private void TreeMouseMove(object sender, MouseEventArgs e)
     {
-        if (e.LeftButton != MouseButtonState.Pressed || _dragNode is null || _dragNode.IsEditing) return;
+        if (e.LeftButton != MouseButtonState.Pressed || _pressedNode is null || _pressedNode.IsEditing) return;
         var position = e.GetPosition(StructureTree);
         // A drag starts only after the pointer moves past the system drag threshold on at least
         // one axis. This keeps plain clicks from becoming drags.
@@ -229,8 +229,8 @@ public partial class MainWindow
         // Moving far enough to drag cancels a pending click-to-rename.
         _treeWasSelected = false;
         if (!CommitPending()) return;
-        DragDrop.DoDragDrop(StructureTree, _dragNode, DragDropEffects.Move);
-        _dragNode = null;
+        DragDrop.DoDragDrop(StructureTree, _pressedNode, DragDropEffects.Move);
+        _pressedNode = null;
     }
     private void TreeDragOver(object sender, DragEventArgs e)
     {

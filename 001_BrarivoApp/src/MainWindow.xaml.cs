@@ -71,7 +71,7 @@ void Delete(){if(list.SelectedValue is not Guid id)return;if(report&&W.ReportTem
 	ObservableCollection<TreeNode> _roots;
 	ScrollViewer _gridScroll;
 	Point _treeDown;
-	TreeNode _dragNode;
+	TreeNode _pressedNode;
 	bool _treeWasSelected,_closeDiscards;
 	readonly DispatcherTimer _renameTimer=new(){Interval=TimeSpan.FromMilliseconds(500)},_autosave=new(),_timelineClock=new(){Interval=TimeSpan.FromMinutes(1)};
 	DateTime _timelineDate=DateTime.Today;
