@@ -21,7 +21,7 @@ public sealed class GanttSurface : FrameworkElement
 	/// <summary>Display options of the older template page: kept for the page that hosts the chart; a preset set here draws every bar, and icons prefix the labels by item type.</summary>
 	public bool DisplayCalendar{get;set;}public bool DisplayOneDayFullCalendar{get;set;}public bool DisplayAssigneeLanes{get;set;}public bool DisplayAssignmentTable{get;set;}public List<string> Columns{get;private set;}=[];public double LaneListWidth{get;private set;}public GanttVisualSettings? Visuals{get;private set;}
 	StylePreset? _preset;Dictionary<string,string> _icons=[];
-	public void SetGrid(List<string> columns)=>Columns=columns;public void SetCols(List<string> columns)=>SetGrid(columns);public void SetLaneListWidth(double width)=>LaneListWidth=width;
+	public void SetGrid(List<string> columns)=>Columns=columns;public void SetLaneListWidth(double width)=>LaneListWidth=width;
 	public void SetPreset(StylePreset? preset){_preset=preset;InvalidateVisual();}public void SetVisuals(Dictionary<string,string> icons,GanttVisualSettings visuals){_icons=icons;Visuals=visuals;InvalidateVisual();}
 	public event Action<Guid>? SelectItem;
 	public event Action<Guid,DateTime,DateTime>? ChangeDates;
