@@ -112,15 +112,15 @@ internal void EditTimeline(){Guid? current = timeline.SelectedValue is Guid id &
 /// bad name, a depth outside 1 to 20, a missing start or end date, or invalid dates, so callers
 /// must catch.
 /// </summary>
-internal ViewTemplate ReadTemplate(){ViewTemplate a =
+internal ViewTemplate ReadTemplate(){ViewTemplate template =
             WorkspaceFile.Clone(draft);
-        a.Name = name.Text.Trim();
-        WorkspaceFile.CheckName(a.Name);
-        a.Description =
+        template.Name = name.Text.Trim();
+        WorkspaceFile.CheckName(template.Name);
+        template.Description =
             description.Text;
-        a.GroupBy1 = (GroupAxis) axis1.SelectedValue;
-        a.GroupBy2 = (GroupAxis) axis2.SelectedValue;
-        a.Sort =
+        template.GroupBy1 = (GroupAxis) axis1.SelectedValue;
+        template.GroupBy2 = (GroupAxis) axis2.SelectedValue;
+        template.Sort =
             sort.SelectedItem?.ToString() ?? "構造順";
         // A text that is not an integer or a number outside 1 to 20 is rejected; for
         // example "0", "21" and "abc" all reject.
@@ -128,50 +128,50 @@ internal ViewTemplate ReadTemplate(){ViewTemplate a =
         {
           throw new InvalidDataException("表示深さは1〜20で指定してください。");
         }
-        a.HierarchyDepth
+        template.HierarchyDepth
             = hierarchyDepth;
-        a.TargetProjects = projectList.SelectedItems.OfType<Project>().Select(p => p.Id).ToList();
-        a.TargetMembers = memberList.SelectedItems.OfType<Member>().Select(m => m.Id).ToList();
-        a.DisplayStart = start.SelectedDate.HasValue ? start.SelectedDate.Value : throw new InvalidDataException("開始日を指定してください。");
-        a.DisplayEnd = end.SelectedDate.HasValue ? end.SelectedDate.Value : throw new InvalidDataException("終了日を指定してください。");
-        WorkspaceFile.CheckDates(a.DisplayStart,
-            a.DisplayEnd);
-        a.TimeScale = (TimeScale) scale.SelectedValue;
-        a.TimelineProfileId
+        template.TargetProjects = projectList.SelectedItems.OfType<Project>().Select(p => p.Id).ToList();
+        template.TargetMembers = memberList.SelectedItems.OfType<Member>().Select(m => m.Id).ToList();
+        template.DisplayStart = start.SelectedDate.HasValue ? start.SelectedDate.Value : throw new InvalidDataException("開始日を指定してください。");
+        template.DisplayEnd = end.SelectedDate.HasValue ? end.SelectedDate.Value : throw new InvalidDataException("終了日を指定してください。");
+        WorkspaceFile.CheckDates(template.DisplayStart,
+            template.DisplayEnd);
+        template.TimeScale = (TimeScale) scale.SelectedValue;
+        template.TimelineProfileId
             = timeline.SelectedValue is Guid profileId && profileId != Guid.Empty ? profileId : null;
         // Without the Pro feature the draft's pagination policy is kept unchanged from the clone
         // rather than read from the editor.
-        if (owner._license.Features.IsPro)	{ a.PaginationPolicy = pagination.Read(); }
+        if (owner._license.Features.IsPro)	{ template.PaginationPolicy = pagination.Read(); }
         // Filters are cloned before being overwritten so the draft's filter object is not changed
         // by reading.
-        a.Filters = WorkspaceFile.Clone(draft.Filters);
-        a.Filters.Search = search.Text;
-        a.Filters.Category = category.Text;
-        a.Filters.Tag = tag.Text;
-        a.Filters.Department = department.Text;
-        a.Filters.IssueCategory = issue.Text;
+        template.Filters = WorkspaceFile.Clone(draft.Filters);
+        template.Filters.Search = search.Text;
+        template.Filters.Category = category.Text;
+        template.Filters.Tag = tag.Text;
+        template.Filters.Department = department.Text;
+        template.Filters.IssueCategory = issue.Text;
         Choice<ItemStatus?> statusChoice = status.SelectedItem as Choice<ItemStatus?>;
-        a.Filters.Status = (statusChoice == null ? null : statusChoice.Value);
-        a.Filters.ImportantOnly = important.IsChecked.GetValueOrDefault();
-        a.Filters.MilestoneOnly = milestones.IsChecked.GetValueOrDefault();
-        a.Filters.ReportOnly
+        template.Filters.Status = (statusChoice == null ? null : statusChoice.Value);
+        template.Filters.ImportantOnly = important.IsChecked.GetValueOrDefault();
+        template.Filters.MilestoneOnly = milestones.IsChecked.GetValueOrDefault();
+        template.Filters.ReportOnly
             = report.IsChecked.GetValueOrDefault();
-        a.Filters.ExternalOnly = external.IsChecked.GetValueOrDefault();
-        a.Filters.LateOnly = late.IsChecked.GetValueOrDefault();
+        template.Filters.ExternalOnly = external.IsChecked.GetValueOrDefault();
+        template.Filters.LateOnly = late.IsChecked.GetValueOrDefault();
                 
         // Column order follows the dictionary's enumeration order, not the order in which boxes
         // were ticked.
-        a.VisibleColumns = checks.Where(x => x.Value.IsChecked.GetValueOrDefault()).Select(x => x.Key).ToList();
-        a.ShowToday = today.IsChecked.GetValueOrDefault();
-        a.ShowMilestone = showMilestone.IsChecked.GetValueOrDefault();
-        a.ShowLateTask = showLate.IsChecked.GetValueOrDefault();
+        template.VisibleColumns = checks.Where(x => x.Value.IsChecked.GetValueOrDefault()).Select(x => x.Key).ToList();
+        template.ShowToday = today.IsChecked.GetValueOrDefault();
+        template.ShowMilestone = showMilestone.IsChecked.GetValueOrDefault();
+        template.ShowLateTask = showLate.IsChecked.GetValueOrDefault();
             
-        a.StylePresetId = styles.SelectedValue as Guid?;
-        a.ReportTemplateId = reports.SelectedValue
+        template.StylePresetId = styles.SelectedValue as Guid?;
+        template.ReportTemplateId = reports.SelectedValue
             as Guid?;
-        a.IsFavorite = favorite.IsChecked.GetValueOrDefault();
-        a.ShowSnapshot = snapshot.IsChecked.GetValueOrDefault();
-        return a;}
+        template.IsFavorite = favorite.IsChecked.GetValueOrDefault();
+        template.ShowSnapshot = snapshot.IsChecked.GetValueOrDefault();
+        return template;}
 /// <summary>
 /// Reads before entering the store command so validation errors throw before anything is written.
 /// </summary>
@@ -388,10 +388,10 @@ public System.Collections.ObjectModel.ObservableCollection<Member> members;
 public string baseline;
 public HashSet<Guid> initialMemberIds;
 internal void ShowProduct(){owner.Run(ShowProductNow);}
-internal void ShowProductNow(){string a = AppLinks.ProductPage;
-            if (a != null)
+internal void ShowProductNow(){string productPage = AppLinks.ProductPage;
+            if (productPage != null)
             {
-            MainWindow.OpenExternal(a);
+            MainWindow.OpenExternal(productPage);
             }
             else
             {
