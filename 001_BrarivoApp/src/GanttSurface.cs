@@ -71,7 +71,7 @@ public sealed class GanttSurface : FrameworkElement
 			if(point){bw=bh;l-=bh/2;}
 			ReportEngine.AddSymbol(s,shape,l,by,bw,bh,fill,style,bh*.45);
 			double fs=Math.Min(style.FontSize,h*.45),ty=y+(h-fs*1.4)/2;
-			if(style.LabelPosition!="None"){bool outside=style.LabelPosition=="Outside"||point;double x2=outside?l+bw+3:l+3,w2=outside?width-x2:bw-6;if(w2>8)s.Add(new("text",x2,style.LabelPosition=="Above"?y:ty,w2,fs*1.4,"","",(_icons.GetValueOrDefault(row.Item?.Type.ToString()??"")??style.Icon)+row.Label,style.TextColor,fs,style.Font,style.Bold||row.IsHeading));}
+			if(style.LabelPosition!="None"){bool outside=style.LabelPosition=="Outside"||point;double labelX=outside?l+bw+3:l+3,labelWidth=outside?width-labelX:bw-6;if(labelWidth>8)s.Add(new("text",labelX,style.LabelPosition=="Above"?y:ty,labelWidth,fs*1.4,"","",(_icons.GetValueOrDefault(row.Item?.Type.ToString()??"")??style.Icon)+row.Label,style.TextColor,fs,style.Font,style.Bold||row.IsHeading));}
 			if(style.DatePosition!="None"){double dx=style.DatePosition=="Inside"?l+2:l+bw+2,dw=style.DatePosition=="Inside"?bw-4:width-dx;if(dw>8)s.Add(new("text",dx,y+h-Math.Min(11,h*.4),dw,Math.Min(10,h*.4),"","",$"{start:MM/dd}–{end:MM/dd}",style.TextColor,Math.Min(7,fs),style.Font));}
 			if(row.Item is not null)positions[row.Item.Id]=(l,l+bw,y+h/2);
 		}
